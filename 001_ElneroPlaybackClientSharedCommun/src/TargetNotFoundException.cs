@@ -1,0 +1,11 @@
+using System;
+
+namespace Elnero.Playback.Client.Shared.Communication
+{
+    public class TargetNotFoundException : Exception
+    {
+        public TargetNotFoundException(Exception e) : base(e.Message, e)
+        {
+        }
+    }
+}

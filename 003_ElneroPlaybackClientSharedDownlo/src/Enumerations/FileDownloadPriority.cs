@@ -1,0 +1,11 @@
+namespace Elnero.Playback.Client.Shared.Download.Enumerations
+{
+    public enum FileDownloadPriority
+    {
+        Lowest,
+        BelowNormal,
+        Normal,
+        AboveNormal,
+        Highest
+    }
+}

@@ -1,0 +1,8 @@
+namespace Elnero.Playback.LoopGenerator.Enumerations
+{
+    internal enum ConflictDirection
+    {
+        Left,
+        Right
+    }
+}

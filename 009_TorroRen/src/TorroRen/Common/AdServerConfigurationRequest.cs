@@ -1,0 +1,7 @@
+namespace TorroRen.Common
+{
+    public class AdServerConfigurationRequest : BasePlayerRequest
+    {
+
+    }
+}

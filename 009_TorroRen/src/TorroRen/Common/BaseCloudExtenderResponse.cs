@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace TorroRen.Common
+{
+	[DataContract(Namespace = "http://contracts.example/displayplayer/")]
+	public abstract class BaseCloudExtenderResponse : BaseTorroRenResponse
+	{
+	}
+}

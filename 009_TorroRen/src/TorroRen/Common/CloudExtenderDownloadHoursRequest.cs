@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace TorroRen.Common
+{
+	[DataContract]
+	public sealed class CloudExtenderDownloadHoursRequest : BaseCloudExtenderRequest
+	{
+	}
+}

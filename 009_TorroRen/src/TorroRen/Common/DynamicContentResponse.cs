@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace TorroRen.Common
+{
+	[DataContract]
+	public sealed class DynamicContentResponse : BasePlayerResponse
+	{
+		[DataMember]
+		public List<DynamicContent> DynamicContent { get; set; }
+
+		[DataMember]
+		public List<DesignCondition> DesignConditions { get; set; }
+
+		[DataMember]
+		public List<DesignScheduleItem> DesignScheduleItems { get; set; }
+	}
+}

@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace TorroRen.Common {
+
+	[DataContract]
+	public sealed class EmergencyMessageResponse : BasePlayerResponse {
+
+		[DataMember]
+		public List<EmergencyMessage> EmergencyMessages { get; set; }
+		[DataMember]
+		public List<Design> Designs { get; set; }
+		[DataMember]
+		public List<DynamicContent> DynamicContent { get; set; }
+		[DataMember]
+		public List<DesignCondition> DesignConditions { get; set; }
+		[DataMember]
+		public List<DesignScheduleItem> DesignScheduleItems { get; set; }
+
+	}
+}

@@ -1,0 +1,26 @@
+using Hyena;
+using EmergencyMessage = Player.Core.Services.EmergencyMessage.Models.EmergencyMessage;
+
+namespace Player.Core.Services.EmergencyMessage.Models
+{
+    public class Converter
+    {
+        public static EmergencyMessage Emergency(TorroRen.Common.EmergencyMessage message)
+        {
+            return new EmergencyMessage
+            {
+                EmergencyMessageID = message.EmergencyMessageID,
+                ZoneID = message.ZoneID,
+                AppendLoop = message.AppendLoop,
+                OverrideLoop = message.OverrideLoop,
+                AppendLoopEndUTC = DateTimeUtil.FromTimeT(message.AppendLoopEndUTC),
+                AppendLoopStartUTC = DateTimeUtil.FromTimeT(message.AppendLoopStartUTC),
+                OverrideLoopEndUTC = DateTimeUtil.FromTimeT(message.OverrideLoopEndUTC),
+                OverrideLoopStartUTC = DateTimeUtil.FromTimeT(message.OverrideLoopStartUTC),
+                SpotLength = message.SpotLength,
+                Saturation = message.Saturation,
+                BundleID = message.BundleID
+            };
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace TorroRen.Display {
+  public interface IDisplayManager {
+    IEnumerable<IDisplay> GetAllDisplays();
+    void TurnOffAllDisplays();
+    void TurnOnAllDisplays();
+  }
+}

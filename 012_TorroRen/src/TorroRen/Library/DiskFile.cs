@@ -1,0 +1,15 @@
+using Elnero.Playback.Client.Shared.Tasks;
+using TorroRen.ServiceInterface;
+
+namespace TorroRen.Library
+{
+    class DiskFile : IDiskFile, IChecksumVerifiable
+    {
+        #region IDiskFile interface
+
+        public string URN { get; set; }
+        public string Checksum { get; set; }
+
+        #endregion
+    }
+}

@@ -1,0 +1,6 @@
+namespace TorroRen.Library {
+  public interface IChecksumVerifiable {
+    string URN { get; }
+    string Checksum { get; }
+  }
+}

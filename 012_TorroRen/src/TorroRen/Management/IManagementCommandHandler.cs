@@ -1,0 +1,5 @@
+namespace TorroRen.Management {
+  public interface IManagementCommandHandler {
+    bool Handle(string command, string[] data, out ManagementRequestStatus status);
+  }
+}

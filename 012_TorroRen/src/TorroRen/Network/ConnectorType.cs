@@ -1,0 +1,6 @@
+namespace TorroRen.Network {
+  public enum ConnectorType {
+    Player = 1,
+    CloudExtender = 2,
+  }
+}

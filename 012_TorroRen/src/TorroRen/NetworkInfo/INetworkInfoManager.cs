@@ -1,0 +1,8 @@
+namespace TorroRen.NetworkInfo {
+  public interface INetworkInfoManager {
+    string GetPrimaryMacAddress();
+    string GetPrimaryIPAddress();
+
+    string GetHardwareKey();
+  }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace TorroRen.Playlist.Models
+{
+    public class AdProviderFailedAttempt
+    {
+        public DateTime LastAttempt { get; set; }
+
+        public int FailedAttemptCount { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace TorroRen.Playlist.Models
+{
+	public enum ProgrammaticSpotType
+	{
+		None,
+		Scheduled,
+		Unsold,
+		Reserved
+	}
+}

@@ -1,0 +1,9 @@
+using TorroRen.ServiceStack;
+
+namespace TorroRen.ServiceStack
+{
+	public interface IDelayedInitialiseService : IService
+	{
+		void DelayedInitialise();
+	}
+}

@@ -1,0 +1,10 @@
+using TorroRen.ServiceStack;
+
+namespace TorroRen.ServiceStack
+{
+	public interface IInitialiseService : IService
+	{
+		void Initialise();
+
+	}
+}

@@ -1,0 +1,9 @@
+namespace TorroRen.Tasks
+{
+    public enum CommonTasks
+    {
+        ConfigurationSetValue,
+        ConfigurationGetValue,
+        RestartClient
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace Elnero.Playback.Client.Shared.Extensions {
+    public static class StringExtensions {
+        public static string TrimTrailingSlash(this string url)
+        {
+            if (url.Trim().EndsWith("/")) {
+                return url.Trim().TrimEnd('/');
+            }
+
+            return url;
+        }
+    }
+}

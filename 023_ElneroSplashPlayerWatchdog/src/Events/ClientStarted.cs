@@ -1,0 +1,6 @@
+namespace Elnero.Splash.Player.Watchdog.Events
+{
+    public class ClientStarted : Event<EventPayload>
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Elnero.Splash.Player.Watchdog.Events
+{
+    public class EventPayload
+    {
+        public DateTime Timestamp { get; set; }
+    }
+}

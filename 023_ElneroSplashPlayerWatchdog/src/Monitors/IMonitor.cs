@@ -1,0 +1,7 @@
+namespace Elnero.Splash.Player.Watchdog.Monitors
+{
+    public interface IMonitor
+    {
+        void Start();
+    }
+}
