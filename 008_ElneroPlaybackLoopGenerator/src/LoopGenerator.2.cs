@@ -60,7 +60,7 @@ namespace Elnero.Playback.LoopGenerator
 
                 // Accumulate in the main list, for immediate result...
 
-                var subLoopsOutOfFolder = subLoops.Where(x => x.SubLoopDef.TagID != null);
+                var subLoopsOutOfFolder = subLoops.Where(x => x.SubLoopDef.ChannelOrder == channelLoop.ChannelOrder);
 
                 result.AddRange(subLoopsOutOfFolder.SelectMany(x => x.GetSpots()));
 
@@ -71,7 +71,7 @@ namespace Elnero.Playback.LoopGenerator
                 
                 // Accumulate in the dictionary, for future use...     
 
-                foreach (var subLoop in subLoops.Where(x => x.SubLoopDef.TagID == null))
+                foreach (var subLoop in subLoops.Where(x => x.SubLoopDef.ChannelOrder != channelLoop.ChannelOrder))
                 {
                     futureSubloops.Add(subLoop.SubLoopDef.ChannelOrder, subLoop.GetSpots());
                 }
@@ -101,6 +101,9 @@ namespace Elnero.Playback.LoopGenerator
                 },
                 {
                     ContentBookingType.Filler, 1
+                },
+                {
+                    ContentBookingType.Unknown, 1
                 },
             };
 

@@ -479,12 +479,12 @@ namespace Elnero.Playback.LoopGenerator
                     continue;
                 }
 
-                if (design.ValidFromUtc != null && design.ValidFromUtc > time)
+                if (design.ValidFromUtc != null && design.ValidFromUtc > time.ToUniversalTime())
                 {
                     continue;
                 }
 
-                if (design.ValidUntilUtc != null && design.ValidUntilUtc <= time)
+                if (design.ValidUntilUtc != null && design.ValidUntilUtc <= time.ToUniversalTime())
                 {
                     continue;
                 }

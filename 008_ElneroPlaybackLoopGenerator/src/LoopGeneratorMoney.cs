@@ -183,7 +183,7 @@ namespace Elnero.Playback.LoopGenerator
             var rnd = new Random(1000);
 
             // Use reverse for time and convert to a list so we can edit the collection while looping
-            foreach (var spot in spotsWithMultipleCategories.OrderByDescending(x => x.SoldSpotDurationS).ToList())
+            foreach (var spot in spotsWithMultipleCategories.OrderByDescending(x => x.DurationS).ToList())
             {
                 var bestInsertionIndex = 0;
                 var selectedDirection = ConflictDirection.Left;
@@ -248,7 +248,7 @@ namespace Elnero.Playback.LoopGenerator
                 if (separatedSpots.Any())
                 {
                     // The head of the chain temporarily carries the categories of the last chained spot as well
-                    var originalCategories = chain.Key.ContentCategories;
+                    var originalCategories = chain.Key.ContentCategories.ToList();
                     var chainCategories = originalCategories.Union(chain.Value.Last().ContentCategories).ToList();
                     chain.Key.UpdateContentCategories(chainCategories);
 

@@ -114,7 +114,7 @@ namespace Elnero.Playback.LoopGenerator
                         spotDurationSeconds = Math.Min(availableSecondsForFillers, typicalSpotLengthSeconds);
                     }
                     availableSecondsForFillers -= spotDurationSeconds;
-                    var fillerSpot = spotFactory.Create(spotLengthSeconds: spotDurationSeconds,
+                    var fillerSpot = spotFactory.Create(durationS: spotDurationSeconds,
                                                         bundle: new[] { nextDesign },
                                                         bookingID: null,
                                                         saturation: 1,
@@ -122,7 +122,8 @@ namespace Elnero.Playback.LoopGenerator
                                                         channelID: channelLoop.ChannelID,
                                                         channelOrder: channelLoop.ChannelOrder,
                                                         channelDuration: channelLoop.ChannelDuration,
-                                                        useProgrammaticForUnsoldTime: baseLoop.UseProgrammaticForUnsoldTime);
+                                                        isBumpableByProgrammatic: baseLoop.UseProgrammaticForUnsoldTime,
+                                                        separationCategoryIDs: null);
                     result.Add(fillerSpot);
 
                     var lastMovingAverage = _priorityFillersMovingAverage;
@@ -166,7 +167,7 @@ namespace Elnero.Playback.LoopGenerator
                 {
                     var emptySpot = spotFactory.Create(spotLengthSeconds, new List<Design>(), null, 1, null,
                                                        channelLoop.ChannelID, channelLoop.ChannelOrder,
-                                                       channelLoop.ChannelDuration, true);
+                                                       channelLoop.ChannelDuration, true, null);
 
                     result.Add(emptySpot);
                     availableSecondsForFillers -= spotLengthSeconds;
@@ -176,7 +177,7 @@ namespace Elnero.Playback.LoopGenerator
             {
                 var emptySpot = spotFactory.Create(spotLengthSeconds, fallbackBundle, null, 1, null,
                                                        channelLoop.ChannelID, channelLoop.ChannelOrder,
-                                                       channelLoop.ChannelDuration, true);
+                                                       channelLoop.ChannelDuration, true, null);
                 result.Add(emptySpot);
             }
             return result;

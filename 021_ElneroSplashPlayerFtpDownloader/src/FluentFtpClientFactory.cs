@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Security.Authentication;
 using FluentFTP;
-using FluentFTP.GnuTLS;
 using FluentFTP.Proxy.SyncProxy;
 
 namespace Elnero.Splash.Player.FtpDownloader
@@ -12,7 +11,7 @@ namespace Elnero.Splash.Player.FtpDownloader
         public IFtpClient Create(string host, string username, string password, string proxyHost, int proxyPort,
             string proxyUsername, string proxyPassword, Elnero.Playback.Client.Shared.Download.RemoteDownloader.Ftp.FtpEncryption encryptionMode)
         {
-            if (encryptionMode != Elnero.Playback.Client.Shared.Download.RemoteDownloader.Ftp.FtpEncryption.None)
+            if (encryptionMode == Elnero.Playback.Client.Shared.Download.RemoteDownloader.Ftp.FtpEncryption.Ftps)
             {
                 return CreateSecure(host, username, password, proxyHost, proxyPort, proxyUsername, proxyPassword);
             }
@@ -40,10 +39,6 @@ namespace Elnero.Splash.Player.FtpDownloader
                 client.Disconnect();
                 return true;
             }
-            catch (GnuTlsException)
-            {
-                return false;
-            }
             catch (Exception)
             {
                 // Some other exception may have been thrown, like NotImplementedException
@@ -55,9 +50,8 @@ namespace Elnero.Splash.Player.FtpDownloader
 
         private IFtpClient CreateSecureWithGnuTls(string host, string username, string password, string proxyHost, int proxyPort, string proxyUsername, string proxyPassword)
         {
-            var client = CreateSecureWithoutGnuTls(host, username, password, proxyHost, proxyPort, proxyUsername, proxyPassword);
-            client.Config.CustomStream = typeof(GnuTlsStream);
-            return client;
+            // FluentFTP.GnuTLS is not available here: the probe falls back to the .NET SslStream path.
+            throw new NotSupportedException("FluentFTP.GnuTLS is not available");
         }
 
         private IFtpClient CreateSecureWithoutGnuTls(string host, string username, string password, string proxyHost, int proxyPort, string proxyUsername,

@@ -16,7 +16,7 @@ namespace Elnero.Splash.Player.FtpDownloader
             System.Runtime.Remoting.Lifetime.LifetimeServices.LeaseTime = TimeSpan.FromHours(6);
             System.Runtime.Remoting.Lifetime.LifetimeServices.RenewOnCallTime = TimeSpan.FromHours(6);
 
-            int port = int.Parse(ConfigurationManager.AppSettings["tcpPort"], CultureInfo.InvariantCulture);
+            int port = int.Parse(ConfigurationManager.AppSettings["ftpdownloaderPort"] ?? "9185", CultureInfo.InvariantCulture);
             var acceptedObjectGraphSecurityLevels = new Dictionary<string, string> {{"includeVersions", "false"}, {"typeFilterLevel", "Low" }, {"strictBinding", "false" } };
             var binaryServerFormatterSinkProvider = new BinaryServerFormatterSinkProvider(acceptedObjectGraphSecurityLevels, Array.Empty<object>());
             var channelProperties = new Dictionary<string, object>

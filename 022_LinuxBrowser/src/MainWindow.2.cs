@@ -161,5 +161,12 @@ partial class MainWindow: Gtk.Window
         this.DeleteEvent += new global::Gtk.DeleteEventHandler(this.OnDeleteEvent);
         this.btnMove.Clicked += new global::System.EventHandler(this.OnBtnMoveClicked);
         this.btnIsReady.Clicked += new global::System.EventHandler(this.OnBtnIsReadyClicked);
+        this.btnPlay.Clicked += new global::System.EventHandler(this.OnBtnPlayClicked);
+        this.btnStop.Clicked += new global::System.EventHandler(this.onBtnStopClicked);
+        this.btnPause.Clicked += new global::System.EventHandler(this.OnBtnPauseClicked);
+        this.btnFadeOut.Clicked += new global::System.EventHandler(this.OnBtnFadeOutClicked);
+        this.btnFadeIn.Clicked += new global::System.EventHandler(this.OnBtnFadeInClicked);
+        this.btnGetHandle.Clicked += new global::System.EventHandler(this.OnBtnGetHandleClicked);
+        this.btnQuit.Clicked += new global::System.EventHandler(this.OnBtnQuitClicked);
     }
 }

@@ -130,49 +130,49 @@ public partial class MainWindow: Gtk.Window
                     }
                     break;
                 case "play":
-                    if(webView.LoadStatus==LoadStatus.Finished || webView.LoadStatus==LoadStatus.FirstVisuallyNonEmptyLayout)
+                    if(!webView.IsLoading)
                     {
-                        webView.ExecuteScript("play()");
+                        webView.RunJavascript("play()");
                     }else{
-                        LogIfDebug("Layout was not ready to run script 'play'. Trying next frame. Status: "+webView.LoadStatus);
+                        LogIfDebug("Layout was not ready to run script 'play'. Trying next frame. Loading: "+webView.IsLoading);
                         commandsQueue.Add("play"); // retry next frame
                     }
                     break;
                 case "stop":
-                    if(webView.LoadStatus==LoadStatus.Finished || webView.LoadStatus==LoadStatus.FirstVisuallyNonEmptyLayout)
+                    if(!webView.IsLoading)
                     {
-                        webView.ExecuteScript("stop()");
+                        webView.RunJavascript("stop()");
                     }else{
-                        LogIfDebug("Layout was not ready to run script 'stop'. Trying next frame. Status: "+webView.LoadStatus);
+                        LogIfDebug("Layout was not ready to run script 'stop'. Trying next frame. Loading: "+webView.IsLoading);
                         commandsQueue.Add("stop"); // retry next frame
                     }
                     break;
                 case "pause":
-                    if(webView.LoadStatus==LoadStatus.Finished || webView.LoadStatus==LoadStatus.FirstVisuallyNonEmptyLayout)
+                    if(!webView.IsLoading)
                     {
-                        webView.ExecuteScript("pause()");
+                        webView.RunJavascript("pause()");
                     }else{
-                        LogIfDebug("Layout was not ready to run script 'pause'. Trying next frame. Status: "+webView.LoadStatus);
+                        LogIfDebug("Layout was not ready to run script 'pause'. Trying next frame. Loading: "+webView.IsLoading);
                         commandsQueue.Add("pause"); // retry next frame
                     }
                     break;
                 case "isready":
-                    if(webView.LoadStatus==LoadStatus.Finished || webView.LoadStatus==LoadStatus.FirstVisuallyNonEmptyLayout)
+                    if(!webView.IsLoading)
                     {
                         string isReadyReturnValue=CheckIfDesignIsReady();
                         Log( "IsReady_ReturnValue " + isReadyReturnValue);
                     }else{
-                        LogIfDebug("Layout was not ready to run script 'isReady'. Trying next frame. Status: "+webView.LoadStatus);
+                        LogIfDebug("Layout was not ready to run script 'isReady'. Trying next frame. Loading: "+webView.IsLoading);
                         commandsQueue.Add("isReady"); // retry next frame
                     }
                 break;
                 case "javascript":
                     string javascript=command.Substring(args[0].Length); // original case, in case of must-be-case-sensitive javascript
-                    if(webView.LoadStatus==LoadStatus.Finished || webView.LoadStatus==LoadStatus.FirstVisuallyNonEmptyLayout)
+                    if(!webView.IsLoading)
                     {
-                        webView.ExecuteScript(javascript);
+                        webView.RunJavascript(javascript);
                     }else{
-                        LogIfDebug("Layout was not ready to run script 'javascript'. Trying next frame. Status: "+webView.LoadStatus);
+                        LogIfDebug("Layout was not ready to run script 'javascript'. Trying next frame. Loading: "+webView.IsLoading);
                         commandsQueue.Add(command); // retry next frame
                     }
                 break;
@@ -332,7 +332,7 @@ public partial class MainWindow: Gtk.Window
     protected void OnBtnGetHandleClicked (object sender, EventArgs e)
     {
 
-        MessageDialog dialog=new MessageDialog(null, DialogFlags.Modal, MessageType.Info, ButtonsType.Ok, this.Handle.ToInt32().ToString()+ " (0x"+this.Handle.ToInt32().ToString("x2")+")");
+        MessageDialog dialog=new MessageDialog(null, DialogFlags.Modal, MessageType.Info, ButtonsType.Ok, this.Handle.ToInt64().ToString()+ " (0x"+this.Handle.ToInt64().ToString("x2")+")");
         dialog.Run();
         dialog.Destroy();
     }
@@ -368,6 +368,7 @@ public partial class MainWindow: Gtk.Window
                 return title; // as we don't pass the return value of IsReady() directly
             }
             Thread.Sleep(20);
+            while(Application.EventsPending()) Application.RunIteration(); // let the page's title change reach us
         }
         return "failure"; // as we don't pass the return value of IsReady() directly
     }

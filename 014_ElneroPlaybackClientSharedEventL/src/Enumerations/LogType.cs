@@ -13,6 +13,17 @@ namespace Elnero.Playback.Client.Shared.EventLog.Enumerations
         /// <summary>
         /// Event Logs include audit data, and can be viewed only by users with sufficient permission.
         /// </summary>
-        Security 
+        Security,
+        Information,
+        Windows,
+        SPLASH_OPERATIONAL,
+        Error,
+        FileLog,
+        FullTrace,
+        Lifecycle,
+        Playback,
+        PlayerInformation,
+        Software,
+        SplashPlayer
     }
 }

@@ -5,9 +5,6 @@ namespace Elnero.Playback.Client.Shared.Tasks.Tasks
     using Elnero.Playback.Client.Shared.Tasks.Interfaces;
     using TorroRen.Tasks;
 
-    [TaskParameter("Name", true)]
-    [TaskParameter("Key", true)]
-    [TaskParameter("Value", true)]
     public class RestartClientTask : ITask
     {
         /// <summary>

@@ -21,7 +21,7 @@ namespace Elnero.Playback.Client.Shared.IO {
                     typeof(SystemIO.Provider),
                     new string[] {
                         "TorroRen.IO.Unix.Provider",
-                        "TorroRen.IO.SystemIO.Provider"
+                        "Elnero.Playback.Client.Shared.IO.SystemIO.Provider"
                     });
 
                 // Each provider type needs a public parameterless constructor for Activator. If

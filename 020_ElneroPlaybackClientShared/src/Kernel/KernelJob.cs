@@ -3,8 +3,6 @@ namespace Elnero.Playback.Client.Shared.Kernel {
     /// Name is the key that Scheduler.GetAllJobsByName matches on.
     /// </summary>
     public class KernelJob : Hardcodet.Scheduling.Job, Elnero.Playback.Client.Shared.Kernel.Interfaces.IJob {
-        public string Name { get; set; }
-
         public KernelJob(string name){
             Name = name;
         }

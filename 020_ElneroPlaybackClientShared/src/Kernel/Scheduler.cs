@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using Elnero.Playback.Client.Shared.Collections;
 using Elnero.Playback.Client.Shared.Kernel.Interfaces;
@@ -9,9 +11,59 @@ namespace Elnero.Playback.Client.Shared.Kernel {
         /// Keeps jobs whose ManagedJob name is in names. Matching uses default string equality, so
         /// it is case-sensitive. Repeated names add no duplicates.
         /// </summary>
-        public ThreadSafeList<JobContext> GetAllJobsByName(string[] names)
+        public ThreadSafeList<JobContext> GetAllJobsByName(params string[] names)
         {
             return new ThreadSafeList<JobContext>(this.Jobs.Where(x => names.Contains(x.ManagedJob.Name)));
+        }
+
+        private readonly Dictionary<string, Action<Job>> callbacks = new Dictionary<string, Action<Job>>();
+
+        public Scheduler() {
+            base.JobExceptionHandler = (job, e) => JobExceptionHandler?.Invoke(job as IJob, e);
+        }
+
+        public new Action<IJob, Exception> JobExceptionHandler { get; set; }
+
+        public new void SubmitJob(Job job, Action<Job> callback) {
+            lock (callbacks) {
+                callbacks[job.JobId] = callback;
+            }
+
+            base.SubmitJob(job, callback);
+        }
+
+        public void SubmitJob(KernelJob job, Action<KernelJob> callback) {
+            SubmitJob((Job) job, j => callback((KernelJob) j));
+        }
+
+        public void SubmitJob<T>(KernelJob<T> job, Action<KernelJob<T>, T> callback) {
+            SubmitJob((Job) job, j => callback((KernelJob<T>) j, ((KernelJob<T>) j).Data));
+        }
+
+        public void SubmitJob<T>(KernelJob<T> job, Action<KernelJob, T> callback) {
+            SubmitJob((Job) job, j => callback((KernelJob) j, ((KernelJob<T>) j).Data));
+        }
+
+        public Job TryGetJobByName(string name) {
+            return GetAllJobsByName(name).Select(x => x.ManagedJob).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Runs the pending job of that name now. The job is moved, not copied, so a job that
+        /// schedules its successor when it runs still leaves one chain.
+        /// </summary>
+        public bool TryExecuteJobByName(string name) {
+            var job = TryGetJobByName(name);
+            Action<Job> callback;
+            lock (callbacks) {
+                if (job == null || !callbacks.TryGetValue(job.JobId, out callback) || !CancelJob(job.JobId)) {
+                    return false;
+                }
+            }
+
+            job.StartTime = DateTimeOffset.Now;
+            SubmitJob(job, callback);
+            return true;
         }
     }
 }

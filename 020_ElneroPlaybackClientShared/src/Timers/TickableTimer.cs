@@ -10,7 +10,7 @@ namespace Elnero.Playback.Client.Shared.Timers {
         {
         }
 
-        private readonly System.Threading.AutoResetEvent _autoResetEvent = new System.Threading.AutoResetEvent(true);
+        private readonly System.Threading.AutoResetEvent _autoResetEvent = new System.Threading.AutoResetEvent(false);
 
         public TickableTimer(double interval) : base(interval)
         {
@@ -18,7 +18,7 @@ namespace Elnero.Playback.Client.Shared.Timers {
         }
 
         /// <summary>
-        /// Runs the handler on a new thread and blocks until _autoResetEvent is signalled.
+        /// Runs the handler on a new thread and blocks until it has run.
         /// Subscribers get a null ElapsedEventArgs on a manual tick.
         /// </summary>
         public void Tick()
@@ -34,14 +34,14 @@ namespace Elnero.Playback.Client.Shared.Timers {
 
         private void TickableTimer_Elapsed(object sender, global::System.Timers.ElapsedEventArgs e)
         {
-            // Signalled before subscribers run, so a waiting Tick() is released without waiting
-            // for the handlers to finish.
-            this._autoResetEvent.Set();
             System.Timers.ElapsedEventHandler elapsed = this.Elapsed;
 
             if (elapsed != null) {
                 elapsed(sender, e);
             }
+
+            // Signalled once subscribers have run, so a waiting Tick() returns after its handler.
+            this._autoResetEvent.Set();
         }
 
         protected override void Dispose(bool disposing)

@@ -35,15 +35,13 @@ namespace LinuxBrowser
             // Disable the page cache.
             webviewsettings.g_object_set("enable-page-cache", new GLib.Value( false ));
             // Allow access to local file system
-            webviewsettings.g_object_set("enable-file-access-from-file-uris", new GLib.Value( true ));
+            webviewsettings.g_object_set("allow-file-access-from-file-urls", new GLib.Value( true ));
             webview.Settings=webviewsettings;
           
             // Make the window
             MainWindow win = new MainWindow (webview, true);
             win.WidthRequest=100;
             win.HeightRequest=100;
-            win.AllowGrow=true;
-            win.AllowShrink=true;
             win.Resizable=true;
             win.Move(0,30); 
             win.Destroyed+=delegate(object sender, EventArgs e) {
@@ -58,7 +56,7 @@ namespace LinuxBrowser
        
             if(isDebugMode)
             {
-                webview.Open("file:///home/user/htmlvideo/video.html");
+                webview.LoadUri("file:///home/user/htmlvideo/video.html");
                 win.ShowAll();
             }else{
                 // It should avoid having the white rectangle appear until ready.
@@ -68,7 +66,7 @@ namespace LinuxBrowser
 
                 win.Opacity=0; // Begin fully invisible
                 
-                win.HideAll(); // Entire window hidden - but not child items - as that would prevent 'ShowAll' from showing children.
+                win.Hide(); // Entire window hidden - but not child items - as that would prevent 'ShowAll' from showing children.
                 
                 scrollingWindow.Show();
                 webview.Show();
@@ -80,7 +78,7 @@ namespace LinuxBrowser
         }
     }
 
-    class ExtendedWebSettings : WebKit.WebSettings
+    class ExtendedWebSettings : WebKit.Settings
     {
         // These methods rely on a protected GLib.Object method, which we are now exposing via Public.
        

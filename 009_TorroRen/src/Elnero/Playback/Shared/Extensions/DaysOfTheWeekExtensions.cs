@@ -71,7 +71,7 @@ namespace Elnero.Playback.Shared.Extensions
                 yield return DaysOfTheWeek.Sunday;
             }
 
-            if ((dayMask & (int) DaysOfTheWeek.All) > 0)
+            if ((dayMask & (int) DaysOfTheWeek.All) == (int) DaysOfTheWeek.All)
             {
                 yield return DaysOfTheWeek.All;
             }

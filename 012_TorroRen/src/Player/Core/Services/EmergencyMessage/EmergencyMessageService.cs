@@ -516,7 +516,7 @@ namespace Player.Core.Services.EmergencyMessage
         /// </summary>
         private void OnRunEmergencyCommand(InterruptState state, EmergencyMessage.Models.EmergencyMessage message, TorroRen.Playlist.Models.ExecutionPriority executionPriority)
         {
-            ServiceManager.EventLogService.WriteEntry(EventSourceID, LogType.Playback, Level.INFO, state.ToString());
+            ServiceManager.EventLogService.WriteEntry(EventSourceID, LogType.Playback, Level.Information, state.ToString());
             try
             {
                 if (OnRunEmergency != null)

@@ -586,7 +586,7 @@ namespace Player.Core.Services.TakeOverMessage
             {
                 ServiceManager.EventLogService.WriteEntry(
                     EventSourceID,
-                    LogType.PlayerInformation, Level.Info, model.State.ToString());
+                    LogType.PlayerInformation, Level.Information, model.State.ToString());
 
                 try
                 {

@@ -7,7 +7,7 @@ using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
 using Elnero.Playback.Client.Shared.IO;
 using Hyena;
-using File = Elnero.Playback.Client.Shared.IO.Provider.File;
+using File = Elnero.Playback.Client.Shared.IO.File;
 
 namespace Elnero.Playback.Client.Shared.Helpers.Mono.System.Windows.Forms.Resolver
 {
@@ -152,7 +152,7 @@ namespace Elnero.Playback.Client.Shared.Helpers.Mono.System.Windows.Forms.Resolv
                     byte[] buffer = new byte[4096];
                     Stream zipStream = zipFile.GetInputStream(entry);
 
-                    using (var fileStream = global::System.IO.File.Create(Path.Combine(Path.GetDirectoryName(zipFilePath) ?? Directory.GetCurrentDirectory(), entryFileName)))
+                    using (var fileStream = global::System.IO.File.Create(Path.Combine(Path.GetDirectoryName(zipFilePath) ?? global::System.IO.Directory.GetCurrentDirectory(), entryFileName)))
                     {
                         StreamUtils.Copy(zipStream, fileStream, buffer);
                     }

@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+
+namespace Elnero.Playback.Client.Shared.Download.RemoteDownloader.Ftp {
+	/// <summary>
+	/// An FTP connection held in the 021 FtpDownloader, given by <see cref="IRemoteFtpHelperFactory"/>.
+	/// </summary>
+	public interface IRemoteFtpHelper : IDisposable {
+		void Connect(string host, string userName, string password, FtpEncryption protocol);
+
+		void Disconnect();
+
+		DateTime? GetFileLastModifiedDateTime(string fileName);
+
+		IEnumerable<FtpFileResult> GetFilesWithLastModifiedDateBulk(string directory, bool recursive, IList<string> fileSearch);
+
+		IEnumerable<FtpFileResult> GetFilesWithLastModifiedDateBulk(string directory, bool recursive, List<Regex> fileSearch);
+	}
+}

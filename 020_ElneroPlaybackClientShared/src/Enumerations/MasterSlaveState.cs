@@ -1,0 +1,7 @@
+namespace Elnero.Playback.Client.Shared.Enumerations {
+    public enum MasterSlaveState {
+        None,
+        Master,
+        Slave
+    }
+}

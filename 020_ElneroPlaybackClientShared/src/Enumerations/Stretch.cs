@@ -1,0 +1,16 @@
+namespace Elnero.Playback.Client.Shared.Enumerations {
+    public enum Stretch {
+        None,
+        Fill,
+        Uniform,
+        UniformToFill,
+        Center,
+        Centre = Center,
+        DownscaleOnly,
+        FillAndCrop,
+        ForceNone,
+        LetterBox,
+        Original,
+        Zoom
+    }
+}

@@ -1,0 +1,4 @@
+namespace TorroRen.IO.Unix {
+    public class Directory : Elnero.Playback.Client.Shared.IO.SystemIO.Directory {
+    }
+}
