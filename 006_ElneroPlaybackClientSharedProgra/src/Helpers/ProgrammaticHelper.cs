@@ -72,7 +72,7 @@ namespace Elnero.Playback.Client.Shared.Programmatic.Helpers
         /// <param name="preferredWidth">Preferred width</param>
         /// <param name="preferredHeight">Preferred height</param>
         /// <returns>The best file</returns>
-        public static MediaFile PickBestFit(IEnumerable<MediaFile> mediaFiles, int? preferredWidth, int? preferredHeight)
+        public static MediaFile PickBestFit(this IEnumerable<MediaFile> mediaFiles, int? preferredWidth, int? preferredHeight)
         {
             if (mediaFiles == null)
             { throw new ArgumentNullException(nameof(mediaFiles)); }

@@ -1,3 +1,4 @@
+using Elnero.Playback.Client.Shared.Extensions;
 using Elnero.Playback.Client.Shared.Programmatic.Vast.Models;
 using Elnero.Playback.Client.Shared.Programmatic.Vast.Serializers;
 using System;

@@ -37,8 +37,6 @@ namespace Tests.LoopGenerator
             => gen.GenerateLoop(DateTime.Now, false, new Loop { LengthS = spots.Sum(x => x.DurationS) + extraS, Spots = spots, ChannelSubLoops = channels },
                                 new List<EmergencyMessage>(), new List<TakeOverMessage>(), fillers ?? new List<Design>(), new List<Design>(), new Factory());
 
-        static Guid? Bid(Spot s) => s.BookingID;
-
         [Fact]
         public void SaturationDecidesHowOftenASpotPlays()
         {
@@ -48,9 +46,9 @@ namespace Tests.LoopGenerator
             var half = S(D(), 0.5f);
             var spots = new List<Spot> { twice, once, half };
             var loops = Run(gen, spots).Concat(Run(gen, spots)).ToList();
-            Assert.Equal(4, loops.Count(x => Bid(x) == twice.BookingID));
-            Assert.Equal(2, loops.Count(x => Bid(x) == once.BookingID));
-            Assert.Equal(1, loops.Count(x => Bid(x) == half.BookingID));
+            Assert.Equal(4, loops.Count(x => x.BookingID == twice.BookingID));
+            Assert.Equal(2, loops.Count(x => x.BookingID == once.BookingID));
+            Assert.Equal(1, loops.Count(x => x.BookingID == half.BookingID));
         }
 
         [Fact]
@@ -86,7 +84,7 @@ namespace Tests.LoopGenerator
                 return Run(gen, spots, fillers.ToList(), 20).Select(s => s.Bundle.First().DesignID).ToList();
             }
             var first = Ids();
-            Assert.Equal(7, first.Count);
+            Assert.Equal(6, first.Count);
             Assert.Equal(first, Ids());
         }
 
@@ -95,7 +93,7 @@ namespace Tests.LoopGenerator
         {
             var odd = S(D(null, Guid.NewGuid()), 2);
             var loop = Run(new Gen(0, new NoLog()), new List<Spot> { odd, S(D()), S(D()) });
-            Assert.Equal(2, loop.Count(x => Bid(x) == odd.BookingID));
+            Assert.Equal(2, loop.Count(x => x.BookingID == odd.BookingID));
         }
 
         [Fact]

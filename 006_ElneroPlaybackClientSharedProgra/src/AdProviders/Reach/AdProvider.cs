@@ -104,7 +104,7 @@ namespace Elnero.Playback.Client.Shared.Programmatic.AdProviders.Reach
                 {
                     new MediaFile
                     {
-                        FileUrn = ProgrammaticHelper.GetFileUrnFromUrl(adResponse.AssetUrl),
+                        FileUrn = ProgrammaticHelper.GetFileUrnFromUrl(adResponse.AssetUrl, false),
                         IsVpaid = false,
                         Width = adResponse.Width,
                         Height = adResponse.Height,
@@ -135,7 +135,7 @@ namespace Elnero.Playback.Client.Shared.Programmatic.AdProviders.Reach
                 DeviceID = context.Zone.ZoneID.ToString(),
                 Latitude = context.Zone.Latitude,
                 Longitude = context.Zone.Longitude,
-                DisplayTime = DateTimeUtil.ToTimeT(context.DisplayDateTime.ToUniversalTime()),
+                DisplayTime = DateTimeUtil.ToTimeT(context.DisplayDateTime),
                 DisplayArea = new DisplayArea
                 {
                     ID = context.Zone.ZoneID.ToString(),

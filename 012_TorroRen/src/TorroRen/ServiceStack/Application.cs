@@ -139,7 +139,6 @@ namespace TorroRen.ServiceStack
 		private static void ShutdownInternal(TorroRen.Bootstrapper.ExitStatus status)
 		{
 			_shuttingDown = true;
-            Scheduling.Scheduler.Dispose();
 
 			//Clean up the service manager
 			if (ServiceManager.EventLogService != null)
@@ -150,6 +149,8 @@ namespace TorroRen.ServiceStack
 			//If this returns true we are all ok to shutdown
 			if (OnShutdownRequest())
 			{
+				// The jobs stop only once every handler has agreed, so a veto leaves them running.
+				Scheduling.Scheduler.Dispose();
 				//This will indiciate the way in which we wish to shutdown.
 				//Looked at by TorroRen.Client which hosts this executable
 				System.Environment.ExitCode = (int)status;

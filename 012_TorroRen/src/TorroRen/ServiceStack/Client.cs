@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using Elnero.Playback.Client.Shared.Logging;
-using Elnero.Playback.Common;
 using TorroRen.Environment;
 
 namespace TorroRen.ServiceStack

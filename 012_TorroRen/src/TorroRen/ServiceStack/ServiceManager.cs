@@ -160,7 +160,7 @@ namespace TorroRen.ServiceStack
 
             if (MonoJPEGIssueFixApplied)
             { 
-                TorroRen.Application.Restart();
+                Application.Restart();
             }
         }
 
