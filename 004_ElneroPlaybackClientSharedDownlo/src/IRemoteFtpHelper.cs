@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 
 namespace Elnero.Playback.Client.Shared.Download.RemoteDownloader.Ftp {
 	/// <summary>
@@ -13,8 +12,7 @@ namespace Elnero.Playback.Client.Shared.Download.RemoteDownloader.Ftp {
 
 		DateTime? GetFileLastModifiedDateTime(string fileName);
 
+		// Patterns go as strings: Regex does not serialize over Remoting.
 		IEnumerable<FtpFileResult> GetFilesWithLastModifiedDateBulk(string directory, bool recursive, IList<string> fileSearch);
-
-		IEnumerable<FtpFileResult> GetFilesWithLastModifiedDateBulk(string directory, bool recursive, List<Regex> fileSearch);
 	}
 }

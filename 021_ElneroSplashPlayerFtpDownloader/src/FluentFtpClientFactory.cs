@@ -11,7 +11,7 @@ namespace Elnero.Splash.Player.FtpDownloader
         public IFtpClient Create(string host, string username, string password, string proxyHost, int proxyPort,
             string proxyUsername, string proxyPassword, Elnero.Playback.Client.Shared.Download.RemoteDownloader.Ftp.FtpEncryption encryptionMode)
         {
-            if (encryptionMode != Elnero.Playback.Client.Shared.Download.RemoteDownloader.Ftp.FtpEncryption.None)
+            if (encryptionMode == Elnero.Playback.Client.Shared.Download.RemoteDownloader.Ftp.FtpEncryption.Ftps)
             {
                 return CreateSecure(host, username, password, proxyHost, proxyPort, proxyUsername, proxyPassword);
             }

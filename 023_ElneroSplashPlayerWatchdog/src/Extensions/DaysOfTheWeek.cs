@@ -54,7 +54,7 @@ namespace Elnero.Splash.Player.Watchdog.Extensions
             {
                 yield return DaysOfTheWeek.Sunday;
             }
-            if ((dayMask & 127) > 0)
+            if ((dayMask & 127) == 127)
             {
                 yield return DaysOfTheWeek.All;
             }

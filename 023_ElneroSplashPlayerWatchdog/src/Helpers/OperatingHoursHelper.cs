@@ -24,7 +24,7 @@ namespace Elnero.Splash.Player.Watchdog.Helpers
                     {
                         StartTimeS = int.Parse(parameters[0]),
                         DurationS = int.Parse(parameters[1]),
-                        DaysOfWeek = int.Parse(parameters[2])
+                        DaysOfWeek = string.IsNullOrWhiteSpace(parameters[2]) ? (int?)null : int.Parse(parameters[2])
                     });
                 }
             }

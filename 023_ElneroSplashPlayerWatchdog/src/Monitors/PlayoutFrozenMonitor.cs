@@ -69,7 +69,7 @@ namespace Elnero.Splash.Player.Watchdog.Monitors
         private TimeSpan GetTimeToAdd()
         {
             var utcNow = DateTime.UtcNow;
-            return _lastPlayedTime - utcNow + _playerTimeout;
+            return _lastPlayedTime.ToUniversalTime() - utcNow + _playerTimeout;
         }
 
         private void OnTimer(object state)

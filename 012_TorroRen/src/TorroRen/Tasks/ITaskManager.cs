@@ -9,5 +9,6 @@ namespace TorroRen.Tasks
 		void Initialise();
 		IEnumerable<TaskInstanceLog> LoadTaskLogs();
 		void SaveTasks(IList<TaskInstance> tasks);
+		void PurgeTaskLogs(long logged);
 	}
 }
