@@ -634,7 +634,7 @@ namespace Elnero.Playback.Client.Shared.ForwardAndStore
 					continue;
 				}
 
-				var filesToDownloadKey = design.FilesNamePattern ?? DefaultFilePattern;
+				var filesToDownloadKey = string.IsNullOrEmpty(design.FilesNamePattern) ? DefaultFilePattern : design.FilesNamePattern;
 
 				if (filesToDownloadFromServerGroupedByPattern.ContainsKey(filesToDownloadKey))
 				{
@@ -799,7 +799,7 @@ namespace Elnero.Playback.Client.Shared.ForwardAndStore
 							{
 								nextInterval = new TimeSpan(0, 0, 10);
 							}
-							if (_lastRunTimesPerDesign[design.DesignID].AddSeconds(refreshRateInSeconds) - DateTime.Now < nextInterval)
+							else if (_lastRunTimesPerDesign[design.DesignID].AddSeconds(refreshRateInSeconds) - DateTime.Now < nextInterval)
 							{
 								nextInterval = _lastRunTimesPerDesign[design.DesignID].AddSeconds(refreshRateInSeconds).Subtract(DateTime.Now);
 							}

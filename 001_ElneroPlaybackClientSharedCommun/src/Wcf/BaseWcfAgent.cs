@@ -77,7 +77,7 @@ namespace Elnero.Playback.Client.Shared.Communication.Wcf
 
         protected virtual Uri CreateServiceAddress()
         {
-            return new Uri(string.Format("{0}/{1}", EndpointAddress, (ServiceEndpointName.EndsWith(".svc") ? ServiceEndpointName : ServiceEndpointName + ".svc")));
+            return new Uri(string.Format("{0}/{1}", EndpointAddress.ToString().TrimEnd('/'), (ServiceEndpointName.EndsWith(".svc") ? ServiceEndpointName : ServiceEndpointName + ".svc")));
         }
 
         protected T GetChannel()

@@ -6,7 +6,6 @@ using Elnero.Playback.Client.Shared.Download.Interfaces;
 using Elnero.Playback.Client.Shared.Download.Models;
 using Elnero.Playback.Client.Shared.IO;
 using Hyena;
-using Elnero.Playback.Client.Shared.IO.Extensions;
 using Elnero.Playback.Client.Shared.Logging;
 using File = Elnero.Playback.Client.Shared.IO.File;
 
@@ -47,7 +46,7 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
                 throw new InvalidOperationException("Already downloading a file");
             }
 
-            if (File.Status != FileDownloadStatus.Pending)
+            if (File.Status != FileDownloadStatus.NotStarted)
             {
                 throw new InvalidOperationException("File download in an invalid state");
             }

@@ -186,7 +186,7 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
 
         private TorroRen.Common.FileType GetFileTypeFromFile()
         {
-            return File.FileType == Enumerations.FileType.Update ? TorroRen.Common.FileType.CloudUpdate : TorroRen.Common.FileType.Default;
+            return File.FileType == Enumerations.FileType.Update ? TorroRen.Common.FileType.Update : TorroRen.Common.FileType.Media;
         }
 
         #endregion

@@ -93,9 +93,9 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
 
                     using (var client = CreateClient(ftp))
                     {
-                        client.EncryptionMode = FluentFTP.FtpEncryptionMode.None;
-                        client.DownloadDataType = FluentFTP.FtpDataType.Binary;
-                        client.DataConnectionType = FluentFTP.FtpDataConnectionType.PASV;
+                        client.Config.EncryptionMode = FluentFTP.FtpEncryptionMode.None;
+                        client.Config.DownloadDataType = FluentFTP.FtpDataType.Binary;
+                        client.Config.DataConnectionType = FluentFTP.FtpDataConnectionType.PASV;
                         client.Connect();
                         try
                         {

@@ -75,7 +75,7 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
                     ftpRequest.UseBinary = true;
                     ftpRequest.UsePassive = true;
                     ftpRequest.KeepAlive = false;
-                    ftpRequest.EnableSsl = File.Protocol == Communication.Protocol.ftps;
+                    ftpRequest.EnableSsl = File.Protocol == Communication.Protocol.Ftps;
                     ftpRequest.Method = "RETR";
                     ftpRequest.Proxy = null;
                     ftpRequest.ContentOffset = File.BytesDownloaded;

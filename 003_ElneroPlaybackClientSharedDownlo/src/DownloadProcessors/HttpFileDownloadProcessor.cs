@@ -39,11 +39,13 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
             {
                 var outputFile = new Uri(Path.Combine(Configuration.DownloadTempPath.LocalPath, File.FileID.ToString()));
                 int currentChunkIndex = 0;
+                long fileSize = GetFileSize(File.Url, _webProxyConfiguration);
+                int blockSize = GetBlockSize(fileSize);
 
                 if (Elnero.Playback.Client.Shared.IO.File.Exists(outputFile))
                 {
                     long size = Elnero.Playback.Client.Shared.IO.File.GetSize(outputFile);
-                    currentChunkIndex = (int)(size / Configuration.ChunkSize);
+                    currentChunkIndex = (int)(size / blockSize);
 
                     Logger.Info(string.Format("Resuming download for file '{0}' that had been partially downloaded. Downloaded so far: {1} bytes. Resuming from Chunk Index {2}.", outputFile.LocalPath, size, currentChunkIndex));
                     File.BytesDownloaded = size;
@@ -54,8 +56,6 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
                 RaiseOnStarted();
 
                 bool finished = false;
-                long fileSize = GetFileSize(File.Url, _webProxyConfiguration);
-                int blockSize = GetBlockSize(fileSize);
 
                 long maxAmountOfChunks = fileSize / blockSize;
 

@@ -117,7 +117,7 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
 
             var proxy = Configuration.FtpProxyInfo == null
                 ? null
-                : new FtpProxyInfo
+                : new RemoteDownloader.Ftp.FtpProxyInfo
                 {
                     ProxyType = Configuration.FtpProxyInfo.ProxyType,
                     Host = Configuration.FtpProxyInfo.Host,

@@ -6,6 +6,11 @@ namespace Elnero.Playback.Client.Shared.Download.Enumerations
         BelowNormal,
         Normal,
         AboveNormal,
-        Highest
+        Highest,
+
+        // Names the player uses. Critical (updates) is Highest, which RemoveFromDownloadQueue never purges.
+        Media = Normal,
+        ProgrammaticLoop = Normal,
+        Critical = Highest
     }
 }

@@ -6,6 +6,12 @@ namespace Elnero.Playback.Client.Shared.Download.Enumerations
         ForwardAndStore,
         Update,
         Programmatic,
-        Other = 99
+        Other = 99,
+
+        // Names the player's managers and updaters use for the kinds above.
+        Design = Media,
+        Additional = ForwardAndStore,
+        Zip = Update,
+        Mpv = Update
     }
 }

@@ -24,7 +24,7 @@ namespace Elnero.Playback.Client.Shared.Download.Extensions
                 remain -= piece;
             }
 
-            length = buffer.Length;
+            length = read;
 
             using (var writer = Elnero.Playback.Client.Shared.IO.File.OpenWrite(new Uri(path), false))
             {

@@ -5,7 +5,6 @@ using System;
    using System.Linq;
    using Elnero.Playback.Client.Shared;
    using Elnero.Playback.Client.Shared.DataAccess;
-   using Elnero.Playback.Client.Shared.Exceptions;
    using Elnero.Playback.Client.Shared.Extensions;
    using Elnero.Playback.Client.Shared.ForwardAndStore.Models;
    using Elnero.Playback.Client.Shared.Logging;

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Elnero.Splash.Player.Watchdog.Actions;
@@ -16,14 +14,7 @@ namespace Tests.Watchdog
 {
     public class WatchdogTests
     {
-        static WatchdogTests()
-        {
-            // The test assembly has no App.config; PlayoutFrozenMonitor reads its timeout from appSettings.
-            var settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(settings, false);
-            settings["PlayerTimeoutInSeconds"] = "1";
-        }
+        private const string OperatingTimesLine = "INFO Player.Core.Services.OperatingHours.OperatingTimesService - Operating Times: ";
 
         private static void Log(string line)
         {
@@ -48,13 +39,59 @@ namespace Tests.Watchdog
             return received.Task;
         }
 
+        /// <summary>
+        /// Runs the playout monitors in their own AppDomain: it gives them an App.config with a one
+        /// second PlayerTimeoutInSeconds and its own event bus, and unloading it stops their timers.
+        /// </summary>
+        public class PlayoutScenario : MarshalByRefObject
+        {
+            public bool PlayoutFrozenAfter(string operatingTimes, int waitMs)
+            {
+                new OperatingHoursChangedMonitor().Start();
+                new PlayoutFrozenMonitor().Start();
+                new KillPlayerAction().Start();
+                var frozen = Expect<PlayoutFrozen, PlayoutFrozen.Payload>(p => true);
+
+                Log(OperatingTimesLine + operatingTimes);
+
+                return frozen.Wait(waitMs);
+            }
+        }
+
+        private static bool PlayoutFrozenAfter(string operatingTimes, Process player, int waitMs)
+        {
+            var config = Path.GetTempFileName();
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"PlayerTimeoutInSeconds\" value=\"1\" /></appSettings></configuration>");
+            var domain = AppDomain.CreateDomain("Watchdog", null, new AppDomainSetup
+            {
+                ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
+                ConfigurationFile = config
+            });
+            try
+            {
+                var scenario = (PlayoutScenario)domain.CreateInstanceAndUnwrap(typeof(PlayoutScenario).Assembly.FullName,
+                    typeof(PlayoutScenario).FullName);
+                var frozen = scenario.PlayoutFrozenAfter(operatingTimes, waitMs);
+                // The kill runs beside the other PlayoutFrozen subscribers: the domain stays until it is done.
+                player.WaitForExit(frozen ? waitMs : 0);
+                return frozen;
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                File.Delete(config);
+            }
+        }
+
         // A stand-in player: a long sleep whose command line names the player's exe.
         private static Process StartDummyPlayer()
         {
-            var directory = Path.Combine(Path.GetTempPath(), "watchdog-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(directory);
+            var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "watchdog-tests")).FullName;
             var exe = Path.Combine(directory, "TorroRen.Client.exe");
-            File.Copy("/bin/sleep", exe);
+            if (!File.Exists(exe))
+            {
+                File.Copy("/bin/sleep", exe);
+            }
             return Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
         }
 
@@ -87,20 +124,11 @@ namespace Tests.Watchdog
             var player = StartDummyPlayer();
             try
             {
-                new OperatingHoursChangedMonitor().Start();
-                new PlayoutFrozenMonitor().Start();
-                new KillPlayerAction().Start();
-                var frozen = Expect<PlayoutFrozen, PlayoutFrozen.Payload>(p => true);
-
-                Log("INFO Player.Core.Services.OperatingHours.OperatingTimesService - Operating Times: [(0, 86400, 127)]");
-
-                Assert.True(frozen.Wait(5000));
-                Assert.True(player.WaitForExit(5000));
+                Assert.True(PlayoutFrozenAfter("[(0, 86400, 127)]", player, 5000));
+                Assert.True(player.HasExited);
             }
             finally
             {
-                // Outside operating hours again, so the monitors stay quiet after this test.
-                Log("INFO Player.Core.Services.OperatingHours.OperatingTimesService - Operating Times: [(0, 86400, )]");
                 if (!player.HasExited)
                 {
                     player.Kill();
@@ -114,16 +142,8 @@ namespace Tests.Watchdog
             var player = StartDummyPlayer();
             try
             {
-                new OperatingHoursChangedMonitor().Start();
-                new PlayoutFrozenMonitor().Start();
-                new KillPlayerAction().Start();
-
                 // The player logs a face without days as "(start, duration, )": no day is within hours.
-                Log("INFO Player.Core.Services.OperatingHours.OperatingTimesService - Operating Times: [(0, 86400, )]");
-                Thread.Sleep(200);
-                var frozen = Expect<PlayoutFrozen, PlayoutFrozen.Payload>(p => true);
-
-                Assert.False(frozen.Wait(2500));
+                Assert.False(PlayoutFrozenAfter("[(0, 86400, )]", player, 2500));
                 Assert.False(player.HasExited);
             }
             finally
@@ -138,7 +158,7 @@ namespace Tests.Watchdog
         [Fact]
         public void Days_SingleDayIsNotAll()
         {
-            Assert.Equal(new[] { DaysOfTheWeek.Monday }, 1.Days());
+            Assert.Equal(new[] { DaysOfTheWeek.Monday }, 1.Days().ToArray());
         }
     }
 }

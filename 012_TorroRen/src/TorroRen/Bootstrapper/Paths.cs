@@ -154,7 +154,7 @@ namespace TorroRen.Bootstrapper {
     internal readonly static string BootstrapVariableName = "Bootstrapper";
     private static string Bootstrapper {
       get {
-        return Environment.GetEnvironmentVariable(BootstrapVariableName);
+        return System.Environment.GetEnvironmentVariable(BootstrapVariableName);
       }
     }
 

@@ -6,11 +6,7 @@ using System.Reflection;
 using Elnero.Playback.Client.Shared.DataAccess;
 using Elnero.Playback.Client.Shared.Logging;
 using Hyena;
-using TorroRen.Designs.DesignExtensions;
 using TorroRen.Library;
-using TorroRen.Player.Booking;
-using TorroRen.Player.OperatingHours;
-using TorroRen.ProgrammaticDesigns;
 
 namespace TorroRen.Database
 {
@@ -908,10 +904,10 @@ namespace TorroRen.Database
             _dalc.Execute( "alter table CoreDesigns add column ExternalAdditionalFilesExpirationDelayInMin int null" );
             _dalc.Execute( "alter table CoreDesigns add column ExternalAdditionalFilesRefreshRateInMin int null" );
             _dalc.Execute( "alter table CoreDesigns add column ExternalAdditionalFileAsDesignNamePattern nvarchar null" );
-            // Every existing design starts as MediaType.InDesign. The two updates below then
+            // Every existing design starts as MediaType.Html. The two updates below then
             // reassign it by the file extension at the end of URN.
             _dalc.Execute( String.Format( "alter table CoreDesigns add column MediaType int not null default '{0}'",
-                (int)MediaType.InDesign ) );
+                (int)MediaType.Html ) );
 
             // update MediaType of designs where deprecated column IsVideo is true
             // MediaType is used in server to identify which designs can be scheduled
@@ -919,7 +915,7 @@ namespace TorroRen.Database
             // IsVideo, we set MediaType = 1 with a true value of IsVIdeo and
             // MediaType = 0 for pictures
             var updateQuery = string.Format( "update CoreDesigns set MediaType = '{0}' where ",
-                ( int )MediaType.FullScreenVideo );
+                ( int )MediaType.Video );
             // Builds one "where" with an OR per extension. For extensions A and B it gives "...
             // where UPPER(URN) like '%A' OR UPPER(URN) like '%B' OR ", and then the trailing " OR
             // " (4 characters) is cut off. The extension list must not be empty, or the cut would

@@ -131,7 +131,7 @@ namespace TorroRen.Environment {
 
     public static Uri RecreateTempFilePath (Guid tempFileID)
     {
-      return new Uri (Hyena.Paths.RecreateTempFileName (TempDirectory, tempFileID));
+      return new Uri (Path.Combine (new DirectoryInfo (TempDirectory).FullName, tempFileID.ToString ()));
     }
 
     public static Uri GetMediaFilePath (string filename)
@@ -141,15 +141,15 @@ namespace TorroRen.Environment {
 
     static void EnsureDirectory (string path)
     {
-      if (!Directory.Exists (path)) {
-        Directory.CreateDirectory (path);
+      if (!System.IO.Directory.Exists (path)) {
+        System.IO.Directory.CreateDirectory (path);
       }
     }
 
     public static string CurrentMpvExecutablePath {
       get {
         if (String.IsNullOrEmpty (currentMpvExecutablePath)) {
-          if (Elnero.Playback.Client.Shared.IO.File.Exists (new Uri (SystemMpvExecutablePath))) {
+          if (!String.IsNullOrEmpty (SystemMpvExecutablePath) && Elnero.Playback.Client.Shared.IO.File.Exists (new Uri (SystemMpvExecutablePath))) {
             currentMpvExecutablePath = SystemMpvExecutablePath;
           } else {
             currentMpvExecutablePath = RelativeMpvExecutablePath;

@@ -2,11 +2,11 @@ using Elnero.Playback.Client.Shared.Communication;
 using Elnero.Playback.Client.Shared.Communication.Ftp;
 using Elnero.Playback.Client.Shared.Communication.Interfaces;
 using Elnero.Playback.Client.Shared.EventLog;
+using Elnero.Playback.Client.Shared.EventLog.Enumerations;
 using Elnero.Playback.Client.Shared.ForwardAndStore;
 using Elnero.Playback.Client.Shared.ForwardAndStore.Interfaces;
 using Elnero.Playback.Client.Shared.ForwardAndStore.Models;
 using Elnero.Playback.Client.Shared.Kernel;
-using Elnero.Playback.Client.Shared.Kernel.Scheduling;
 using Elnero.Playback.Client.Shared.Logging;
 using Elnero.Playback.Shared.Helpers;
 using Hardcodet.Scheduling;
@@ -163,7 +163,7 @@ namespace TorroRen.ForwardAndStore
             {
                 // With the fix on, at most one job of this name is pending, so the refresh chain
                 // does not fork into parallel refreshes.
-                var currentJobs = Scheduler.GetAllJobsByName(jobName);
+                var currentJobs = Scheduling.Scheduler.GetAllJobsByName(jobName);
                 // need to check if the next refresh/job is still in-progress or not.
                 // If yes, don't schedule a new refresh job.
                 if (currentJobs.Any())
@@ -179,7 +179,7 @@ namespace TorroRen.ForwardAndStore
             // abort a stuck refresh. Otherwise the refresh runs on the scheduler's own thread.
             var refreshMethod = IsReschedulingFixEnabled ? (Action<KernelJob>)RefreshInNewThread : Refresh;
 
-            Scheduler.SubmitJob(job, refreshMethod);
+            Scheduling.Scheduler.SubmitJob(job, refreshMethod);
             // Set only when a job is actually submitted. An early return above leaves the previous
             // value, which the watchdog keeps measuring from.
             _lastScheduledRefreshTime = nextExecution;

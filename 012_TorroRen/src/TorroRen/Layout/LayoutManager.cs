@@ -8,7 +8,6 @@ using Elnero.Playback.Client.Shared.DataAccess;
 using Elnero.Playback.Client.Shared.Extensions;
 using Elnero.Playback.Client.Shared.Logging;
 
-using Player.Core.Layout;
 using Player.Core.Services.OperatingHours;
 using TorroRen.ServiceStack;
 
@@ -231,7 +230,7 @@ namespace TorroRen.Layout
 			// The layout bounds are computed from every stored face before the operating-hours
 			// filter. Faces that are off-hours still count toward the size, and the check below
 			// compares all faces against these bounds.
-			var newLayout = new global::Player.Core.Layout.Layout( LayoutService.Accumulate( faces.Select( f => f.Bounds ).ToList() ) );
+			var newLayout = new Layout( LayoutService.Accumulate( faces.Select( f => f.Bounds ).ToList() ) );
 
 			var operatingTimesService = ServiceManager.Get<OperatingTimesService>();
 
@@ -251,7 +250,7 @@ namespace TorroRen.Layout
 
 		protected virtual ILayout CreateDefaultLayout( Rectangle virtualDesktop )
 		{
-			var newLayout = new global::Player.Core.Layout.Layout( virtualDesktop );
+			var newLayout = new Layout( virtualDesktop );
 			// The default face and its zone share LayoutService.DefaultID, and both fill the whole
 			// layout bounds.
 			newLayout.AddFace( new Face( LayoutService.DefaultID, newLayout.Bounds, new Zone( LayoutService.DefaultID, newLayout.Bounds, false, null, 16000, false, 0, null, Guid.Empty, newLayout.Bounds.Size, null, null, null, null, false, false, new Dictionary<string, string>() ).AsEnumerable() ) );

@@ -11,11 +11,9 @@ using System.Collections.Generic;
 using Elnero.Playback.Client.Shared.Extensions;
 using TorroRen.Display;
 using Elnero.Playback.Client.Shared.Enumerations;
-using Player.Core.Services.Files;
 using Elnero.Playback.Client.Shared.Helpers;
 using TorroRen.Management;
 using TorroRen.Layout.Events;
-using TorroRen.Logger;
 using ILogger = Elnero.Playback.Client.Shared.Logging.ILogger;
 
 namespace TorroRen.Layout
@@ -121,7 +119,7 @@ namespace TorroRen.Layout
 			_layoutManager.OnLayoutChanged += LayoutManager_OnLayoutChanged;
 
 			// SystemEvents is used only on NT platforms. Dispose detaches it under the same check.
-			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+			if (System.Environment.OSVersion.Platform == PlatformID.Win32NT)
 			{
 				SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
 			}
@@ -458,7 +456,7 @@ namespace TorroRen.Layout
 			if (disposing)
 			{
 				_layoutManager?.Dispose();
-				if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+				if (System.Environment.OSVersion.Platform == PlatformID.Win32NT)
 				{
 					SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
 				}			

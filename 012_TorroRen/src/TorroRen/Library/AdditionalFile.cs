@@ -1,6 +1,5 @@
 using System;
 using Elnero.Playback.Client.Shared.Communication;
-using TorroRen.ServiceInterface;
 using Elnero.Playback.Client.Shared.IO;
 
 namespace TorroRen.Library

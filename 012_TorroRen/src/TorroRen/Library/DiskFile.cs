@@ -1,5 +1,4 @@
 using Elnero.Playback.Client.Shared.Tasks;
-using TorroRen.ServiceInterface;
 
 namespace TorroRen.Library
 {

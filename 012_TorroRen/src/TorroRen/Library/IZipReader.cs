@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 namespace TorroRen.Library {
   public interface IZipReader {
-    ZipFile readZip(string path);
-    ICollection<ZipEntry> getEntries(ZipFile zipFile);
+    Ionic.Zip.ZipFile readZip(string path);
+    ICollection<ZipEntry> getEntries(Ionic.Zip.ZipFile zipFile);
     string extractZipEntry(string basePath, ZipEntry entry);
   }
 }

@@ -20,6 +20,7 @@ using TorroRen.ServiceStack;
 using Player.Core.Services.EmergencyMessage;
 using File = Elnero.Playback.Client.Shared.IO.File;
 using Directory = Elnero.Playback.Client.Shared.IO.Directory;
+using Paths = TorroRen.Environment.Paths;
 
 namespace TorroRen.Library
 {
@@ -1283,7 +1284,7 @@ namespace TorroRen.Library
 			return filesPurged;
 		}
 
-		private Elnero.Playback.Client.Shared.Tuple<int, int, IZipFile> PurgeZipFileContents(string zipURN)
+		private Tuple<int, int, IZipFile> PurgeZipFileContents(string zipURN)
 		{
 			var filesPurged = 0;
 			var directoriesPurged = 0;
@@ -1316,7 +1317,7 @@ namespace TorroRen.Library
 					directoriesPurged++;
 				}
 
-				return new Elnero.Playback.Client.Shared.Tuple<int, int, IZipFile>(filesPurged, directoriesPurged, zipFile);
+				return new Tuple<int, int, IZipFile>(filesPurged, directoriesPurged, zipFile);
 			}
 		}
 

@@ -2,20 +2,18 @@ using Agatha.Common;
 using Elnero.Playback.Client.Shared;
 using Elnero.Playback.Client.Shared.Logging;
 using Elnero.Playback.Client.Shared.Addins;
-using TorroRen.Common.Data.Tables;
-using TorroRen.DataAccess;
 using TorroRen.Environment;
-using TorroRen.LayoutAnalyser;
 using TorroRen.ServiceStack;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using TorroRen.Common;
 using Hyena;
+using Paths = TorroRen.Environment.Paths;
 
 namespace TorroRen.Library
 {
-  public class LibraryService : IService, IInitialiseService, IRequestResponseService
+  public class LibraryService : IService, IInitialiseService, IRequestResponseService, IDisposable
   {
     private ILibaryManager _libraryManager;
 
@@ -73,15 +71,15 @@ namespace TorroRen.Library
       int maxPopUploadSizeBytes = Convert.ToInt32(ServiceStack.ServiceManager.ConfigurationService.GetValue(
         "TorroRen.Library", "LibraryService.MaxPlayLogUploadB", "10240"));
 
-      var groups = new Dictionary<Elnero.Playback.Client.Shared.Tuple<Guid, Guid?, Guid?>, int>();
+      var groups = new Dictionary<Tuple<Guid, Guid?, Guid?>, int>();
 
       // Oldest plays are taken first, and TakeWhile stops at the first log that would reach the
       // limit. The lambda changes groups, so fewerLogs must be enumerated only once; a second pass
       // would keep counting into the same dictionary.
       IEnumerable<IPlayLog> fewerLogs = allLogs.OrderBy(x => x.Played).TakeWhile(x =>
       {
-        Elnero.Playback.Client.Shared.Tuple<Guid, Guid?, Guid?> tuple =
-          new Elnero.Playback.Client.Shared.Tuple<Guid, Guid?, Guid?>(x.DesignID, x.BookingID, x.ZoneID);
+        Tuple<Guid, Guid?, Guid?> tuple =
+          new Tuple<Guid, Guid?, Guid?>(x.DesignID, x.BookingID, x.ZoneID);
         if (groups.ContainsKey(tuple))
         {
           groups[tuple]++;
@@ -101,9 +99,9 @@ namespace TorroRen.Library
        * Send Play Times as a list of long
        * Aggregate entries with same Design, Booking, Zone and TakeOver IDs into one PlayLog
        */
-      List<PlayLog> reducedLogs =
+      List<Common.PlayLog> reducedLogs =
         fewerLogs.OrderBy(pl => pl.Played).GroupBy(pl => new {pl.DesignID, pl.BookingID, pl.ZoneID, pl.TakeOverID})
-          .Select(pl => new PlayLog
+          .Select(pl => new Common.PlayLog
           {
             DesignID = pl.Key.DesignID,
             BookingID = pl.Key.BookingID,
@@ -122,7 +120,7 @@ namespace TorroRen.Library
       LibraryResponse r = response as LibraryResponse;
       // The callback runs only for a response without an error, and only when something has
       // subscribed.
-      if (!r.HasError && OnPlayLogUploaded != null)
+      if (r != null && !r.HasError && OnPlayLogUploaded != null)
       {
         OnPlayLogUploaded(r.Played);
       }

@@ -9,7 +9,7 @@ namespace TorroRen.Library
         public static readonly String[] Video = { 
         ".MP4", ".M4V",                 // MP4 videos 
         ".WMV", ".AVI",                 // Windows Media Player
-        "DIVX",                         // DiVX
+        ".DIVX",                        // DiVX
         ".FLV",                         // Flash
         ".MPG", ".MPEG",                // Various MPEG specifications
         ".MOV",                         // Apple

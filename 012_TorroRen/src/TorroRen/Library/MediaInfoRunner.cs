@@ -25,8 +25,8 @@ namespace TorroRen.Library
         public MediaInfo GetFileDuration(string filePathParam)
         {
             string filePath = filePathParam;
-            if (filePath.StartsWith("file:///") && PlatformDetection.IsWindows)
-                filePath = filePath.Remove(0, 8);
+            if (filePath.StartsWith("file:///"))
+                filePath = new Uri(filePath).LocalPath;
 
             MediaInfo result = new MediaInfo();
 

@@ -2,6 +2,8 @@ namespace TorroRen.Library {
   public enum MediaType {
     Image = 0,
     Video = 1,
+    Flash = 2,
     Html = 3,
+    Url = 4,
   }
 }

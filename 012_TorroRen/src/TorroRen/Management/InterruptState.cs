@@ -10,6 +10,14 @@ namespace TorroRen.Management {
     Diagnostics = 112,
 
     NormalLayout = 200,
-    AlternateLayout = 201
+    AlternateLayout = 201,
+
+    // The names the GUI uses: None stops an interrupt, Video plays one, Interactive stands by
+    // on a blank spot, Custom plays the diagnostics spot.
+    None = Regular,
+    Video = Override,
+    Interactive = Blank,
+    Custom = Diagnostics,
+    AudienceFound = 3
   }
 }

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
-using Elnero.Playback.Client.Shared.Kernel.Scheduling;
 using Elnero.Playback.Client.Shared.Logging;
 using Hardcodet.Scheduling;
 using Newtonsoft.Json;
@@ -42,7 +41,7 @@ namespace TorroRen.Management
 
 		protected override string ProcessRequest(string request)
 		{
-			string[] split = request.Split(';');
+			string[] split = request.Trim().Split(';');
 
 			if (split.Length == 0) return string.Empty;
 
@@ -126,7 +125,7 @@ namespace TorroRen.Management
 						if (split.Length > 2)
 							lastInterrupt = split[2];
 
-						var state = (InterruptState)Enum.Parse(typeof(InterruptState), interruptState);
+						var state = string.IsNullOrEmpty(interruptState) ? InterruptState.None : (InterruptState)Enum.Parse(typeof(InterruptState), interruptState, true);
 						
 						requestStatus.Details = "Executing OnZoneCommand";
 						OnInterruptCommand.Invoke(state, lastInterrupt);

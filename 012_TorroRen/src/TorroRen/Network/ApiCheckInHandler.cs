@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Elnero.Playback.Client.Shared.Logging;
-using Hardcodet.Scheduling;
+using Elnero.Playback.Client.Shared.Kernel;
 using TorroRen.ServiceStack;
 
 namespace TorroRen.Network

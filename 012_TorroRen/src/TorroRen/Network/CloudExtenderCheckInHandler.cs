@@ -1,4 +1,4 @@
-using Hardcodet.Scheduling;
+using Elnero.Playback.Client.Shared.Kernel;
 using System.Collections.Generic;
 
 namespace TorroRen.Network

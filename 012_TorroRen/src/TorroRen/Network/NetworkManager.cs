@@ -1,10 +1,8 @@
 using System;
-using Elnero.Playback.Client.Shared.DataAccess.Daos.Entities;
 using TorroRen.ServiceStack;
 using TorroRen.Network.Interfaces;
 using Elnero.Playback.Client.Shared.Extensions;
 using Elnero.Playback.Client.Shared.DataAccess;
-using Elnero.Playback.Client.Shared.DataAccess.Queries;
 using System.Data;
 using Elnero.Playback.Client.Shared.Communication;
 using System.Collections.Generic;

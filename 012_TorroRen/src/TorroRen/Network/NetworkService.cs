@@ -17,22 +17,17 @@ using Elnero.Playback.Client.Shared.Communication.Extensions;
 using Elnero.Playback.Client.Shared.Communication.Tcp;
 using Elnero.Playback.Client.Shared.Communication.Wcf;
 using Elnero.Playback.Client.Shared.EventLog.Enumerations;
-using Agatha.Common.SubState.Concrete;
 using Elnero.Playback.Client.Shared.Kernel;
-using Elnero.Playback.Client.Shared.Kernel.Extensions;
 using Elnero.Playback.Shared;
 using Elnero.Playback.Shared.Attributes;
 using Player.Core.Services.AdServerConfigurations;
 using Player.Core.Services.LocationAwareness;
-using Player.Core.Services.Location;
 using Player.Core.Services.OperatingHours;
 using Player.Core.Services.TakeOverMessage;
 using Elnero.Playback.Shared.Exceptions;
-using Elnero.Playback.Shared.Exceptions.PlaylistException;
 using Elnero.Playback.Shared.Extensions;
 using TorroRen.Common;
 using TorroRen.Configuration;
-using TorroRen.Generic.Services;
 using TorroRen.Layout;
 using TorroRen.Library;
 using TorroRen.Network.Interfaces;
@@ -41,12 +36,11 @@ using TorroRen.Playlist;
 using TorroRen.Tasks;
 using TorroRen.ServiceStack;
 using Player.Core.Services.DynamicContent;
-using TorroRen.ServiceStack.ConstructionInitalisation;
 using Elnero.Playback.Client.Shared.Logging;
 
 namespace TorroRen.Network
 {
-    public partial class NetworkService : IInitialiseService, INetworkService
+    public partial class NetworkService : IInitialiseService, INetworkService, IDisposable
     {
         #region Fields
 
@@ -106,7 +100,13 @@ namespace TorroRen.Network
             try
             {
                 Response response = get();
-                if (((BaseTorroRenResponse)get()).HasError)
+                if (response == null)
+                {
+                    Logger.WarnFormat("No response for [{0}]", service.GetType());
+                    return;
+                }
+
+                if (((BaseTorroRenResponse)response).HasError)
                 {
                     HandleResponseException(response);
                 }
@@ -123,7 +123,7 @@ namespace TorroRen.Network
             }
             catch (Exception e)
             {
-                throw new PrepareRequestException("Error dispatching response", e, RequestResponseType.Core, service.GetType());
+                throw new DispatchResponseException("Error dispatching response", e, RequestResponseType.Core, service.GetType());
             }
         };
 
@@ -426,7 +426,7 @@ namespace TorroRen.Network
         {
             // Aborting the hung check-in thread lands in its ThreadAbortException handler, whose
             // finally block schedules the next check-in.
-            _refreshThread.Abort();
+            _refreshThread?.Abort();
         }
 
         /// <summary>
@@ -503,7 +503,7 @@ namespace TorroRen.Network
                     if (exception != null)
                     {
                         Logger.Error(errorDescription, exception);
-                        ServiceManager.EventLogService.WriteEntry(EventSourceID, LogType.System, Level.Exception, errorDescription, exception);
+                        ServiceManager.EventLogService.WriteEntry(EventSourceID, LogType.System, Level.Error, errorDescription, exception);
                     }
                 }
             })
@@ -532,7 +532,7 @@ namespace TorroRen.Network
             {
                 try
                 {
-                    CheckInInternal(CheckInType.Full);
+                    CheckInInternal(type);
                 }
                 catch (Exception ex)
                 {
@@ -715,6 +715,37 @@ namespace TorroRen.Network
         #endregion
 
         #region DispatchResponses
+
+        /// <summary>
+        /// Hands each core response to its service, the player's first and then in the order
+        /// PrepareCoreRequests attached them, and on a Full check-in the extensions' responses.
+        /// Returns whether the core configuration was updated since the flag was last reset.
+        /// </summary>
+        private static bool DispatchResponses(IRequestDispatcher requestDispatcher, CheckInType type)
+        {
+            TryDispatchCoreResponse(ServiceManager.Get<PlayerService>(), () => requestDispatcher.Get<PlayerResponse>());
+
+            if (type == CheckInType.Core || type == CheckInType.Full)
+            {
+                TryDispatchCoreResponse(ServiceManager.Get<LayoutService>(), () => requestDispatcher.Get<LayoutResponse>());
+                TryDispatchCoreResponse(ServiceManager.Get<PlaylistService>(), () => requestDispatcher.Get<PlaylistResponse>());
+                TryDispatchCoreResponse(ServiceManager.Get<LibraryService>(), () => requestDispatcher.Get<LibraryResponse>());
+                TryDispatchCoreResponse(ServiceManager.Get<EventLog.EventLogService>(), () => requestDispatcher.Get<EventLogResponse>());
+                TryDispatchCoreResponse(ServiceManager.Get<TaskService>(), () => requestDispatcher.Get<TaskResponse>());
+                TryDispatchCoreResponse(ServiceManager.Get<DynamicContentService>(), () => requestDispatcher.Get<DynamicContentResponse>());
+                TryDispatchCoreResponse(ServiceManager.Get<LocationAwarenessService>(), () => requestDispatcher.Get<LocationAwarenessResponse>());
+                TryDispatchCoreResponse(ServiceManager.Get<OperatingTimesService>(), () => requestDispatcher.Get<OperatingHoursResponse>());
+                TryDispatchCoreResponse(ServiceManager.Get<TakeOverService>(), () => requestDispatcher.Get<TakeOverResponse>());
+                TryDispatchCoreResponse(ServiceManager.Get<AdServerConfigurationService>(), () => requestDispatcher.Get<AdServerConfigurationResponse>());
+            }
+
+            if (type == CheckInType.Full)
+            {
+                DispatchExtensionResponses(requestDispatcher, new Stopwatch());
+            }
+
+            return ConfigurationService.WasThereAManualUpdatePerformed();
+        }
 
         private static void DispatchExtensionResponses(IRequestDispatcher requestDispatcher, Stopwatch stopwatch)
         {

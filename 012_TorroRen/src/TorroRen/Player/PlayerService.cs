@@ -16,7 +16,7 @@ namespace TorroRen.Player
     /// Exposes the player identity, builds the check-in request and applies the server's player
     /// response.
     /// </summary>
-    public class PlayerService : IRequiredService, IInitialiseService, IRequestResponseService
+    public class PlayerService : IRequiredService, IInitialiseService, IRequestResponseService, IDisposable
     {
 		private static readonly ILogger Logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 

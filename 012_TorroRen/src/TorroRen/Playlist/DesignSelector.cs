@@ -38,8 +38,8 @@ namespace TorroRen.Playlist
       var bundleArray = bundle.ToArray();
       var availableDesigns = (from d in bundleArray
                               where d.IsAvailable
-                                    && (!d.ValidFromUtc.HasValue || (d.ValidFromUtc.Value <= DateTime.Now))
-                                    && (!d.ValidUntilUtc.HasValue || (d.ValidUntilUtc.Value > DateTime.Now))
+                                    && (!d.ValidFromUtc.HasValue || (d.ValidFromUtc.Value <= DateTime.UtcNow))
+                                    && (!d.ValidUntilUtc.HasValue || (d.ValidUntilUtc.Value > DateTime.UtcNow))
                                     && (!d.DoNotPlay)
                               orderby d.BundleOrder
                               select d).ToList();

@@ -5,13 +5,7 @@ using Elnero.Playback.Client.Shared.EventLog;
 using Elnero.Playback.Client.Shared.Extensions;
 using Elnero.Playback.Client.Shared.Logging;
 using Elnero.Playback.Client.Shared.Tasks;
-using TorroRen.Playlist.Connectivity;
-using TorroRen.Playlist.Integration;
 using TorroRen.Playlist.Interfaces;
-using TorroRen.Playlist.Messaging;
-using TorroRen.Playlist.Playback;
-using TorroRen.Playlist.Playback.Integration;
-using TorroRen.Playlist.Utils;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -70,14 +64,18 @@ namespace TorroRen.Playlist
             public string ExternalAdditionalFileAsDesignNamePattern;
             public int MediaType;
             public bool SkipSpotIfEmptyVast;
-            public string Attributes;
+            public Dictionary<string, string> Attributes;
             public bool MustRespectAspectRatio;
             public string ExternalAdditionalFilesProtocol;
+            public bool Locked;
+            public Guid LockedBy;
 
             #endregion
 
             #region Query Metadata
 
+            private const string TableName = "CoreDesigns";
+            public static string SelectSql;
             public static Dictionary<string, int> SelectColumnCache = new Dictionary<string, int>();
             public static string[] Columns = new string[]
             {

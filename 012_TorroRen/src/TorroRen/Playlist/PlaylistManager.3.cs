@@ -104,7 +104,7 @@ namespace TorroRen.Playlist
                     return new LastAdServerCallForZoneDataObject
                     {
                         AdServerName = values.GetValue<string>(SelectColumnCache["AdServerName"]),
-                        ZoneId = values.GetValue<Guid>(SelectColumnCache["ZoneId"]),
+                        ZoneId = values.GetValue<Guid>(SelectColumnCache["ZoneID"]),
                         LastCreativeCachingUtcEpoch = values.GetValue<long>(SelectColumnCache["LastCreativeCachingUtcEpoch"]),
                     };
                 };
@@ -210,8 +210,8 @@ namespace TorroRen.Playlist
             private static readonly string[] Columns = new[] { "ZoneLoopID", "ZoneID", "Start", "End", "LengthS", "FixedSpots", "Overbookable", "MinSpotLength", "MaxSpotLength", "EnableAdServing", "UseProgrammaticForUnsoldTime", "ReservedProgrammaticContentDurationInSeconds", "BookedContentBonusPlaysMaxPercentage", "BookedContentBonusPlaysMaxRepetition" };
             private const string TableName = "CoreZoneLoops";
 
-            internal static string SelectSqlByZone;
-            internal static string UpdateSql;
+            internal static string SelectSqlByZone = string.Format("select {0} from {1} where ZoneID = @ZoneID", string.Join(", ", Columns), TableName);
+            internal static string UpdateSql = string.Format("insert or replace into {0} ( {1} ) values ( @{2} )", TableName, string.Join(", ", Columns), string.Join(", @", Columns));
 
             internal static readonly Func<IDataRecord, ZoneLoopDataObject> Read = record =>
             {

@@ -1,39 +1,9 @@
 namespace TorroRen.Playlist
 {
     using Agatha.Common;
-    using Elnero.Playback.Client.Shared.Communication.Serializers;
     using Elnero.Playback.Client.Shared.DataAccess;
     using Elnero.Playback.Client.Shared.Extensions;
-    using Elnero.Playback.Client.Shared.Services.QueueManager;
-    using Elnero.Playback.Contracts.DataContract;
-    using Elnero.Splash.Logging;
-    using Elnero.Splash.Player.Core.Interfaces;
-    using Elnero.Splash.Player.Core.Services;
-    using Elnero.Splash.Player.CoreServices.Contracts.DataContract;
-    using Elnero.Splash.Player.CoreServices.Contracts.DataContract.Messages;
-    using Elnero.Splash.Player.CoreServices.Contracts.DataContract.Models;
-    using Elnero.Splash.Player.Playback;
-    using Elnero.Splash.Player.Playback.Interfaces;
-    using Elnero.Splash.Player.Playback.ProgrammingFillingManager;
-    using TorroRen.ArtistImagesPlayer;
-    using TorroRen.ArtistImagesPlayer.Interfaces;
-    using TorroRen.Playlist.Filler;
     using TorroRen.Playlist.Interfaces;
-    using TorroRen.Playlist.PlayerCrossedApp;
-    using TorroRen.Services.Events;
-    using TorroRen.Services.Events.Host;
-    using TorroRen.Services.Events.Host.Interfaces;
-    using TorroRen.Services.Events.Models;
-    using TorroRen.Services.Filler;
-    using TorroRen.Services.Filler.Interfaces;
-    using TorroRen.Services.Programmatic;
-    using TorroRen.Services.Programmatic.Interfaces;
-    using TorroRen.SplashPlayer.Services.Programmatic;
-    using TorroRen.SplashPlayer.Services.WeatherShowcase.Interfaces;
-    using TorroRen.Utils;
-    using TorroRen.WeatherPlayer.Providers;
-    using TorroRen.WebSitePlayer.Providers.FileUrlProvider;
-    using TorroRen.WebSitePlayer.Providers.Screenshot;
     using System;
     using System.Collections;
     using System.Collections.Generic;
@@ -204,7 +174,7 @@ namespace TorroRen.Playlist
                 {
                     dalc.CreateInParameter("@DesignEventID", DbType.Guid),
                     dalc.CreateInParameter("@DesignID", DbType.Guid),
-                    dalc.CreateInParameter("@TriggerCode", DbType.Decimal),
+                    dalc.CreateInParameter("@TriggerCode", DbType.String),
                     dalc.CreateInParameter("@ActionCode", DbType.String),
                     dalc.CreateInParameter("@Params", DbType.String),
                 };

@@ -31,7 +31,7 @@ namespace TorroRen.Playlist.Interfaces
 
         void SaveProgrammaticDesigns(IList<IProgrammaticDesign> designs);
 
-        Elnero.Playback.Client.Shared.Tuple<IList<IZoneLoop>, IList<IDesign>> GetNextLoops(
+        System.Tuple<IList<IZoneLoop>, IList<IDesign>> GetNextLoops(
             Guid zoneID, 
             Size zoneSize, 
             DateTime startDateTime, 

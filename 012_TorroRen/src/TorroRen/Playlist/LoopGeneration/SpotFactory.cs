@@ -60,6 +60,7 @@ namespace TorroRen.Playlist.LoopGeneration
             var spot = Create(durationS, bundle, null, 1, null, channelID, channelOrder, channelDuration, false, separationCategoryIDs);
             spot.TakeOverID = takeOver.TakeOverID;
             var originalSpot = ((Models.Spot)spot.OriginalSpot);
+            originalSpot.TakeOverID = takeOver.TakeOverID;
             originalSpot.TakeOverMessage = _takeoverMessagesLookup[takeOver.TakeOverID].FirstOrDefault();
             return spot;
         }

@@ -24,6 +24,7 @@ namespace TorroRen.Playlist.Models
             SkipSavingPlaylog = spot.SkipSavingPlaylog;
             InterruptSourceID = spot.InterruptSourceID;
             InterruptSource = spot.InterruptSource;
+            ExecutionPriority = spot.ExecutionPriority;
             // As ad can expire and be reset during an import,
             // keep a reference to that playing ad
             ProgrammaticAd = programmaticAd;

@@ -38,7 +38,7 @@ namespace Player.Core.Services.EmergencyMessage {
                     using(var dalc = ServiceManager.DatabaseService.CreateDalc()) {
                         dalc.Execute( "insert or replace into CoreMetadata ( Property, Value ) values ( @Property, @Value )", new List<IDbDataParameter> {
                             dalc.CreateInParameter("@Property", DbType.String, "EmergencyMessageManager.LastEmergencyMessageCheckInUtcTime"),
-                            dalc.CreateInParameter("@Value", DbType.String, DateTimeUtil.ToTimeT(DateTime.UtcNow))
+                            dalc.CreateInParameter("@Value", DbType.String, DateTimeUtil.ToTimeT(DateTime.Now))
                         });
                     }
                 }
@@ -53,7 +53,7 @@ namespace Player.Core.Services.EmergencyMessage {
             lock(_lastCheckInMutex) {
                 using(var dalc = ServiceManager.DatabaseService.CreateDalc()) {
                     var value = dalc.Query<DateTime>( "select value from CoreMetadata where Property = @Property", dalc.CreateInParameter("@Property", DbType.String, "EmergencyMessageManager.LastEmergencyMessageCheckInUtcTime").AsEnumerable() );
-                    return value != default(DateTime) ? value : (DateTime?)null;
+                    return value != default(DateTime) ? value.ToUniversalTime() : (DateTime?)null;
                 }
             }
         }
@@ -121,7 +121,7 @@ namespace Player.Core.Services.EmergencyMessage {
                                 Height = d.Height,
                                 ValidFromUtc = d.ValidFromUtc,
                                 ValidUntilUtc = d.ValidUntilUtc,
-                                Saturation = 1.0f,
+                                Saturation = 1,
                                 DoNotPlay = d.DoNotPlay,
                                 ContentTypeID = d.ContentTypeID,
                                 DesignGroup = d.DesignGroup,
@@ -204,11 +204,11 @@ namespace Player.Core.Services.EmergencyMessage {
                 EmergencyMessageID = em.EmergencyMessageID,
                 ZoneID = em.ZoneID,
                 OverrideLoop = em.OverrideLoop,
-                OverrideLoopStartUTC = DateTimeUtil.FromTimeT(em.OverrideLoopStartUTC),
-                OverrideLoopEndUTC = DateTimeUtil.FromTimeT(em.OverrideLoopEndUTC),
+                OverrideLoopStartUTC = DateTimeUtil.FromTimeT(em.OverrideLoopStartUTC).ToUniversalTime(),
+                OverrideLoopEndUTC = DateTimeUtil.FromTimeT(em.OverrideLoopEndUTC).ToUniversalTime(),
                 AppendLoop = em.AppendLoop,
-                AppendLoopStartUTC = DateTimeUtil.FromTimeT(em.AppendLoopStartUTC),
-                AppendLoopEndUTC = DateTimeUtil.FromTimeT(em.AppendLoopEndUTC),
+                AppendLoopStartUTC = DateTimeUtil.FromTimeT(em.AppendLoopStartUTC).ToUniversalTime(),
+                AppendLoopEndUTC = DateTimeUtil.FromTimeT(em.AppendLoopEndUTC).ToUniversalTime(),
                 BundleID = em.BundleID,
                 SpotLength = em.SpotLength,
                 Saturation = em.Saturation,

@@ -9,7 +9,6 @@ using Elnero.Playback.Client.Shared.Collections;
 using Elnero.Playback.Client.Shared.EventLog.Enumerations;
 using Elnero.Playback.Client.Shared.Kernel;
 using Elnero.Playback.Client.Shared.Kernel.Interfaces;
-using Elnero.Playback.Client.Shared.Kernel.TriggerBuilders;
 using Elnero.Playback.Client.Shared.Logging;
 using Hardcodet.Scheduling;
 using Hyena;
@@ -32,7 +31,7 @@ namespace Player.Core.Services.EmergencyMessage
     /// with the latest data: prepare, override and resume. Zone state is tracked only as true or
     /// false per zone ID.
     /// </summary>
-    public class EmergencyMessageService : IInitialiseService, IRegisterOnDemandService
+    public class EmergencyMessageService : IInitialiseService, IRegisterOnDemandService, IDisposable
     {
         #region Constants
         public const string ResumeNormalPlayName = "resumeNormalPlayNow";
@@ -194,15 +193,15 @@ namespace Player.Core.Services.EmergencyMessage
             var nowUTC = DateTime.UtcNow;
             // Keeps only override messages that have not ended. The server sends end times as
             // time_t values, which are converted before comparing with now.
-            var updatedOverrideMessages = typedResponse.EmergencyMessages.Where(x => x.OverrideLoop && DateTimeUtil.FromTimeT(x.OverrideLoopEndUTC) > nowUTC).ToList();
+            var updatedOverrideMessages = typedResponse.EmergencyMessages.Where(x => x.OverrideLoop && DateTimeUtil.FromTimeT(x.OverrideLoopEndUTC).ToUniversalTime() > nowUTC).ToList();
             var designs = typedResponse.Designs;
-            var scheduledMessages = updatedOverrideMessages.Select(Converter.Emergency).ToList();
+            var scheduledMessages = updatedOverrideMessages.Select(Models.Converter.Emergency).ToList();
             foreach (var overridingEM in scheduledMessages)
             {
                 var currentMessage = overridingEM;
                 // Designs are matched by BundleID. A message with no matching design gets an empty
                 // list and is skipped with a warning during synchronisation.
-                var listOfDesigns = designs.Where(x => x.BundleID == currentMessage.BundleID).Select(x => TorroRen.Playlist.Models.Converter.Design(x)).ToList();
+                var listOfDesigns = designs.Where(x => x.BundleID == currentMessage.BundleID).Select(x => (IDesign)TorroRen.Playlist.Models.Converter.Design(x)).ToList();
                 overridingEM.Designs = listOfDesigns;
             }
             return scheduledMessages;
@@ -271,12 +270,13 @@ namespace Player.Core.Services.EmergencyMessage
                         return;
                     }
 
-                    var prepareJobId = CreateJobIdFromMessage(message, PlayType.Override, message.OverrideLoopStartUTC);
+                    var prepareJobId = CreateJobIdFromMessage(message, PlayType.Prepare, message.OverrideLoopStartUTC.AddSeconds(-30));
+                    var overrideJobId = CreateJobIdFromMessage(message, PlayType.Override, message.OverrideLoopStartUTC);
                     var resumeJobId =  CreateJobIdFromMessage(message, PlayType.Resume, message.OverrideLoopEndUTC);
 
                     // A message already represented in the scheduler is skipped, so repeated
                     // check-ins with unchanged data do not add duplicate jobs.
-                    if (jobIdsToKeep.Contains(prepareJobId) || jobIdsToKeep.Contains(resumeJobId)) 
+                    if (jobIdsToKeep.Contains(overrideJobId) || jobIdsToKeep.Contains(resumeJobId)) 
                     {
                         return;
                     }
@@ -289,7 +289,7 @@ namespace Player.Core.Services.EmergencyMessage
                     // Prepare and override run at the same moment. RunEmergency then waits for a
                     // design to reach disk, so preparing does not need a head start.
                     ScheduleEmergencyJob(message, EmergencyMessagePrepareOverrideName, PrepareEmergency, timeToStart,                prepareJobId);
-                    ScheduleEmergencyJob(message, EmergencyMessageOverrideName,        RunEmergency,     timeToStart,                prepareJobId);
+                    ScheduleEmergencyJob(message, EmergencyMessageOverrideName,        RunEmergency,     timeToStart,                overrideJobId);
                     ScheduleEmergencyJob(message, EmergencyMessageResumeName,          StopEmergency,    message.OverrideLoopEndUTC.ToLocalTime(), resumeJobId);
                 });
         }

@@ -10,7 +10,7 @@ namespace Player.Core.Services.TakeOverMessage
 {
     public class TakeOverDesignFilter
     {
-        public static void FilterRelatedDesigns(List<Design> allDesignsDTO, TakeOverMessage.Models.TakeOverMessage overridingTO)// can be called multiple times, do not alter allDesignsDTO
+        public static void FilterRelatedDesigns(List<TorroRen.Common.Design> allDesignsDTO, TakeOverMessage.Models.TakeOverMessage overridingTO)// can be called multiple times, do not alter allDesignsDTO
         {
             var designs = allDesignsDTO
                 .Where(x => x.BundleID == overridingTO.BundleID
@@ -23,7 +23,7 @@ namespace Player.Core.Services.TakeOverMessage
                          x.ValidFromUtc.Value < overridingTO.EndUTC.ToLocalTime()
                      )
                 )
-                .Select(x => Converter.Design(x))
+                .Select(x => (IDesign)TorroRen.Playlist.Models.Converter.Design(x))
                 .ToList();
 
             overridingTO.Designs = designs;

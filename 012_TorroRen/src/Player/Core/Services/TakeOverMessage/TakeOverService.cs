@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using Agatha.Common;
 using Elnero.Playback.Client.Shared.Collections;
 using Elnero.Playback.Client.Shared.DataAccess;
 using Elnero.Playback.Client.Shared.EventLog.Enumerations;
@@ -14,7 +15,6 @@ using Elnero.Playback.Shared;
 using Hardcodet.Scheduling;
 using Hyena;
 using TorroRen.Common;
-using TorroRen.DataAccess;
 using TorroRen.Management;
 using TorroRen.Playlist.Interfaces;
 using TorroRen.Playlist.Models;
@@ -24,12 +24,15 @@ using Player.Core.Services.TakeOverMessage.Models;
 
 namespace Player.Core.Services.TakeOverMessage
 {
+    using TakeOverMessage = Player.Core.Services.TakeOverMessage.Models.TakeOverMessage;
+    using TakeOverEventMessage = Player.Core.Services.TakeOverMessage.Models.TakeOverEventMessage;
+
     /// <summary>
     /// Turns takeover messages into three scheduler jobs each (prepare, override, resume) and turns
     /// trigger commands into immediate override or regular commands. Results reach the player only
     /// through OnRunTakeOver and OnPrepareTakeOver.
     /// </summary>
-    public class TakeOverService : IRegisterOnDemandService, IInitialiseService
+    public class TakeOverService : IRegisterOnDemandService, IInitialiseService, IRequestResponseService, IDisposable
     {
         private static readonly ILogger _logger = LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
         private bool _disposed;
@@ -230,7 +233,7 @@ namespace Player.Core.Services.TakeOverMessage
                 {
                     var currentTime = DateTime.UtcNow;
                     var overridingTakeOverWithBundles = TakeOverMessageManager.LoadOverridingTOsByTime(dalc,
-                            DateTimeUtil.FromDateTime(currentTime), Size.Empty).ToList();
+                            DateTimeUtil.FromDateTime(currentTime.ToLocalTime()), Size.Empty).ToList();
 
                     if (overridingTakeOverWithBundles == null || !overridingTakeOverWithBundles.Any())
                     {
@@ -264,10 +267,10 @@ namespace Player.Core.Services.TakeOverMessage
                 // Get all Overriding TakeOvers
                 // Get all designs
                 var takeOverMessagesList = typedResponse.TakeOverMessages
-                    .Where(x => x.IsOverrideLoop && DateTimeUtil.FromTimeT(x.EndUTC) > currentTime &&
-                                DateTimeUtil.FromTimeT(x.StartUTC) < currentTime.AddDays(MaxDaysAheadForSchedule)).ToList();
+                    .Where(x => x.IsOverrideLoop && DateTimeUtil.FromTimeT(x.EndUTC).ToUniversalTime() > currentTime &&
+                                DateTimeUtil.FromTimeT(x.StartUTC).ToUniversalTime() < currentTime.AddDays(MaxDaysAheadForSchedule)).ToList();
                 var designs = typedResponse.Designs;
-                var overridingTakeOversWithFilteredDesigns = takeOverMessagesList.Select(Converter.TakeOverMessage).ToList();
+                var overridingTakeOversWithFilteredDesigns = takeOverMessagesList.Select(Models.Converter.TakeOverMessage).ToList();
                 foreach (var takeOverMessage in overridingTakeOversWithFilteredDesigns)
                 {
                     TakeOverDesignFilter.FilterRelatedDesigns(designs, takeOverMessage);

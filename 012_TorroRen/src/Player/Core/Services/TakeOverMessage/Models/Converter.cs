@@ -13,8 +13,8 @@ namespace Player.Core.Services.TakeOverMessage.Models
                 ZoneID = message.ZoneID,
                 BundleID = message.BundleID,
                 IsOverrideLoop = message.IsOverrideLoop,
-                StartUTC = DateTimeUtil.FromTimeT(message.StartUTC),
-                EndUTC = DateTimeUtil.FromTimeT(message.EndUTC),
+                StartUTC = DateTimeUtil.FromTimeT(message.StartUTC).ToUniversalTime(),
+                EndUTC = DateTimeUtil.FromTimeT(message.EndUTC).ToUniversalTime(),
                 SpotLength = message.SpotLength,
             };
     }

@@ -80,7 +80,7 @@ namespace Player.Core.Services.TakeOverMessage.Models
         {
             return jobs
                     .GroupBy(job => job.ZoneId)
-                    .Select(g => g.FirstOrDefault(jobWrapper => jobWrapper.TimeToRun > time))
+                    .Select(g => g.OrderBy(jobWrapper => jobWrapper.TimeToRun).FirstOrDefault(jobWrapper => jobWrapper.TimeToRun > time))
                     .Where(ob => ob != null)
                     .ToDictionary(ob => ob.ZoneId, ob=>ob);
         }

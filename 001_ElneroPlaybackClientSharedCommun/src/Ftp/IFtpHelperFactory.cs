@@ -1,0 +1,7 @@
+namespace Elnero.Playback.Client.Shared.Communication.Ftp
+{
+    public interface IFtpHelperFactory
+    {
+        IFtpHelper GetFtpHelper();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Elnero.Playback.Client.Shared.Communication.Interfaces
+{
+    public interface IHttpHelperFactory
+    {
+        IHttpHelper GetHttpHelper();
+    }
+}
