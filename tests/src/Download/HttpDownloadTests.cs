@@ -55,10 +55,10 @@ namespace Tests.Download
                     var bounds = range.Substring("bytes=".Length).Split('-');
                     from = int.Parse(bounds[0]);
                     to = Math.Min(int.Parse(bounds[1]), to);
-                    context.Response.StatusCode = 206;
+                    context.Response.StatusCode = from > to ? 416 : 206;
                 }
-                context.Response.ContentLength64 = to - from + 1;
-                if (context.Request.HttpMethod != "HEAD") context.Response.OutputStream.Write(content, from, to - from + 1);
+                context.Response.ContentLength64 = Math.Max(0, to - from + 1);
+                if (context.Request.HttpMethod != "HEAD" && from <= to) context.Response.OutputStream.Write(content, from, to - from + 1);
                 context.Response.Close();
             }
         }

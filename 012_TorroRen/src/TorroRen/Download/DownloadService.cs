@@ -3,7 +3,6 @@ using Agatha.Common;
 using System.Collections.Generic;
 using System.Linq;
 using Elnero.Playback.Client.Shared.Addins;
-using Elnero.Playback.Client.Shared.Configuration;
 using Elnero.Playback.Client.Shared.Download;
 using Elnero.Playback.Client.Shared.Download.EventArgs;
 using Elnero.Playback.Client.Shared.Download.Interfaces;

@@ -1,4 +1,3 @@
-using Elnero.Playback.Client.Shared.Download.Events;
 using System;
 using System.Collections.Generic;
 

@@ -6,10 +6,11 @@ using TorroRen.Common;
 using System.Linq;
 using Elnero.Playback.Client.Shared.Logging;
 using Elnero.Playback.Client.Shared.Programmatic.Models;
+using AdServerConfiguration = Elnero.Playback.Client.Shared.Programmatic.Models.AdServerConfiguration;
 
 namespace Player.Core.Services.AdServerConfigurations
 {
-	public class AdServerConfigurationService : IService, IRequestResponseService, IAdServerConfigurationService
+	public class AdServerConfigurationService : IService, IRequestResponseService, IAdServerConfigurationService, IDisposable
 	{
 		string IService.ServiceName { get { return "Player.Core.Services.AdServerConfiguration.AdServerConfigurationService"; } }
 

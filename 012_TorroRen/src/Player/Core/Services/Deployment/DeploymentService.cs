@@ -12,7 +12,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using Mono.Addins;
 using Elnero.Playback.Client.Shared.Kernel;
-using TorroRen.ServiceStack.Configuration;
 using TorroRen.NetworkInfo;
 using Player.Core.Services.Deployment.Updaters;
 using TorroRen.Environment;
@@ -28,11 +27,12 @@ using Directory = Elnero.Playback.Client.Shared.IO.Directory;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using Paths = TorroRen.Environment.Paths;
+using ApplicationContext = TorroRen.ServiceStack.ApplicationContext;
 
 namespace Player.Core.Services.Deployment
 {
 	public class DeploymentService
-		: IInitialiseService, IRegisterOnDemandService
+		: IInitialiseService, IRegisterOnDemandService, IDisposable
 	{
 		#region Log
 		private static readonly ILogger Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
@@ -248,7 +248,7 @@ namespace Player.Core.Services.Deployment
 		{
 			var cefVersion = ServiceManager.ConfigurationService.GetValue("TorroRen.GUI.Controls", "WebMediaElement.CefVersion");
 
-			if (!CefCompatibilityChecker.IsCompatible(cefVersion, out string actualVersion))
+			if (!string.IsNullOrEmpty(cefVersion) && !CefCompatibilityChecker.IsCompatible(cefVersion, out string actualVersion))
 			{
 				Logger.InfoFormat("The requested CEF version [{0}] is not compatible with the current environment, using version [{1}] instead", cefVersion, actualVersion);
 				cefVersion = actualVersion;

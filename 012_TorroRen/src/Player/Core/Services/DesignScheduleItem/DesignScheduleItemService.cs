@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Elnero.Playback.Client.Shared.Logging;
-using Elnero.Playback.Client.Shared.ServiceModel;
-using TorroRen.Configuration.Interfaces;
 using TorroRen.Playlist.Interfaces;
 using TorroRen.ServiceStack;
 using Player.Core.Services.DynamicContent.Interfaces;
@@ -53,7 +51,8 @@ namespace Player.Core.Services.DesignScheduleItem
                 var designEndTime =
                     designStartTime.AddMinutes(designScheduleItem.DurationInMinutes);
                     
-                if ((DateTime.Now >= designStartTime) && (DateTime.Now < designEndTime))
+                if (((DateTime.Now >= designStartTime) && (DateTime.Now < designEndTime))
+                    || ((DateTime.Now >= designStartTime.AddDays(-7)) && (DateTime.Now < designEndTime.AddDays(-7))))
                 {
                     return true;
                 }

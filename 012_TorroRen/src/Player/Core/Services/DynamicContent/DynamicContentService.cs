@@ -387,7 +387,7 @@ namespace Player.Core.Services.DynamicContent
                     if (targetPos.Y < dc.Y)
                         targetPos.Y = dc.Y;
 
-                    TextRenderer.DrawText(g, text, font, new Rectangle(targetPos.X, targetPos.Y, targetSize.Width, targetSize.Height), ColorTranslator.FromHtml(dc.FgColor), Color.Transparent, flags);
+                    TextRenderer.DrawText(g, text, fittedFont, new Rectangle(targetPos.X, targetPos.Y, targetSize.Width, targetSize.Height), ColorTranslator.FromHtml(dc.FgColor), Color.Transparent, flags);
                 }
             }
             else

@@ -173,7 +173,8 @@ namespace Player.Core.Services.EmergencyMessage {
                                 FontSize = dc.FontSize,
                                 Bold = dc.Bold,
                                 Italic = dc.Italic,
-                                HztlAlign = dc.HztlAlign
+                                HztlAlign = dc.HztlAlign,
+                                VertAlign = dc.VertAlign
                             } ).ToList(), _providerKey);
                             DesignScheduleItemManager.Save( dalc, transaction, response.DesignScheduleItems.Select( dsi => new TorroRen.Playlist.Models.DesignScheduleItem {
                                 DesignScheduleItemID = dsi.DesignScheduleItemID,

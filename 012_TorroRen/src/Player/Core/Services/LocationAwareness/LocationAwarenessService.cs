@@ -8,11 +8,9 @@ using System.Text;
 using System.Xml;
 using Elnero.Playback.Client.Shared.Logging;
 using Elnero.Splash.Player;
-using Elnero.Splash.Player.Data.Communication;
 using TorroRen.Common;
 using TorroRen.Environment;
 using TorroRen.ServiceStack;
-using Player.Core.Common.ServiceStack;
 
 namespace Player.Core.Services.LocationAwareness
 {
@@ -20,7 +18,7 @@ namespace Player.Core.Services.LocationAwareness
     /// Service used to pull display (face) attribute information down and
     /// generate and xml API file that is used by vendor clients. 
     /// </summary>
-    public class LocationAwarenessService : IRegisterOnDemandService
+    public class LocationAwarenessService : IRegisterOnDemandService, IRequestResponseService, IDisposable
     {
         private static readonly ILogger _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         /// <summary>

@@ -18,7 +18,7 @@ namespace Player.Core.Services.OperatingHours
     /// now. Initialise must run before any other member because it creates the manager they all
     /// use.
     /// </summary>
-    public class OperatingTimesService : IInitialiseService, IRegisterOnDemandService, IRequestResponseService
+    public class OperatingTimesService : IInitialiseService, IRegisterOnDemandService, IRequestResponseService, IDisposable
     {
         #region Private fields
         private static readonly ILogger Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

@@ -352,7 +352,8 @@ namespace Player.Core.Services.TakeOverMessage
                                         FontSize = dc.FontSize,
                                         Bold = dc.Bold, 
                                         Italic = dc.Italic, 
-                                        HztlAlign = dc.HztlAlign
+                                        HztlAlign = dc.HztlAlign,
+                                        VertAlign = dc.VertAlign
                                     }
                             ).ToList(), _providerKey);
 

@@ -6,6 +6,7 @@ using TorroRen;
 using TorroRen.Bootstrapper;
 using TorroRen.Common;
 using TorroRen.ServiceStack;
+using FileType = Elnero.Playback.Client.Shared.Download.Enumerations.FileType;
 
 namespace Player.Core.Services.Deployment.Updaters
 {

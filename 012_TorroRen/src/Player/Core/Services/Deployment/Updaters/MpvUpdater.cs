@@ -6,6 +6,7 @@ using TorroRen.IO;
 using TorroRen.ServiceStack;
 using System;
 using System.Threading;
+using FileType = Elnero.Playback.Client.Shared.Download.Enumerations.FileType;
 
 namespace Player.Core.Services.Deployment.Updaters
 {

@@ -1,0 +1,75 @@
+using System;
+using Player.Core.Services;
+using TorroRen.Bootstrapper;
+using TorroRen.GUI;
+using TorroRen.GUI.SimpleWinForms;
+using TorroRen.ServiceStack;
+using Xilium.CefGlue;
+
+namespace TorroRen.Client
+{
+    /// <summary>
+    /// The player program: starts the services and shows the player window until the application
+    /// shuts down; its exit status tells its host whether to start it again (ExitStatus.Restart).
+    /// </summary>
+    public class PlayerClient : TorroRen.ServiceStack.Client
+    {
+        public override string ClientID => "TorroRen.Client";
+
+        [STAThread]
+        public static int Main(string[] arguments)
+        {
+            args = arguments;
+
+            using (var processLock = new LinuxProcessLock(logger))
+            {
+                if (processLock.Exists)
+                {
+                    logger.Error("Another player is running; leaving");
+                    return (int)ExitStatus.Failure;
+                }
+
+                System.Windows.Forms.Application.EnableVisualStyles();
+                CefRuntime.Initialize();
+
+                var client = new PlayerClient();
+                Application.Initialise(null);
+                Application.PushClient(client);
+                Application.Run();
+
+                ServiceManager.RegisterService<GUIService>();
+                var shell = (BaseShellForm)ServiceManager.Get<GUIService>().Shell;
+
+                var shutdownRequested = false;
+                Application.ShutdownRequested += () =>
+                {
+                    shutdownRequested = true;
+                    shell.BeginInvoke(new Action(shell.Close));
+                    return true;
+                };
+
+                client.OnStarted();
+
+                shell.Shown += (s, e) =>
+                {
+                    shell.Start();
+                    ServiceManager.RunAfterZoneReady();
+                };
+                shell.FormClosing += (s, e) => shell.Stop();
+
+                System.Windows.Forms.Application.Run(shell);
+
+                if (!shutdownRequested)
+                {
+                    Application.Shutdown();
+                }
+
+                CefRuntime.Shutdown();
+            }
+
+            logger.InfoFormat("Leaving with exit status [{0}]", (ExitStatus)System.Environment.ExitCode);
+            System.Environment.Exit(System.Environment.ExitCode);
+            return System.Environment.ExitCode;
+        }
+    }
+}

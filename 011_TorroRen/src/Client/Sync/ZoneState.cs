@@ -1,0 +1,11 @@
+namespace TorroRen.Client.Sync
+{
+    public enum ZoneState
+    {
+        Running,
+        Stopping,
+        Stopped,
+        Interrupted,
+        InterruptInProgress
+    }
+}

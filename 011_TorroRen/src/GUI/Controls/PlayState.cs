@@ -1,0 +1,9 @@
+namespace TorroRen.GUI.Controls
+{
+    public enum PlayState
+    {
+        Enqueued,
+        Playing,
+        Stopped
+    }
+}
