@@ -8,7 +8,7 @@ namespace Elnero.Playback.LoopGenerator
 {
     public partial class LoopGenerator : ILoopGenerator
     {
-        private static readonly Guid FillerBundleID = new Guid("2791ACE9-35FF-4928-9E54-C830A32CE576");
+        public static readonly Guid FillerBundleID = new Guid("2791ACE9-35FF-4928-9E54-C830A32CE576");
 
         private void RefreshCategorizedContent(IList<Design> potentialDesigns, List<Guid> contentCategoryQueue,
                                                 IDictionary<Guid, List<Design>> categorizedDesigns, bool useBundleIdAsCategory)

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Player.Core.Services;
 using TorroRen.Bootstrapper;
 using TorroRen.GUI;
@@ -29,7 +30,6 @@ namespace TorroRen.Client
                     return (int)ExitStatus.Failure;
                 }
 
-                System.Windows.Forms.Application.EnableVisualStyles();
                 CefRuntime.Initialize();
 
                 var client = new PlayerClient();
@@ -40,11 +40,17 @@ namespace TorroRen.Client
                 ServiceManager.RegisterService<GUIService>();
                 var shell = (BaseShellForm)ServiceManager.Get<GUIService>().Shell;
 
+                // Once the application agrees to shut down (or restart), the window closes and Main
+                // leaves with the exit status the application set.
                 var shutdownRequested = false;
                 Application.ShutdownRequested += () =>
                 {
                     shutdownRequested = true;
-                    shell.BeginInvoke(new Action(shell.Close));
+                    if (shell.IsHandleCreated)
+                    {
+                        shell.BeginInvoke(new Action(shell.Close));
+                    }
+
                     return true;
                 };
 
@@ -52,12 +58,47 @@ namespace TorroRen.Client
 
                 shell.Shown += (s, e) =>
                 {
+                    if (shutdownRequested)
+                    {
+                        shell.Close();
+                        return;
+                    }
+
                     shell.Start();
                     ServiceManager.RunAfterZoneReady();
                 };
-                shell.FormClosing += (s, e) => shell.Stop();
 
-                System.Windows.Forms.Application.Run(shell);
+                // The zones are stopped off the UI thread, which keeps serving their calls meanwhile;
+                // then the window closes.
+                var stopped = false;
+                shell.FormClosing += (s, e) =>
+                {
+                    if (stopped)
+                    {
+                        return;
+                    }
+
+                    e.Cancel = true;
+                    new Thread(() =>
+                    {
+                        try
+                        {
+                            shell.Stop();
+                        }
+                        catch (Exception ex)
+                        {
+                            logger.Error("Error stopping the player window", ex);
+                        }
+
+                        stopped = true;
+                        shell.BeginInvoke(new Action(shell.Close));
+                    }) { IsBackground = true }.Start();
+                };
+
+                if (!shutdownRequested)
+                {
+                    System.Windows.Forms.Application.Run(shell);
+                }
 
                 if (!shutdownRequested)
                 {

@@ -7,6 +7,7 @@ namespace TorroRen.Common
     public enum ProcessType
     {
         x86 = 0,
-        x64 = 1
+        x64 = 1,
+        Unknown = 2
     }
 }

@@ -15,6 +15,7 @@ namespace TorroRen.GUI.Presenters
         protected static readonly ILogger Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         protected IView gd = null;
+        protected IView View => gd;
         protected LayoutService LayoutService;
 
         public abstract string PresenterName { get; }

@@ -33,6 +33,8 @@ namespace TorroRen.GUI.Presenters
     using global::Player.Core.Services.EmergencyMessage.Models;
     using global::Player.Core.Services.TakeOverMessage.Models;
     using Level = Elnero.Playback.Client.Shared.EventLog.Enumerations.Level;
+    using IZone = TorroRen.GUI.Views.IZone;
+    using Zone = TorroRen.GUI.SimpleWinForms.Zone;
 
     public partial class ZonePresenter : BasePresenter
     {
@@ -266,7 +268,7 @@ namespace TorroRen.GUI.Presenters
 
         private IZone View
         {
-            get { return (IZone)_view; }
+            get { return (IZone)base.View; }
         }
 
         #endregion

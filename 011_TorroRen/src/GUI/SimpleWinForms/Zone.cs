@@ -24,6 +24,7 @@ namespace TorroRen.GUI.SimpleWinForms
     using System.Reflection;
     using System.Threading;
     using System.Windows.Forms;
+    using IZone = TorroRen.GUI.Views.IZone;
 
     #endregion
 
@@ -64,7 +65,7 @@ namespace TorroRen.GUI.SimpleWinForms
         }
 
         public Boolean IsHiddenZone { get; protected set; }
-        public BasePresenter Presenter => _presenter;
+        public ZonePresenter Presenter => _presenter;
 
         /// <summary>
         /// This displays what is currently playing.
