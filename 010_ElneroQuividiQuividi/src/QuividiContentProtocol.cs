@@ -44,7 +44,7 @@ namespace Elnero.Quividi.Quividi
 
         public string HandleResponse(string response)
         {
-            if (JToken.Parse(response)["status"].ToString() == "ok")
+            if ((string)JToken.Parse(response)["status"] == "ok")
                 return "";
             else
                 return response;

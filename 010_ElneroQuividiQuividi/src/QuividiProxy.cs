@@ -305,6 +305,7 @@ namespace Elnero.Quividi.Quividi
                 _webSocket.Error -= webSocket_Error;
                 _webSocket.MessageReceived -= webSocket_MessageReceived;
                 _webSocket.Opened -= websocket_Opened;
+                _webSocket.Closed -= websocket_Closed;
 
                 _webSocket.Dispose();
                 _webSocket = null;

@@ -9,7 +9,6 @@ using TorroRen.ServiceStack;
 using TorroRen.EventLog;
 using System.IO.Ports;
 using Elnero.Splash.Player.ScreenCommands;
-using Elnero.Playback.Client.Shared.EventLog.Interfaces;
 
 namespace Elnero.Splash.Player.ScreenCommands
 {   
@@ -282,6 +281,31 @@ namespace Elnero.Splash.Player.ScreenCommands
             port.Handshake = myHandshake;
             logger.InfoFormat("Opening port {0}", port.PortName);
             port.Open();
+            // Mono does not raise DataReceived, so under Mono a reading thread hands every arrival
+            // to the same handler.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                new Thread(PollPort) { IsBackground = true, Name = "RS232 reader " + port.PortName }.Start(port);
+            }
+        }
+
+        private void PollPort(object openedPort)
+        {
+            var polled = (SerialPort)openedPort;
+            try
+            {
+                while (polled == port && polled.IsOpen)
+                {
+                    if (polled.BytesToRead > 0)
+                        ReceiveData(polled, null);
+                    else
+                        Thread.Sleep(20);
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Debug(string.Format("Stopped reading serial port {0}", polled.PortName), ex);
+            }
         }
 
         private void ReceiveData(object sender, SerialDataReceivedEventArgs e)
@@ -337,7 +361,7 @@ namespace Elnero.Splash.Player.ScreenCommands
             }
             catch (Exception ex)
             {
-                logger.ErrorFormat("Error reading from Serial Port '{0}' for command {2}. Exception: {1}", config.PortName, currentCommand.Name, ex.Message);
+                logger.ErrorFormat("Error reading from Serial Port '{0}' for command {1}. Exception: {2}", config.PortName, currentCommand.Name, ex.Message);
                 ServiceManager.Get<EventLogService>().WriteEntry(ScreenCommandsService.EventSourceID, Elnero.Playback.Client.Shared.EventLog.Enumerations.LogType.SPLASH_OPERATIONAL, Elnero.Playback.Client.Shared.EventLog.Enumerations.Level.Error, 1, string.Format("Error reading from serial port {0} for command : {1}", config.PortName, currentCommand.Name), ex);
             }
         }
@@ -385,7 +409,7 @@ namespace Elnero.Splash.Player.ScreenCommands
 
         private void ReceiveError(object sender, SerialErrorReceivedEventArgs e)
         {
-            logger.ErrorFormat("Error received from Serial Port '{0}' for command {2}. ErrorType: {1}", config.PortName, currentCommand.Name, e.EventType.ToString());
+            logger.ErrorFormat("Error received from Serial Port '{0}' for command {1}. ErrorType: {2}", config.PortName, currentCommand.Name, e.EventType.ToString());
             ServiceManager.Get<EventLogService>().WriteEntry(ScreenCommandsService.EventSourceID, Elnero.Playback.Client.Shared.EventLog.Enumerations.LogType.SPLASH_OPERATIONAL, Elnero.Playback.Client.Shared.EventLog.Enumerations.Level.Error, 1, string.Format("Error received from Serial Port {0} for command : {1}. Details : {2}", config.PortName, currentCommand.Name, e.EventType.ToString()), null);
             // Ends the response wait early. Because the wait then counts as successful, no timeout
             // message and no corrective command follow.
@@ -412,6 +436,7 @@ namespace Elnero.Splash.Player.ScreenCommands
             {
                 StopPort();
             }
+            isDisposed = true;
         }
 
         public void Dispose()

@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Threading;
 using TorroRen.ServiceStack;
 using TorroRen.EventLog;
-using Elnero.Playback.Client.Shared.EventLog.Interfaces;
 
 namespace Elnero.Splash.Player.ScreenCommands
 {
@@ -182,10 +181,12 @@ namespace Elnero.Splash.Player.ScreenCommands
                 catch (ObjectDisposedException ex)
                 {
                     logger.Warn("A component of the RS232 command queue was shut down. This is expected during shutdown", ex);
+                    queuedCommand = null;
                 }
                 catch (Exception ex)
                 {
                     logger.Error("Error in the RS232 command thread", ex);
+                    queuedCommand = null;
                     ServiceManager.Get<EventLogService>().WriteEntry(ScreenCommandsService.EventSourceID, Elnero.Playback.Client.Shared.EventLog.Enumerations.LogType.SPLASH_OPERATIONAL, Elnero.Playback.Client.Shared.EventLog.Enumerations.Level.Error, 1, "Error in the RS232 command thread.", ex);
                 }
             } while (running);

@@ -330,7 +330,7 @@ namespace Elnero.Splash.Player.ScreenCommands {
                     ExpectedResponse = values.GetValue<string>( selectColumnCache[ "ExpectedResponse" ] ),
                     CommandIfNotExpectedResponse =
                         values.GetValue<string>( selectColumnCache[ "CommandIfNotExpectedResponse" ] ),
-                    WriteTimeOut = values.GetValue<int>( selectColumnCache[ "WriteTimeout" ] ),
+                    WriteTimeOut = values.GetValue<int?>( selectColumnCache[ "WriteTimeout" ] ),
                     ReadTimeOut = values.GetValue<int?>( selectColumnCache[ "ReadTimeout" ] ),
                     Name = values.GetValue<string>(selectColumnCache["Name"])
                 };

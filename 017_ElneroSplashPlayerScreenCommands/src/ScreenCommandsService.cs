@@ -14,6 +14,7 @@ using System.Reflection;
 using Hardcodet.Scheduling;
 using System.Linq;
 using Elnero.Splash.Player.ScreenCommands.Enumerations;
+using Mono.Addins;
 
 namespace Elnero.Splash.Player.ScreenCommands
 {
@@ -22,6 +23,7 @@ namespace Elnero.Splash.Player.ScreenCommands
     /// unchanged for responses to reach OnResponse.
     /// </summary>
     [RequestResponseProviderKey("6D9916D3-DB4B-4624-A304-E65875887CFA")]
+    [Extension("/TorroRen/ServiceManager/Service")]
     public class ScreenCommandsService : BaseExtensionService, IRequestResponseService, IExtensionService, IService, IInitialiseService, IDisposable
     {
         #region Construction/destruction

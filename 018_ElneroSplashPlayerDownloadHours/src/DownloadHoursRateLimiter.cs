@@ -1,8 +1,10 @@
 using Elnero.Playback.Client.Shared.Download.Interfaces;
+using Mono.Addins;
 using TorroRen.ServiceStack;
 
 namespace Elnero.Splash.Player.DownloadHours
 {
+  [Extension("/TorroRen/Download/RateLimiters")]
   public class DownloadHoursRateLimiter : IRateLimiter
   {
     public DownloadHoursRateLimiter() {}

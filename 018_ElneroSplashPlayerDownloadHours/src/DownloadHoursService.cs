@@ -9,12 +9,14 @@ using Elnero.Playback.Shared.Attributes;
 using Elnero.Playback.Shared.Extensions;
 using Elnero.Playback.Shared.Helpers;
 using Elnero.Splash.Player.Extension;
+using Mono.Addins;
 using TorroRen.Common;
 using TorroRen.ServiceStack;
 
 namespace Elnero.Splash.Player.DownloadHours
 {
   [RequestResponseProviderKey("2735EC30-E976-486D-AA9C-41453E19A582")]
+  [Extension("/TorroRen/ServiceManager/Service")]
   public class DownloadHoursService : BaseExtensionService, IExtensionService, IRequestResponseService
   {
     public string ServiceName { get { return "Elnero.Splash.Player.Downloadhours.DownloadHoursService"; } }

@@ -1,7 +1,6 @@
 using Mono.Addins;
 using Elnero.Playback.Client.Shared.IO;
 using TorroRen.Display;
-using TorroRen.EventLog;
 using TorroRen.GUI.Controls;
 using TorroRen.Layout;
 using TorroRen.Library;
@@ -25,7 +24,7 @@ using Elnero.Playback.Client.Shared.Download.Interfaces;
 [assembly: ExtensionPoint("/TorroRen/Display/DisplayManager", ObjectType = typeof(IDisplayManager))]
 [assembly: ExtensionPoint("/TorroRen/NetworkInfo/NetworkInfoManager", ObjectType = typeof(INetworkInfoManager))]
 [assembly: ExtensionPoint("/TorroRen/Player/PlayerManager", ObjectType = typeof(IPlayerManager))]
-[assembly: ExtensionPoint("/TorroRen/EventLog/EventLogManager", ObjectType = typeof(IEventLogManager))]
+[assembly: ExtensionPoint("/TorroRen/EventLog/EventLogManager")]
 [assembly: ExtensionPoint("/TorroRen/Library/LibraryManager", ObjectType = typeof(ILibaryManager))]
 [assembly: ExtensionPoint("/TorroRen/Layout/LayoutManager", ObjectType = typeof(ILayoutManager))]
 [assembly: ExtensionPoint("/TorroRen/Client/Controls/MediaElements", ObjectType = typeof(IMediaElement))]

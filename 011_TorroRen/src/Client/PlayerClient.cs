@@ -40,14 +40,42 @@ namespace TorroRen.Client
                 ServiceManager.RegisterService<GUIService>();
                 var shell = (BaseShellForm)ServiceManager.Get<GUIService>().Shell;
 
-                // Once the application agrees to shut down (or restart), the window closes and Main
-                // leaves with the exit status the application set.
+                // The zones are stopped (once) off the UI thread, which keeps serving their calls
+                // meanwhile, and before the services they use are disposed.
+                var stopping = 0;
+                var stopped = new ManualResetEvent(false);
+                Action stopShell = () =>
+                {
+                    if (Interlocked.Exchange(ref stopping, 1) == 0)
+                    {
+                        try
+                        {
+                            shell.Stop();
+                        }
+                        catch (Exception ex)
+                        {
+                            logger.Error("Error stopping the player window", ex);
+                        }
+
+                        stopped.Set();
+                    }
+
+                    stopped.WaitOne();
+                };
+
+                // Once the application agrees to shut down (or restart), the zones stop, the window
+                // closes and Main leaves with the exit status the application set.
                 var shutdownRequested = false;
                 Application.ShutdownRequested += () =>
                 {
                     shutdownRequested = true;
                     if (shell.IsHandleCreated)
                     {
+                        if (shell.InvokeRequired)
+                        {
+                            stopShell();
+                        }
+
                         shell.BeginInvoke(new Action(shell.Close));
                     }
 
@@ -68,12 +96,9 @@ namespace TorroRen.Client
                     ServiceManager.RunAfterZoneReady();
                 };
 
-                // The zones are stopped off the UI thread, which keeps serving their calls meanwhile;
-                // then the window closes.
-                var stopped = false;
                 shell.FormClosing += (s, e) =>
                 {
-                    if (stopped)
+                    if (stopped.WaitOne(0))
                     {
                         return;
                     }
@@ -81,16 +106,7 @@ namespace TorroRen.Client
                     e.Cancel = true;
                     new Thread(() =>
                     {
-                        try
-                        {
-                            shell.Stop();
-                        }
-                        catch (Exception ex)
-                        {
-                            logger.Error("Error stopping the player window", ex);
-                        }
-
-                        stopped = true;
+                        stopShell();
                         shell.BeginInvoke(new Action(shell.Close));
                     }) { IsBackground = true }.Start();
                 };
@@ -100,7 +116,12 @@ namespace TorroRen.Client
                     System.Windows.Forms.Application.Run(shell);
                 }
 
-                if (!shutdownRequested)
+                if (shutdownRequested)
+                {
+                    // The services are still being disposed on the thread that asked.
+                    SpinWait.SpinUntil(() => !Application.ShuttingDown);
+                }
+                else
                 {
                     Application.Shutdown();
                 }

@@ -5,11 +5,13 @@ using Elnero.Playback.Client.Shared.Kernel;
 using Elnero.Playback.Client.Shared.Logging;
 using Elnero.Splash.Player.PerformanceCounters;
 using Hardcodet.Scheduling;
+using Mono.Addins;
 using TorroRen.ServiceStack;
 using MethodBase = System.Reflection.MethodBase;
 
 namespace Elnero.Splash.Player.PerformanceMonitor
 {
+  [Extension("/TorroRen/ServiceManager/Service")]
   public class PerformanceService : IExtensionService
   {
     private static readonly ILogger logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

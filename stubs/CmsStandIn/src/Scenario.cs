@@ -268,13 +268,13 @@ namespace CmsStandIn
                 var ot = Populate<OperatingTime>(o, "operating/" + i, "id", "face", "start", "duration");
                 ot.OperatingTimeID = Id(o, "id", "operatingtimeid", "operating/" + i);
                 ot.FaceID = Id(o, "face", "faceid", Faces.Select(f => f.FaceID).FirstOrDefault().ToString());
-                if (o["start"] != null)
+                if (o.GetValue("start", StringComparison.OrdinalIgnoreCase) != null)
                 {
-                    ot.StartTimeS = TimeConverter.SecondsOfDay(o["start"]);
+                    ot.StartTimeS = TimeConverter.SecondsOfDay(o.GetValue("start", StringComparison.OrdinalIgnoreCase));
                 }
-                if (o["duration"] != null)
+                if (o.GetValue("duration", StringComparison.OrdinalIgnoreCase) != null)
                 {
-                    ot.DurationS = TimeConverter.SecondsOfDay(o["duration"]);
+                    ot.DurationS = TimeConverter.SecondsOfDay(o.GetValue("duration", StringComparison.OrdinalIgnoreCase));
                 }
                 return ot;
             }).ToList();
@@ -298,9 +298,9 @@ namespace CmsStandIn
                 var item = Populate<DesignScheduleItem>(o, "schedule/" + i, "id", "design", "start");
                 item.DesignScheduleItemID = Id(o, "id", "designscheduleitemid", "schedule/" + i);
                 item.DesignID = Id(o, "design", "designid", null);
-                if (o["start"] != null)
+                if (o.GetValue("start", StringComparison.OrdinalIgnoreCase) != null)
                 {
-                    item.StartTimeInSeconds = TimeConverter.SecondsOfDay(o["start"]);
+                    item.StartTimeInSeconds = TimeConverter.SecondsOfDay(o.GetValue("start", StringComparison.OrdinalIgnoreCase));
                 }
                 return item;
             }).ToList();
@@ -347,13 +347,13 @@ namespace CmsStandIn
             {
                 var time = Populate<DownloadTime>(o, "download/" + i, "id", "start", "duration");
                 time.DownloadTimeID = Id(o, "id", "downloadtimeid", "download/" + i);
-                if (o["start"] != null)
+                if (o.GetValue("start", StringComparison.OrdinalIgnoreCase) != null)
                 {
-                    time.StartTimeS = TimeConverter.SecondsOfDay(o["start"]);
+                    time.StartTimeS = TimeConverter.SecondsOfDay(o.GetValue("start", StringComparison.OrdinalIgnoreCase));
                 }
-                if (o["duration"] != null)
+                if (o.GetValue("duration", StringComparison.OrdinalIgnoreCase) != null)
                 {
-                    time.DurationS = TimeConverter.SecondsOfDay(o["duration"]);
+                    time.DurationS = TimeConverter.SecondsOfDay(o.GetValue("duration", StringComparison.OrdinalIgnoreCase));
                 }
                 return time;
             }).ToList();
@@ -396,7 +396,7 @@ namespace CmsStandIn
                     var o = entry.o;
                     var name = "design/" + bundle.i + "/" + entry.j;
                     var design = Populate<Design>(o, name, "id", "file", "contentType");
-                    var file = (string)o["file"];
+                    var file = (string)o.GetValue("file", StringComparison.OrdinalIgnoreCase);
                     if (file == null)
                     {
                         throw new InvalidDataException(string.Format("Design {0} of bundle {1} names no file.", entry.j, bundle.i));
@@ -428,7 +428,7 @@ namespace CmsStandIn
                     }
                     if (o.GetValue("contentTypeID", StringComparison.OrdinalIgnoreCase) == null)
                     {
-                        design.ContentTypeID = ContentType((string)o["contentType"]);
+                        design.ContentTypeID = ContentType((string)o.GetValue("contentType", StringComparison.OrdinalIgnoreCase));
                     }
                     if (design.Attributes == null)
                     {
@@ -452,14 +452,8 @@ namespace CmsStandIn
                 var loop = Populate<ZoneLoop>(o, "loop/" + entry.i, "id", "zone", "spots", "start", "end");
                 loop.ZoneLoopID = Id(o, "id", "zoneloopid", "loop/" + entry.i);
                 loop.ZoneID = Id(o, "zone", "zoneid", Faces.SelectMany(f => f.Zones).Select(z => z.ZoneID).FirstOrDefault().ToString());
-                if (o.GetValue("start", StringComparison.OrdinalIgnoreCase) == null)
-                {
-                    loop.Start = ToTimeT(defaultStart);
-                }
-                if (o.GetValue("end", StringComparison.OrdinalIgnoreCase) == null)
-                {
-                    loop.End = ToTimeT(defaultStart.AddDays(2));
-                }
+                loop.Start = Time(o, "start", defaultStart);
+                loop.End = Time(o, "end", defaultStart.AddDays(2));
                 if (o.GetValue("minSpotLength", StringComparison.OrdinalIgnoreCase) == null)
                 {
                     loop.MinSpotLength = 10;
@@ -475,12 +469,12 @@ namespace CmsStandIn
                     spot.ZoneLoopSpotID = Id(s, "id", "zoneloopspotid", "spot/" + entry.i + "/" + j);
                     spot.ZoneLoopID = loop.ZoneLoopID;
                     spot.BundleID = Id(s, "bundle", "bundleid", null);
-                    if (s["booking"] != null)
+                    if (s.GetValue("booking", StringComparison.OrdinalIgnoreCase) != null)
                     {
-                        spot.BookingID = NameGuid((string)s["booking"]);
+                        spot.BookingID = NameGuid((string)s.GetValue("booking", StringComparison.OrdinalIgnoreCase));
                     }
-                    spot.Start = s.GetValue("start", StringComparison.OrdinalIgnoreCase) == null ? loop.Start : spot.Start;
-                    spot.End = s.GetValue("end", StringComparison.OrdinalIgnoreCase) == null ? loop.End : spot.End;
+                    spot.Start = s.GetValue("start", StringComparison.OrdinalIgnoreCase) == null ? loop.Start : Time(s, "start", NowUtc);
+                    spot.End = s.GetValue("end", StringComparison.OrdinalIgnoreCase) == null ? loop.End : Time(s, "end", NowUtc);
                     if (s.GetValue("order", StringComparison.OrdinalIgnoreCase) == null)
                     {
                         spot.Order = j;
@@ -546,9 +540,9 @@ namespace CmsStandIn
         private T Populate<T>(JObject o, string where, params string[] aliases) where T : new()
         {
             var copy = (JObject)o.DeepClone();
-            foreach (var alias in aliases)
+            foreach (var property in copy.Properties().Where(p => aliases.Contains(p.Name, StringComparer.OrdinalIgnoreCase)).ToList())
             {
-                copy.Remove(alias);
+                property.Remove();
             }
             var target = new T();
             try
@@ -653,7 +647,14 @@ namespace CmsStandIn
                 {
                     return (int)token;
                 }
-                return (int)TimeSpan.Parse((string)token, CultureInfo.InvariantCulture).TotalSeconds;
+                return ParseSeconds((string)token);
+            }
+
+            /// <summary>"H:mm" or "H:mm:ss" (hours may pass 23: "24:00" is a whole day) as seconds.</summary>
+            public static int ParseSeconds(string text)
+            {
+                var parts = text.Trim().Split(':').Select(p => int.Parse(p, CultureInfo.InvariantCulture)).ToArray();
+                return parts[0] * 3600 + (parts.Length > 1 ? parts[1] * 60 : 0) + (parts.Length > 2 ? parts[2] : 0);
             }
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
@@ -677,7 +678,7 @@ namespace CmsStandIn
                 {
                     return ToTimeT(ParseTime(text, nowUtc));
                 }
-                return (int)TimeSpan.Parse(text, CultureInfo.InvariantCulture).TotalSeconds;
+                return ParseSeconds(text);
             }
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Elnero.Playback.Client.Shared.Logging;
-using Elnero.Playback.Shared.Debug;
 using Mono.Addins;
 using TorroRen.GUI;
 using TorroRen.GUI.Views;
@@ -112,11 +111,11 @@ namespace TorroRen.Client.ManagementCommandHandles
                         isSynchronized = z.EnableSynchronization,
                         isMaster = z.MasterSlaveState == Elnero.Playback.Client.Shared.Enumerations.MasterSlaveState.Master && z.EnableSynchronization,
                         synchronizationGroupName = z.SynchronizationGroupName,
-                        execution = !executions.TryGetValue(z.ZoneID, out var execution) ? null : new
+                        execution = !executions.TryGetValue(z.ZoneID, out var execution) || execution == null ? null : new
                         {
                             bookingId = execution.BookingID,
-                            durationInMs = execution.DurationS,
-                            originalDurationInMsIfTruncated = execution.OriginalDurationIfTruncated,
+                            durationInMs = execution.DurationS * 1000L,
+                            originalDurationInMsIfTruncated = execution.OriginalDurationIfTruncated * 1000L,
                             adjustedDurationInMs = execution.AdjustedDurationInMs,
                             customParams = execution.CustomParams,
                             interruptSource = execution.InterruptSource,

@@ -164,7 +164,8 @@ namespace TorroRen.Client.PlaybackUtilities
                             readyState.Reason,
                             designId,
                             _zone.ZoneID,
-                            nextExecution.BookingID);
+                            nextExecution.BookingID,
+                            null);
                     }
 
                     return true;
@@ -193,7 +194,8 @@ namespace TorroRen.Client.PlaybackUtilities
                                 readyState.Reason,
                                 designId,
                                 _zone.ZoneID,
-                                nextExecution.BookingID);
+                                nextExecution.BookingID,
+                            null);
                         }
 
                         return true;

@@ -1,5 +1,4 @@
 using System;
-using Elnero.Playback.Shared.Debug;
 using TorroRen.Library;
 using TorroRen.Playlist.Interfaces;
 

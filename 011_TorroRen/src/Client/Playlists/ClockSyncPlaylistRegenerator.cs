@@ -3,9 +3,9 @@ using System.Linq;
 using Elnero.Playback.Client.Shared.Collections;
 using Elnero.Playback.Client.Shared.Logging;
 using Elnero.Playback.Shared.Clock;
+using JetBrains.Annotations;
 using TorroRen.Client.Exceptions;
 using TorroRen.Client.Sync;
-using TorroRen.Client.Utilities;
 using TorroRen.GUI.Views;
 using TorroRen.Playlist;
 using TorroRen.Playlist.EventArgs;
@@ -92,7 +92,7 @@ namespace TorroRen.Client.Playlists
 
             if(timestampToGenFor == timeToGenerateFor)
             {
-                runOutTime.AddSeconds(LoopIteration.GetEstimatedSpotLength(_masterStuff.currentLoop));
+                timestampToGenFor = runOutTime.AddSeconds(LoopIteration.GetEstimatedSpotLength(_masterStuff.currentLoop));
             }
             _logger.Debug($"Regenerating playlist again for {timestampToGenFor} as there is too little content left in the playlist after first regen");
             GenerateLoopInternal(timestampToGenFor, playlist);

@@ -370,7 +370,7 @@ namespace TorroRen.GUI.Controls
 			infoProcess.WaitForExit();
 			var killedProcesses = 0;
 			var processParentList = new System.Collections.Generic.Dictionary<string, string>();
-			var lines = output.Split(new[] {Environment.NewLine}, StringSplitOptions.RemoveEmptyEntries);
+			var lines = output.Split(new[] {System.Environment.NewLine}, StringSplitOptions.RemoveEmptyEntries);
 			foreach (var line in lines)
 			{
 				if (line.Contains("LinuxBrowser.exe"))

@@ -188,7 +188,7 @@ namespace TorroRen.GUI.Controls
 			string cmdStr = "loadfile \"" + path.Replace(@"\", @"\\") + "\" 1 ";
 			if (pausing)
 			{
-				cmdStr += Environment.NewLine + "pause ";
+				cmdStr += System.Environment.NewLine + "pause ";
 			}
 			SendCommand(cmdStr);
 		}
@@ -361,15 +361,16 @@ namespace TorroRen.GUI.Controls
 				var readLine = p.StandardOutput.ReadToEnd();
 				p.WaitForExit();
 
-				var bcastIndex = readLine.IndexOf("Bcast:", StringComparison.InvariantCultureIgnoreCase);
+				// net-tools prints "inet 10.0.0.5  netmask 255.255.255.0  broadcast 10.0.0.255" (the flags line has BROADCAST)
+				var bcastIndex = readLine.IndexOf("broadcast ", StringComparison.Ordinal);
 				if (bcastIndex != -1)
 				{
-					var broadcastAddr = readLine.Substring(bcastIndex);
+					var broadcastAddr = readLine.Substring(bcastIndex + "broadcast ".Length);
 
-					int spaceAfterIp = broadcastAddr.IndexOf(" ", StringComparison.InvariantCultureIgnoreCase);
+					int spaceAfterIp = broadcastAddr.IndexOfAny(new[] { ' ', '\n' });
 					if (spaceAfterIp != -1)
 					{
-						var ip = broadcastAddr.Substring(0, spaceAfterIp).Split(':')[1].Trim();
+						var ip = broadcastAddr.Substring(0, spaceAfterIp).Trim();
 						Logger.Debug("Linux - Broadcast address is " + ip);
 						return ip;
 					}

@@ -11,7 +11,6 @@ using TorroRen.Library;
 using TorroRen.Management;
 using TorroRen.Playlist.Interfaces;
 using TorroRen.Playlist.Models;
-using TorroRen.Quividi.Models;
 using Hyena;
 
 namespace TorroRen.GUI.Controls
@@ -397,7 +396,7 @@ namespace TorroRen.GUI.Controls
         /// </summary>
         private void ResumeToNormalPlay()
         {
-            var executionPriorityOfInterruptToStop = InterruptElement.CurrentExecution.ExecutionPriority;
+            var executionPriorityOfInterruptToStop = InterruptElement?.CurrentExecution.ExecutionPriority;
             _zone.Control.InvokeSync(() =>
             {
                 if (InterruptElement == null && QueuedInterruptElement == null)
@@ -434,7 +433,10 @@ namespace TorroRen.GUI.Controls
 
             _zone.Control.InvokeSync(() =>
             {
-                TearDownInterruptDoubleBufferingElement(executionPriorityOfInterruptToStop);
+                if (executionPriorityOfInterruptToStop.HasValue)
+                {
+                    TearDownInterruptDoubleBufferingElement(executionPriorityOfInterruptToStop.Value);
+                }
             });
 
             Logger.Debug("Switched back to content");

@@ -15,6 +15,7 @@ using TorroRen.Playlist.Interfaces;
 using TorroRen.ServiceStack;
 
 using Hyena;
+using Paths = TorroRen.Environment.Paths;
 
 namespace TorroRen.GUI.Controls
 {

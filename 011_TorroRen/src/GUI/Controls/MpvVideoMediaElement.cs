@@ -1,6 +1,5 @@
 using Elnero.Playback.Client.Shared.Enumerations;
 using Elnero.Playback.Client.Shared.IO;
-using TorroRen.Logging;
 using TorroRen.Playlist.Interfaces;
 using System;
 using System.Diagnostics;

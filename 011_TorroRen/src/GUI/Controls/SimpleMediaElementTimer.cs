@@ -140,13 +140,8 @@ namespace TorroRen.GUI.Controls
         public void Set(Playlist.Interfaces.IExecution execution)
         {
             Execution = execution;
-            if (execution.AdjustedDurationInMs < MinimumTimerInterval)
-            {
-                _endTimer.Interval = 1000d; // Give some time for the timer to terminate the MEDIA ELEMENT (and fire the Completed event).
-                State = new ExecutionState();
-                return;
-            }
-            _endTimer.Interval = execution.AdjustedDurationInMs;
+            // Under a second the timer still gets one, to give it time to terminate the MEDIA ELEMENT (and fire the Completed event).
+            _endTimer.Interval = execution.AdjustedDurationInMs < MinimumTimerInterval ? 1000d : execution.AdjustedDurationInMs;
             State = new ExecutionState();
             _isStartedEventSent = false;
             _isFirstQuartileEventSent = false;

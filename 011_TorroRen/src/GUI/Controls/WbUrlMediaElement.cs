@@ -1,8 +1,6 @@
 using Elnero.Playback.Client.Shared.Logging;
 using Hyena;
 using TorroRen.Library;
-using TorroRen.Playlist.Adapters;
-using TorroRen.Playlist.Entities;
 using TorroRen.Playlist.Interfaces;
 using TorroRen.ServiceStack;
 using System;
@@ -48,7 +46,7 @@ namespace TorroRen.GUI.Controls
 
         public override MediaType SourceType
         {
-            get { return MediaType.Url; }
+            get { return MediaType.Html; }
         }
 
         public override bool SupportsDoubleBuffering

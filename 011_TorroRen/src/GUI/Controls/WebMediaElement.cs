@@ -1,5 +1,4 @@
 using TorroRen.Client.CEF;
-using TorroRen.GUI.Tasks;
 using TorroRen.Library;
 using TorroRen.Playlist.Interfaces;
 using System;
@@ -10,6 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Elnero.Playback.Client.Shared.IO;
 using File = Elnero.Playback.Client.Shared.IO.File;
+using Xilium.CefGlue;
 
 namespace TorroRen.GUI.Controls
 {
@@ -44,7 +44,7 @@ namespace TorroRen.GUI.Controls
 
 		public override MediaType SourceType
 		{
-			get { return MediaType.Url; }
+			get { return MediaType.Html; }
 		}
 
 		public override bool SupportsDoubleBuffering { get { return true; } }

@@ -164,8 +164,8 @@ namespace TorroRen.GUI.Presenters
                         {
                             if (nextExecution?.Execution?.Design != null)
                             {
-                                ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warn, 4, string.Empty,
-                                    nextExecution.Execution.Design.DesignID, View.ZoneID, nextExecution.Execution.BookingID);
+                                ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warning, 4, string.Empty,
+                                    nextExecution.Execution.Design.DesignID, View.ZoneID, nextExecution.Execution.BookingID, null);
                             }
                             skipDequeue = true;
                         }
@@ -445,13 +445,13 @@ namespace TorroRen.GUI.Presenters
                     if (!nextExecution.Design.PlayExternalFileAsDesign)
                     {
                         Logger.InfoFormat("Design is not available, skipping spot [{0}]", _masterStuff.threadQueue.Name);
-                        ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warn, 2,
-                            nextExecution.Design.URN, nextExecution.Design.DesignID, View.ZoneID, nextExecution.BookingID);
+                        ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warning, 2,
+                            nextExecution.Design.URN, nextExecution.Design.DesignID, View.ZoneID, nextExecution.BookingID, null);
                     }
                     else
                     {
                         Logger.Info(string.Format("Sync - Queue - Design was found in playlist but either expired or not fully downloaded. Displaying alternate content instead. Zone {0}", this.View.ZoneID));
-                        ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warn, 6, "FTP file expired or not yet downloaded", nextExecution.Design.DesignID, View.ZoneID, nextExecution.BookingID);
+                        ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warning, 6, "FTP file expired or not yet downloaded", nextExecution.Design.DesignID, View.ZoneID, nextExecution.BookingID, null);
                     }
                     nextExecution = null;
                 }
@@ -532,7 +532,7 @@ namespace TorroRen.GUI.Presenters
         {
             impressionUrls = impressionUrls.Select(x => x.Replace("[unit_id]", View.ZoneID.ToString().ToLower())).ToList();
 
-            var trackingEventsCreated = trackingEvents.Where(x => x.Type == Elnero.Playback.Client.Shared.Programmatic.Enumerations.TrackingEventType.Creativeview
+            var trackingEventsCreated = trackingEvents.Where(x => x.Type == Elnero.Playback.Client.Shared.Programmatic.Enumerations.TrackingEventType.CreativeView
                                                                   || x.Type == Elnero.Playback.Client.Shared.Programmatic.Enumerations.TrackingEventType.Start)
                 .Select(x => x.Url)
                 .ToList();
@@ -541,7 +541,7 @@ namespace TorroRen.GUI.Presenters
                 .Select(x => x.Url)
                 .ToList();
 
-            var trackingEventsSecondQuartile = trackingEvents.Where(x => x.Type == Elnero.Playback.Client.Shared.Programmatic.Enumerations.TrackingEventType.SecondQuartile)
+            var trackingEventsSecondQuartile = trackingEvents.Where(x => x.Type == Elnero.Playback.Client.Shared.Programmatic.Enumerations.TrackingEventType.Midpoint)
                 .Select(x => x.Url)
                 .ToList();
 
@@ -854,7 +854,7 @@ namespace TorroRen.GUI.Presenters
                             activeDesign = activeDesign.Clone();
                             activeDesign.ForceFullScreen = forceFullScreen;
                         }
-                        var executionInfo = spot.GetExecution(activeDesign);
+                        var executionInfo = spot.GetExecution(activeDesign, null);
                         if (executionInfo != null)
                         {
                             executionInfo.RunInSync = true;
@@ -893,11 +893,11 @@ namespace TorroRen.GUI.Presenters
                     {
                         Logger.Info(
                             string.Format("Sync - Queue - Design was found in playlist but either expired or not fully downloaded. Displaying alternate content instead. Zone {0}", this.View.ZoneID));
-                        var executionInfo = spot.GetExecution(activeDesign);
+                        var executionInfo = spot.GetExecution(activeDesign, null);
                         if (executionInfo != null)
                         {
-                            ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warn, 6,
-                                "FTP file expired or not yet downloaded", designID, View.ZoneID, executionInfo.BookingID);
+                            ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warning, 6,
+                                "FTP file expired or not yet downloaded", designID, View.ZoneID, executionInfo.BookingID, null);
                         }
                     }
                     else
@@ -913,8 +913,8 @@ namespace TorroRen.GUI.Presenters
 
             if (!execQueueSuccess)
             {
-                ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warn, 3,
-                    string.Empty, designID, View.ZoneID, spot?.BookingID);
+                ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warning, 3,
+                    string.Empty, designID, View.ZoneID, spot?.BookingID, null);
 
                 Slave_QueueUnsynchronizedBundle(forceFullScreen);
             }

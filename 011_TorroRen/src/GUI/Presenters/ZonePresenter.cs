@@ -796,7 +796,7 @@ namespace TorroRen.GUI.Presenters
                 if (_mediaInterrupter.CurrentInterruptState != InterruptState.Video && _mediaInterrupter.CurrentInterruptState != InterruptState.Interactive)
                 {
                     Logger.Warn($"This face did not play for too long... Probably either deadlocked or hung for some time. Reverting to slave. Zone {View.ZoneID}");
-                    ServiceManager.Get<TorroRen.EventLog.EventLogService>().WriteEntry(EventSourceID, LogType.Error, Level.Warn, "Master play thread timed out (interrupt?)");
+                    ServiceManager.Get<TorroRen.EventLog.EventLogService>().WriteEntry(EventSourceID, LogType.Error, Level.Warning, "Master play thread timed out (interrupt?)");
                     SwitchToSlave();
                 }
             }
@@ -1018,7 +1018,7 @@ namespace TorroRen.GUI.Presenters
                 return;
 
             var doubleBuffered = ServiceManager.ConfigurationService.GetValue("TorroRen.GUI.Controls", "Override.DoubleBuffered", "false") == "true";
-            _mediaInterrupter.DoubleBufferInterruptMediaElements(doubleBuffered, DoubleBufferableInterruptType.Takeover);
+            _mediaInterrupter.DoubleBufferInterruptMediaElements(doubleBuffered, DoubleBufferableInterruptType.OverrideTakeOver);
         }
 
         private void EmergencyService_OnRunEmergency(InterruptState interruptState, EmergencyInvokeModel emergencyInvokeModel)
@@ -1046,7 +1046,7 @@ namespace TorroRen.GUI.Presenters
                 return;
 
             var doubleBuffered = ServiceManager.ConfigurationService.GetValue("TorroRen.GUI.Controls", "Override.DoubleBuffered", "false") == "true";
-            _mediaInterrupter.DoubleBufferInterruptMediaElements(doubleBuffered, DoubleBufferableInterruptType.Emergency);
+            _mediaInterrupter.DoubleBufferInterruptMediaElements(doubleBuffered, DoubleBufferableInterruptType.OverrideEmergency);
         }
 
         private void ManagementService_OnInterruptCommand(ManagementService.InterruptEvent @event)
@@ -1582,13 +1582,13 @@ namespace TorroRen.GUI.Presenters
                         var count = Interlocked.Increment(ref duplicateCompletesCounter);
                         if (count < 2 || count == 9 || count == 99 || count == 9999)
                         {
-                            ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warn, 7, string.Format("Completed event fired {0} times for {1}/{2}", count + 1, e.Execution?.Design?.URN, e.Execution?.BookingID), new Exception("Completed sent multiple times"));
+                            ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warning, 7, string.Format("Completed event fired {0} times for {1}/{2}", count + 1, e.Execution?.Design?.URN, e.Execution?.BookingID), new Exception("Completed sent multiple times"));
                         }
                     }
                 }
 
 
-                if (InterruptMode && executionPriority != ExecutionPriority.Layout)
+                if (InterruptMode && executionPriority != ExecutionPriority.Regular)
                 {
                     var execution = GetExecution(e.Execution.DurationS, e.Execution.Design.BundleID);
                     var interrupt = new Interrupt
@@ -1608,7 +1608,7 @@ namespace TorroRen.GUI.Presenters
                         PerformInterrupt(interrupt, execution);
 
                 }
-                else if (executionPriority == ExecutionPriority.Layout && !InterruptMode)
+                else if (executionPriority == ExecutionPriority.Regular && !InterruptMode)
                 {
                     Logger.DebugFormat("View_OnExecutionProgress - Setting syncEventPlayNext after {0} has played.", e.Execution.Design.DesignID);
                     if (MasterSlaveState == MasterSlaveState.Master)
@@ -1626,7 +1626,7 @@ namespace TorroRen.GUI.Presenters
             {
                 var message = string.Format("Spot playback error [{0}]", e.Execution.Design.DesignID);
                 Logger.Debug(message, e.Error);
-                ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warn,
+                ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, LogType.Error, Level.Warning,
                     5, string.Empty, e.Execution.Design.DesignID, View.ZoneID,
                     e.Execution.BookingID, e.Error);
             }
@@ -1634,7 +1634,7 @@ namespace TorroRen.GUI.Presenters
             {
                 var message = "Spot playback error";
                 Logger.Debug(message, e.Error);
-                ServiceManager.EventLogService.WriteEntry(EventSourceID, LogType.Error, Level.Warn, message, e.Error);
+                ServiceManager.EventLogService.WriteEntry(EventSourceID, LogType.Error, Level.Warning, message, e.Error);
             }
         }
         private static void SavePlaylog(Guid designIDForPlaylog, Guid? bundleID, Guid? bookingID, Guid zoneID, Guid? takeOverID)

@@ -9,11 +9,7 @@ using System.Timers;
 using System.Windows.Forms;
 using Elnero.Playback.Client.Shared.Extensions;
 using Elnero.Playback.Client.Shared.Logging;
-using Elnero.Playback.Shared.Communication;
 using TorroRen.GUI.Controls;
-using TorroRen.GUI.SimpleWinForms.Modules;
-using TorroRen.GUI.SimpleWinForms.Modules.RegisteredEvents;
-using TorroRen.GUI.SimpleWinForms.ViewHelpers;
 using TorroRen.GUI.Utilities;
 using TorroRen.Library;
 using TorroRen.Playlist.Interfaces;
@@ -179,12 +175,13 @@ namespace TorroRen.GUI.SimpleWinForms
 
                 if (playingNext.CurrentExecution?.Design != null)
                 {
-                    ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, Elnero.Playback.Client.Shared.EventLog.Enumerations.LogType.FullTrace, Elnero.Playback.Client.Shared.EventLog.Enumerations.Level.XWarning,
+                    ServiceManager.EventLogService.WriteEntry(PlaybackIssueEventSourceID, Elnero.Playback.Client.Shared.EventLog.Enumerations.LogType.FullTrace, Elnero.Playback.Client.Shared.EventLog.Enumerations.Level.Warning,
                         0,
                         "Full screen designs are not implemented for players with transitions enabled.",
                         playingNext.CurrentExecution.Design.DesignID,
                         ZoneID,
-                        playingNext.CurrentExecution.BookingID);
+                        playingNext.CurrentExecution.BookingID,
+                        null);
                 }
             }
         }

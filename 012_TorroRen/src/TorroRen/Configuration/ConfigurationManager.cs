@@ -51,7 +51,7 @@ namespace TorroRen.Configuration {
 		}
 
 		public void ImportDefaultConfiguration(bool updateIfExisting) {
-			Import(Path.Combine(Bootstrapper.Paths.AssemblyDirectory, DefaultConfigurationFileName), updateIfExisting);
+			Import(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, DefaultConfigurationFileName), updateIfExisting);
 		}
 
 		/// <summary>

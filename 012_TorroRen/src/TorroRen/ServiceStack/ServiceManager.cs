@@ -168,6 +168,7 @@ namespace TorroRen.ServiceStack
         {
             lock (Mutex)
             {
+                Logger.InfoFormat("Running TorroRen [{0}]", Application.APIVersion);
                 RaiseOnStarting();
 
                 foreach (var serviceType in ServiceTypes)

@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Player.Core.Services.EmergencyMessage;
+using Player.Core.Services.EmergencyMessage.Models;
+using Player.Core.Services.TakeOverMessage.Models;
+using TorroRen.Playlist.Interfaces;
+using Xunit;
+using Design = TorroRen.Playlist.Models.Design;
+using KernelScheduler = Elnero.Playback.Client.Shared.Kernel.Scheduler;
+
+namespace Tests.Services
+{
+    [Collection("TorroRen player")]
+    public class EmergencyMessageTests : IDisposable
+    {
+        private readonly KernelScheduler _scheduler = new KernelScheduler();
+        private readonly EmergencyMessageService _service;
+        private readonly BlockingCollection<string> _events = new BlockingCollection<string>();
+        private readonly Guid _zone = Guid.NewGuid();
+
+        public EmergencyMessageTests()
+        {
+            PlayerServices.Start();
+            _service = new EmergencyMessageService(_scheduler);
+            _service.OnPrepareEmergency += zone => _events.Add("Prepare " + (zone == _zone));
+            _service.OnRunEmergency += (state, model) => _events.Add(state + " " + (model.ZoneID == _zone));
+        }
+
+        public void Dispose() => _scheduler.Dispose();
+
+        private EmergencyMessage Message(DateTime startUtc, DateTime endUtc) => new EmergencyMessage
+        {
+            EmergencyMessageID = Guid.NewGuid(), ZoneID = _zone, BundleID = Guid.NewGuid(), OverrideLoop = true, SpotLength = 10,
+            OverrideLoopStartUTC = startUtc, OverrideLoopEndUTC = endUtc,
+            Designs = new List<IDesign> { new Design { DesignID = Guid.NewGuid(), URN = PlayerServices.OnDisk[0], DurationMs = 10000 } }
+        };
+
+        private List<Hardcodet.Scheduling.Job> Jobs() => _scheduler.GetAllJobsByName(EmergencyMessageService.EmergencyMessagePrepareOverrideName,
+            EmergencyMessageService.EmergencyMessageOverrideName, EmergencyMessageService.EmergencyMessageResumeName, EmergencyMessageService.ResumeNormalPlayName)
+            .Select(x => x.ManagedJob).ToList();
+
+        private string Next()
+        {
+            string e;
+            Assert.True(_events.TryTake(out e, TimeSpan.FromSeconds(10)), "no emergency event");
+            return e;
+        }
+
+        private bool Playing(bool expected)
+        {
+            for (var i = 0; i < 50 && _service.IsPlayingOverridingEmergencyMessage(_zone) != expected; i++) Thread.Sleep(20);
+            return _service.IsPlayingOverridingEmergencyMessage(_zone);
+        }
+
+        [Fact]
+        public void MessageOverridesTheZoneAndResumesAtItsEnd()
+        {
+            var message = Message(DateTime.UtcNow.AddSeconds(1), DateTime.UtcNow.AddSeconds(2));
+            _service.SynchronizeSchedulerJobs(new List<EmergencyMessage> { message });
+
+            var jobs = Jobs().OrderBy(j => j.StartTime).ThenBy(j => j.Name).ToList();
+            Assert.Equal(new[] { EmergencyMessageService.EmergencyMessageOverrideName, EmergencyMessageService.EmergencyMessagePrepareOverrideName, EmergencyMessageService.EmergencyMessageResumeName },
+                jobs.Select(j => j.Name));
+            Assert.Equal(new[] { PlayType.Override, PlayType.Prepare, PlayType.Resume }, jobs.Select(j => new EmergencyMessageJobIdWrapper(j.JobId).PlayType));
+            Assert.Equal(new[] { message.OverrideLoopStartUTC, message.OverrideLoopStartUTC, message.OverrideLoopEndUTC }, jobs.Select(j => j.StartTime.UtcDateTime));
+
+            Assert.Equal(new[] { "Override True", "Prepare True" }, new[] { Next(), Next() }.OrderBy(x => x));
+            Assert.True(Playing(true));
+            Assert.Equal("Regular True", Next());
+            Assert.False(Playing(false));
+            Assert.Empty(Jobs());
+        }
+
+        [Fact]
+        public void WithdrawnRunningMessageResumesTheZoneAtOnce()
+        {
+            var message = Message(DateTime.UtcNow.AddSeconds(-1), DateTime.UtcNow.AddHours(1));
+            _service.SynchronizeSchedulerJobs(new List<EmergencyMessage> { message });
+            Assert.Equal(new[] { "Override True", "Prepare True" }, new[] { Next(), Next() }.OrderBy(x => x));
+            Assert.True(Playing(true));
+
+            // The same message again adds nothing; without it the zone resumes now, not in an hour.
+            _service.SynchronizeSchedulerJobs(new List<EmergencyMessage> { message });
+            Assert.Equal(EmergencyMessageService.EmergencyMessageResumeName, Jobs().Single().Name);
+            _service.SynchronizeSchedulerJobs(new List<EmergencyMessage>());
+            Assert.Equal("Regular True", Next());
+            Assert.False(Playing(false));
+        }
+    }
+}
