@@ -181,8 +181,8 @@ namespace CmsStandIn
 
         private void Build()
         {
-            SkipProcessingOfCheckIn = (bool?)root["skipProcessingOfCheckIn"] ?? false;
-            var variables = root["playerVariables"] as JObject;
+            SkipProcessingOfCheckIn = (bool?)root.GetValue("skipProcessingOfCheckIn", StringComparison.OrdinalIgnoreCase) ?? false;
+            var variables = root.GetValue("playerVariables", StringComparison.OrdinalIgnoreCase) as JObject;
             PlayerVariables = variables == null ? new List<PlayerVariable>() : variables.Properties().Select(p => new PlayerVariable
             {
                 PlayerVariableID = NameGuid("variable/" + p.Name),
@@ -320,7 +320,7 @@ namespace CmsStandIn
             }).ToList();
             ChannelSubLoops = Entries("channelSubLoops").Select((o, i) => Populate<ChannelSubLoop>(o, "channel/" + i)).ToList();
 
-            var values = root["dynamicContentValues"] as JObject;
+            var values = root.GetValue("dynamicContentValues", StringComparison.OrdinalIgnoreCase) as JObject;
             DynamicContentValues = values == null ? new Dictionary<Guid, string>()
                 : values.Properties().ToDictionary(p => NameGuid(p.Name), p => (string)p.Value);
 
@@ -342,7 +342,7 @@ namespace CmsStandIn
                 file.FileID = Id(o, "id", "fileid", "forward/" + i);
                 return file;
             }).ToList();
-            Location = root["location"] is JObject ? Populate<LocationInfo>((JObject)root["location"], "location") : null;
+            Location = root.GetValue("location", StringComparison.OrdinalIgnoreCase) is JObject ? Populate<LocationInfo>((JObject)root.GetValue("location", StringComparison.OrdinalIgnoreCase), "location") : null;
             DownloadHours = Entries("downloadHours").Select((o, i) =>
             {
                 var time = Populate<DownloadTime>(o, "download/" + i, "id", "start", "duration");
@@ -359,11 +359,11 @@ namespace CmsStandIn
             }).ToList();
             ScreenCommands = Entries("screenCommands").Select((o, i) => Populate<ScreenRS232CommandConfiguration>(o, "screen/" + i)).ToList();
 
-            var update = root["update"] as JObject;
-            if (update != null && update["version"] != null)
+            var update = root.GetValue("update", StringComparison.OrdinalIgnoreCase) as JObject;
+            if (update != null && update.GetValue("version", StringComparison.OrdinalIgnoreCase) != null)
             {
-                UpdateVersion = new Version((string)update["version"]);
-                UpdateFile = update["file"] == null ? null : FilePath((string)update["file"]);
+                UpdateVersion = new Version((string)update.GetValue("version", StringComparison.OrdinalIgnoreCase));
+                UpdateFile = update.GetValue("file", StringComparison.OrdinalIgnoreCase) == null ? null : FilePath((string)update.GetValue("file", StringComparison.OrdinalIgnoreCase));
             }
         }
 
@@ -520,7 +520,7 @@ namespace CmsStandIn
             var path = Path.GetFullPath(Path.Combine(Folder, file));
             if (!File.Exists(path))
             {
-                throw new FileNotFoundException("The scenario names a file that is not in its folder.", path);
+                throw new FileNotFoundException("The scenario names a file that is not in its folder: " + path, path);
             }
             return path;
         }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using Player.Core.Services.EmergencyMessage;
 using Player.Core.Services.EmergencyMessage.Models;
-using Player.Core.Services.TakeOverMessage.Models;
 using TorroRen.Playlist.Interfaces;
 using Xunit;
 using Design = TorroRen.Playlist.Models.Design;
@@ -64,7 +63,7 @@ namespace Tests.Services
             var jobs = Jobs().OrderBy(j => j.StartTime).ThenBy(j => j.Name).ToList();
             Assert.Equal(new[] { EmergencyMessageService.EmergencyMessageOverrideName, EmergencyMessageService.EmergencyMessagePrepareOverrideName, EmergencyMessageService.EmergencyMessageResumeName },
                 jobs.Select(j => j.Name));
-            Assert.Equal(new[] { PlayType.Override, PlayType.Prepare, PlayType.Resume }, jobs.Select(j => new EmergencyMessageJobIdWrapper(j.JobId).PlayType));
+            Assert.Equal(new[] { "Override", "Prepare", "Resume" }, jobs.Select(j => new EmergencyMessageJobIdWrapper(j.JobId).PlayType.ToString()));
             Assert.Equal(new[] { message.OverrideLoopStartUTC, message.OverrideLoopStartUTC, message.OverrideLoopEndUTC }, jobs.Select(j => j.StartTime.UtcDateTime));
 
             Assert.Equal(new[] { "Override True", "Prepare True" }, new[] { Next(), Next() }.OrderBy(x => x));

@@ -25,6 +25,7 @@ namespace Tests.Services
             lock (Gate)
             {
                 if (_started) return;
+                _started = true;
                 foreach (var dir in new[] { "cache", "media", "temp", "etc", "log" })
                 {
                     Directory.CreateDirectory(Path.Combine(Root, dir));
@@ -48,8 +49,6 @@ namespace Tests.Services
                 ServiceManager.RegisterService<Player.Core.Services.EmergencyMessage.EmergencyMessageService>();
                 ServiceManager.RegisterService<TorroRen.Library.LibraryService>();
                 ServiceManager.Run();
-                using (var dalc = ServiceManager.DatabaseService.CreateDalc()) dalc.Execute("alter table CoreDynamicContent add column VertAlign varchar(16) null"); // TEMP-VERTALIGN
-                _started = true;
             }
         }
     }

@@ -195,7 +195,7 @@ namespace TorroRen.Client.PlaybackUtilities
                                 designId,
                                 _zone.ZoneID,
                                 nextExecution.BookingID,
-                            null);
+                                null);
                         }
 
                         return true;

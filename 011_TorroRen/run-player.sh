@@ -1,0 +1,16 @@
+#!/bin/bash
+# Starts the player (bin/TorroRen.Client.exe) as its host would: under a virtual X display (Xvfb, with
+# the xcompmgr compositor so that window opacity is honoured), and again each time it leaves with
+# ExitStatus.Restart (2). Any other exit status ends the script with that status.
+# Usage: 011_TorroRen/run-player.sh [player arguments]
+# Environment: PLAYER_EXE (default TorroRen.Client.exe in bin/), SCREEN_SIZE (default 1280x720),
+# XVFB_ARGS (more Xvfb arguments, e.g. "-fbdir /tmp/fb" to keep the screen in a file for screenshots).
+cd "$(dirname "$0")/../bin" || exit 1
+exe="${PLAYER_EXE:-TorroRen.Client.exe}"
+while :; do
+    xvfb-run -a -s "-screen 0 ${SCREEN_SIZE:-1280x720}x24 ${XVFB_ARGS}" \
+        bash -c 'command -v xcompmgr >/dev/null && { xcompmgr & } ; exec mono "$0" "$@"' "$exe" "$@"
+    status=$?
+    [ "$status" -eq 2 ] || exit "$status"
+    echo "Player asked to restart; starting it again" >&2
+done

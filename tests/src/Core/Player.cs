@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using TorroRen.Management;
+using TorroRen.ServiceStack;
+using Xunit;
+
+namespace Tests.Core
+{
+    /// <summary>
+    /// The player's core as it starts (ServiceManager.DefaultInitialise, Run, RunAfterZoneReady), in an
+    /// AppDomain of its own over a fresh temp root holding an empty cache/cache.db, so the static state of
+    /// ServiceManager, the scheduler and the paths is shared with no other test class. Its
+    /// etc/CustomConfiguration.json points the CMS at a port that refuses at once and the management
+    /// server at a free port (not the 9090 a running player may hold).
+    /// </summary>
+    public sealed class Player : IDisposable
+    {
+        public readonly int ManagementPort;
+        private readonly AppDomain _domain;
+        private readonly Remote _remote;
+        private readonly string _root;
+
+        public Player()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            ManagementPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            _domain = AppDomain.CreateDomain("torroren-core", null, AppDomain.CurrentDomain.SetupInformation);
+            _remote = (Remote)_domain.CreateInstanceAndUnwrap(typeof(Remote).Assembly.FullName, typeof(Remote).FullName);
+            _root = _remote.Start(ManagementPort);
+        }
+
+        /// <summary>
+        /// Runs body in the player's domain. It must capture nothing (its delegate crosses the domain) and
+        /// return a serializable value; an exception comes back as one carrying the original's text.
+        /// </summary>
+        public T Run<T>(Func<T> body) => _remote.Run(body);
+
+        public void Dispose()
+        {
+            _remote.Stop();
+            AppDomain.Unload(_domain);
+            Directory.Delete(_root, true);
+        }
+
+        public class Remote : MarshalByRefObject
+        {
+            public static readonly List<string> Initialised = new List<string>();
+            public static InterruptState? LastInterrupt;
+            public string Start(int managementPort)
+            {
+                var root = Path.Combine(Path.GetTempPath(), "torroren-core-" + Guid.NewGuid().ToString("N"));
+                typeof(TorroRen.Bootstrapper.Paths).GetField("rootDirectory", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, root);
+                Directory.CreateDirectory(Path.Combine(root, "cache"));
+                Directory.CreateDirectory(Path.Combine(root, "etc"));
+                File.WriteAllBytes(Path.Combine(root, "cache", "cache.db"), new byte[0]);
+                File.WriteAllText(Path.Combine(root, "etc", "CustomConfiguration.json"),
+                    "{ \"TorroRen.Network\": { \"NetworkService.DefaultEndpointUrl\": \"http://127.0.0.1:9\" }, " +
+                    "\"TorroRen.Management\": { \"TorroRen.Management.Port\": \"" + managementPort + "\" } }");
+                Elnero.Playback.Client.Shared.Logging.LogManager.LogFileDirectory = Path.Combine(root, "log");
+                Console.SetOut(TextWriter.Null);
+
+                ServiceManager.OnServiceInitialized += a => Initialised.Add(a.Service.GetType().Name);
+                ServiceManager.DefaultInitialise();
+                ServiceManager.Run();
+                ServiceManager.ManagementService.OnInterruptCommand += e => LastInterrupt = e.InterruptState;
+                ServiceManager.RunAfterZoneReady();
+                return root;
+            }
+
+            public T Run<T>(Func<T> body)
+            {
+                try
+                {
+                    return body();
+                }
+                catch (Exception e)
+                {
+                    throw new Exception(e.ToString());
+                }
+            }
+
+            public void Stop()
+            {
+                ServiceManager.Shutdown();
+                Elnero.Playback.Client.Shared.Kernel.Scheduling.Scheduler.Dispose();
+            }
+
+            public override object InitializeLifetimeService() => null;
+        }
+    }
+
+}
