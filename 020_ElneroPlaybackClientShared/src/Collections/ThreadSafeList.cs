@@ -1,5 +1,7 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Threading;
 
 namespace Elnero.Playback.Client.Shared.Collections {
     /// <summary>
@@ -26,7 +28,41 @@ namespace Elnero.Playback.Client.Shared.Collections {
 
         public bool IsReadOnly { get { return false; } }
 
-        public void Add(T item) { lock (mutex) { items.Add(item); } }
+        public void Add(T item) { lock (mutex) { items.Add(item); Monitor.PulseAll(mutex); } }
+
+        public void AddRange(IEnumerable<T> collection) { lock (mutex) { items.AddRange(collection); Monitor.PulseAll(mutex); } }
+
+        /// <summary>
+        /// Removes the first item only when it is this one, so a consumer never drops an item another
+        /// thread put in front of it.
+        /// </summary>
+        public bool RemoveFirstIfSpecific(T item) {
+            lock (mutex) {
+                if (items.Count == 0 || !EqualityComparer<T>.Default.Equals(items[0], item)) {
+                    return false;
+                }
+
+                items.RemoveAt(0);
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// The first item, waiting up to timeoutMs for one to be added; default when none comes.
+        /// </summary>
+        public T Peek(int timeoutMs) {
+            lock (mutex) {
+                var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+                while (items.Count == 0) {
+                    var left = deadline - DateTime.UtcNow;
+                    if (left <= TimeSpan.Zero || !Monitor.Wait(mutex, left)) {
+                        return default(T);
+                    }
+                }
+
+                return items[0];
+            }
+        }
 
         public void Clear() { lock (mutex) { items.Clear(); } }
 
@@ -36,7 +72,7 @@ namespace Elnero.Playback.Client.Shared.Collections {
 
         public int IndexOf(T item) { lock (mutex) { return items.IndexOf(item); } }
 
-        public void Insert(int index, T item) { lock (mutex) { items.Insert(index, item); } }
+        public void Insert(int index, T item) { lock (mutex) { items.Insert(index, item); Monitor.PulseAll(mutex); } }
 
         public bool Remove(T item) { lock (mutex) { return items.Remove(item); } }
 

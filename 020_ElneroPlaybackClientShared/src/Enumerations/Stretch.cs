@@ -5,7 +5,7 @@ namespace Elnero.Playback.Client.Shared.Enumerations {
         Uniform,
         UniformToFill,
         Center,
-        Centre = Center,
+        Centre,
         DownscaleOnly,
         FillAndCrop,
         ForceNone,

@@ -17,7 +17,7 @@ namespace ScreenStandIn
         private readonly Dictionary<string, string> _replies;
         private readonly List<string> _received = new List<string>();
         private readonly Process _socat;
-        private readonly FileStream _line;
+        private readonly FileStream _input, _output;
         private volatile bool _stopped;
 
         /// <summary>Called with each command received and the reply written (null when none).</summary>
@@ -30,10 +30,13 @@ namespace ScreenStandIn
             _replies = replies.ToDictionary(r => r.Key.ToUpperInvariant(), r => r.Value.ToUpperInvariant());
             var device = port + ".screen";
             _socat = Process.Start(new ProcessStartInfo("socat",
-                string.Format("pty,raw,echo=0,link={0} pty,raw,echo=0,link={1}", port, device)) { UseShellExecute = false });
+                string.Format("pty,rawer,link={0} pty,rawer,link={1}", port, device)) { UseShellExecute = false });
             for (var i = 0; i < 100 && !(File.Exists(port) && File.Exists(device)); i++)
                 Thread.Sleep(50);
-            _line = new FileStream(device, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            // One stream each way: Mono's FileStream shares one buffer between reads and writes, and on a terminal it
+            // would write the bytes it has read back out.
+            _input = new FileStream(device, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+            _output = new FileStream(device, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
             new Thread(Listen) { IsBackground = true, Name = "Screen stand-in" }.Start();
         }
 
@@ -64,7 +67,7 @@ namespace ScreenStandIn
             {
                 while (!_stopped)
                 {
-                    var read = _line.Read(buffer, 0, buffer.Length);
+                    var read = _input.Read(buffer, 0, buffer.Length);
                     if (read <= 0)
                         break;
                     pending += BitConverter.ToString(buffer, 0, read).Replace("-", "");
@@ -83,8 +86,8 @@ namespace ScreenStandIn
                         if (reply != null)
                         {
                             var bytes = Enumerable.Range(0, reply.Length / 2).Select(i => Convert.ToByte(reply.Substring(i * 2, 2), 16)).ToArray();
-                            _line.Write(bytes, 0, bytes.Length);
-                            _line.Flush();
+                            _output.Write(bytes, 0, bytes.Length);
+                            _output.Flush();
                         }
                         CommandReceived?.Invoke(command, reply);
                     }
@@ -107,7 +110,8 @@ namespace ScreenStandIn
             catch (InvalidOperationException)
             {
             }
-            _line.Dispose();
+            _input.Dispose();
+            _output.Dispose();
         }
     }
 }

@@ -9,13 +9,23 @@ namespace Tests.AddIns
     [Collection("AddIns")]
     public class AddInLoadingTests
     {
+        private readonly Tests.Core.Player _player;
+
+        public AddInLoadingTests(Tests.Core.Player player)
+        {
+            _player = player;
+        }
+
         [Fact]
         public void ServiceManagerFindsAndInitialisesTheAddInServices()
         {
             // ServiceManager registers an extension service only once its Initialise has succeeded.
-            Assert.NotNull(ServiceManager.Get<ScreenCommandsService>());
-            Assert.NotNull(ServiceManager.Get<DownloadHoursService>());
-            Assert.NotNull(ServiceManager.Get<PerformanceService>());
+            Assert.Equal(new[] { true, true, true }, _player.Run(() => new[]
+            {
+                ServiceManager.Get<ScreenCommandsService>() != null,
+                ServiceManager.Get<DownloadHoursService>() != null,
+                ServiceManager.Get<PerformanceService>() != null
+            }));
         }
     }
 }

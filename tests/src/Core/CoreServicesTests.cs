@@ -13,6 +13,7 @@ using Elnero.Playback.Client.Shared.Extensions;
 using TorroRen.Common;
 using TorroRen.Configuration;
 using TorroRen.Database;
+using TorroRen.Management;
 using TorroRen.Network;
 using TorroRen.ServiceStack;
 using TorroRen.Tasks;
@@ -59,7 +60,7 @@ namespace Tests.Core
         {
             using (var dispatcher = new RequestDispatcher(new Cms(responses)))
             {
-                foreach (var response in responses)
+                for (var i = 0; i < responses.Length; i++)
                     dispatcher.Add(new PlayerRequest());
                 return (bool)typeof(NetworkService).GetMethod("DispatchResponses", BindingFlags.NonPublic | BindingFlags.Static)
                     .Invoke(null, new object[] { dispatcher, type });
@@ -82,7 +83,7 @@ namespace Tests.Core
                 return dalc.Query<int>("select count(*) from CoreEventLog where SourceID = @ID", dalc.CreateInParameter("@ID", DbType.Guid, source).AsEnumerable());
         }
 
-        private static IRequestResponseService EventLogService => Service<TorroRen.EventLog.EventLogService>();
+        private static IRequestResponseService EventLogs => Service<TorroRen.EventLog.EventLogService>();
 
         private static TaskLog RunTask(string parameters)
         {
@@ -183,11 +184,11 @@ namespace Tests.Core
         {
             var (sent, named, left) = _player.Run(() =>
             {
-                EventLogService.OnResponse(new EventLogResponse { Logged = long.MaxValue }); // earlier entries, so the upload budget takes this one
+                EventLogs.OnResponse(new EventLogResponse { Logged = long.MaxValue }); // earlier entries, so the upload budget takes this one
                 var source = WriteEvent();
-                var request = (EventLogRequest)EventLogService.GetRequest();
+                var request = (EventLogRequest)EventLogs.GetRequest();
                 var entry = request.EventLogs.Single(e => e.SourceID == source);
-                EventLogService.OnResponse(new EventLogResponse { Logged = entry.LoggedUtc });
+                EventLogs.OnResponse(new EventLogResponse { Logged = entry.LoggedUtc });
                 return (entry.Data, request.EventSources.Any(s => s.SourceID == source && s.Name == "test"), Events(source));
             });
 
@@ -200,7 +201,7 @@ namespace Tests.Core
             Assert.Equal(1, _player.Run(() =>
             {
                 var source = WriteEvent();
-                EventLogService.OnResponse(new EventLogResponse { Logged = long.MaxValue, Exception = new ExceptionInfo() });
+                EventLogs.OnResponse(new EventLogResponse { Logged = long.MaxValue, Exception = new ExceptionInfo() });
                 return Events(source);
             }));
         }
@@ -291,11 +292,11 @@ namespace Tests.Core
 
         [Theory]
         [InlineData("info\n", "^{\"Status\":\"success\",\"Details\":\"HardwareKey : .*, MAC: .*, LastCheckInUtc: .*\"}$", null)]
-        [InlineData("interrupt;", "^{\"Status\":\"success\",\"Details\":\"Executing OnZoneCommand\"}$", "Regular")]
-        [InlineData("interrupt;video", "^{\"Status\":\"success\",\"Details\":\"Executing OnZoneCommand\"}$", "Override")]
+        [InlineData("interrupt;", "^{\"Status\":\"success\",\"Details\":\"Executing OnZoneCommand\"}$", InterruptState.None)]
+        [InlineData("interrupt;video", "^{\"Status\":\"success\",\"Details\":\"Executing OnZoneCommand\"}$", InterruptState.Video)]
         [InlineData("interrupt;nonsense", "^$", null)]
         [InlineData("nonsense", "^{\"Status\":\"success\",\"Details\":null}$", null)]
-        public void ManagementCommandAnswersOnItsPort(string command, string reply, string interrupt)
+        public void ManagementCommandAnswersOnItsPort(string command, string reply, InterruptState? interrupt)
         {
             _player.Run(() => Player.Remote.LastInterrupt = null);
             using (var client = new TcpClient("127.0.0.1", _player.ManagementPort))
@@ -306,7 +307,7 @@ namespace Tests.Core
                 Assert.Matches(reply, new StreamReader(stream, Encoding.ASCII).ReadToEnd());
             }
 
-            Assert.Equal(interrupt, _player.Run(() => Player.Remote.LastInterrupt?.ToString()));
+            Assert.Equal(interrupt, _player.Run(() => Player.Remote.LastInterrupt));
         }
     }
 

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using TorroRen.Management;
 using TorroRen.ServiceStack;
-using Xunit;
 
 namespace Tests.Core
 {
@@ -53,6 +52,7 @@ namespace Tests.Core
         {
             public static readonly List<string> Initialised = new List<string>();
             public static InterruptState? LastInterrupt;
+
             public string Start(int managementPort)
             {
                 var root = Path.Combine(Path.GetTempPath(), "torroren-core-" + Guid.NewGuid().ToString("N"));
@@ -95,5 +95,4 @@ namespace Tests.Core
             public override object InitializeLifetimeService() => null;
         }
     }
-
 }

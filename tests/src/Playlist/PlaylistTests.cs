@@ -5,7 +5,6 @@ using System.Linq;
 using Elnero.Playback.Client.Shared.Enumerations;
 using Elnero.Playback.LoopGenerator.Enumerations;
 using Tests.Services;
-using TorroRen.Common;
 using TorroRen.Playlist;
 using TorroRen.Playlist.Interfaces;
 using TorroRen.ServiceStack;
@@ -30,16 +29,17 @@ namespace Tests.Playlist
 
         /// <summary>
         /// A playlist for one zone whose loop runs from an hour ago to an hour from now: one spot per
-        /// (saturation, designs) pair, each spot 5 s, each bundle of designs on disk.
+        /// (saturation, designs) pair, each spot 5 s, each bundle of designs on disk; and 5 s left
+        /// for each filler, a design of its own content category.
         /// </summary>
-        private static PlaylistResponse Playlist(Guid zone, params (float saturation, int designs)[] spots)
+        private static Msg.PlaylistResponse Playlist(Guid zone, int fillers, params (float saturation, int designs)[] spots)
         {
             var loop = new Msg.ZoneLoop
             {
-                ZoneLoopID = Guid.NewGuid(), ZoneID = zone, LengthS = 5 * spots.Length,
+                ZoneLoopID = Guid.NewGuid(), ZoneID = zone, LengthS = 5 * (spots.Length + fillers),
                 Start = new DateTimeOffset(Now.AddHours(-1)).ToUnixTimeSeconds(), End = new DateTimeOffset(Now.AddHours(1)).ToUnixTimeSeconds()
             };
-            var response = new PlaylistResponse
+            var response = new Msg.PlaylistResponse
             {
                 ZoneLoops = new List<Msg.ZoneLoop> { loop }, ZoneLoopSpots = new List<Msg.ZoneLoopSpot>(), Designs = new List<Msg.Design>(),
                 DesignEvents = new List<Msg.DesignEvent>(), DesignContentCategories = new List<Msg.DesignContentCategory>(), ChannelSubLoops = new List<Msg.ChannelSubLoop>()
@@ -55,20 +55,25 @@ namespace Tests.Playlist
                 for (var d = 0; d < spots[i].designs; d++)
                     response.Designs.Add(new Msg.Design
                     {
-                        DesignID = Guid.NewGuid(), BundleID = bundle, BundleOrder = d, URN = PlayerServices.OnDisk[d], Checksum = "md5", DurationMs = 5000,
-                        ContentTypeID = ContentType.Advertising, Stretch = (int)Stretch.Uniform
+                        DesignID = Guid.NewGuid(), BundleID = bundle, BundleOrder = d, URN = PlayerServices.OnDisk[d], Checksum = "md5", DurationMs = 5000, ContentTypeID = ContentType.Advertising
                     });
+            }
+            for (var f = 0; f < fillers; f++)
+            {
+                var filler = new Msg.Design { DesignID = Guid.NewGuid(), BundleID = Guid.NewGuid(), URN = PlayerServices.OnDisk[f], Checksum = "md5", DurationMs = 5000, ContentTypeID = ContentType.Filler };
+                response.Designs.Add(filler);
+                response.DesignContentCategories.Add(new Msg.DesignContentCategory { DesignContentCategoryID = Guid.NewGuid(), DesignID = filler.DesignID, ContentCategoryID = Guid.NewGuid() });
             }
             return response;
         }
 
-        private static void Save(PlaylistResponse response) => ((IRequestResponseService)Service).OnResponse(response);
+        private static void Save(Msg.PlaylistResponse response) => ((IRequestResponseService)Service).OnResponse(response);
 
         [Fact]
         public void SavedPlaylistLoadsBack()
         {
             var zone = Guid.NewGuid();
-            var response = Playlist(zone, (2f, 2));
+            var response = Playlist(zone, 0, (2f, 2));
             var spot = response.ZoneLoopSpots[0];
             spot.SeparationCategoryIDs = Guid.NewGuid() + "," + Guid.NewGuid();
             spot.FollowedByBookingID = Guid.NewGuid();
@@ -95,22 +100,22 @@ namespace Tests.Playlist
             Assert.Equal(response.DesignContentCategories[0].ContentCategoryID, designs[0].DesignContentCategories.Single().ContentCategoryID);
 
             // The next playlist replaces this one.
-            Save(Playlist(Guid.NewGuid()));
+            Save(Playlist(Guid.NewGuid(), 0));
             Assert.Null(Service.GetSpot(5, spot.BundleID, Size.Empty));
             Assert.Null(Service.GetActiveZoneLoop(zone, Now));
         }
 
-        private static List<Guid?> Generate(Guid zone, bool clockSync)
-            => Service.GenerateLoop(Now, zone, new Size(1920, 1080), false, false, 3, clockSync).Spots.Select(s => s.BookingID).ToList();
+        private static List<Guid?> Generate(Guid zone)
+            => Service.GenerateLoop(Now, zone, new Size(1920, 1080), false, false, null, false).Spots.Select(s => s.BookingID).ToList();
 
         [Fact]
         public void GeneratedLoopsHonourSaturation()
         {
             var zone = Guid.NewGuid();
-            var response = Playlist(zone, (2f, 1), (1f, 1), (0.5f, 1));
+            var response = Playlist(zone, 0, (2f, 1), (1f, 1), (0.5f, 1));
             Save(response);
 
-            var played = Generate(zone, false).Concat(Generate(zone, false)).ToList();
+            var played = Generate(zone).Concat(Generate(zone)).ToList();
             Assert.Equal(new[] { 4, 2, 1 }, response.ZoneLoopSpots.Select(s => played.Count(b => b == s.BookingID)));
         }
 
@@ -118,7 +123,7 @@ namespace Tests.Playlist
         public void ClockSyncedLoopIsTheSameTwice()
         {
             var zone = Guid.NewGuid();
-            Save(Playlist(zone, (1f, 3), (0.5f, 2), (0.5f, 1), (1f, 1)));
+            Save(Playlist(zone, 4, (1f, 3), (0.5f, 2), (0.5f, 1), (1f, 1)));
 
             List<Guid> Designs() => Service.GenerateLoop(Now, zone, Size.Empty, false, false, 3, true).Spots.Select(s => s.Bundle.Single().DesignID).ToList();
             var first = Designs();

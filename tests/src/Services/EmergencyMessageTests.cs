@@ -57,7 +57,7 @@ namespace Tests.Services
         [Fact]
         public void MessageOverridesTheZoneAndResumesAtItsEnd()
         {
-            var message = Message(DateTime.UtcNow.AddSeconds(1), DateTime.UtcNow.AddSeconds(2));
+            var message = Message(DateTime.UtcNow.AddSeconds(1), DateTime.UtcNow.AddSeconds(3));
             _service.SynchronizeSchedulerJobs(new List<EmergencyMessage> { message });
 
             var jobs = Jobs().OrderBy(j => j.StartTime).ThenBy(j => j.Name).ToList();

@@ -34,6 +34,9 @@ namespace Tests.Services
                 }
                 foreach (var file in OnDisk)
                     File.WriteAllText(Path.Combine(Root, "media", file), file);
+                EventHandler removeRoot = (s, e) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
+                AppDomain.CurrentDomain.DomainUnload += removeRoot;
+                AppDomain.CurrentDomain.ProcessExit += removeRoot;
                 File.WriteAllText(Path.Combine(Root, "etc", "CustomConfiguration.json"),
                     "{ \"TorroRen.Network\": { \"NetworkService.DefaultEndpointUrl\": \"http://127.0.0.1:9\" } }");
 

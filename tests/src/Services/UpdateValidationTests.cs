@@ -15,15 +15,14 @@ namespace Tests.Services
         [Fact]
         public void PackageWithoutATrustedKeyIsRefused()
         {
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var bin = Path.GetDirectoryName(new Uri(typeof(PlaylistService).Assembly.CodeBase).LocalPath);
             var package = Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(package);
-            foreach (var file in new[] { "TorroRen.dll", "Newtonsoft.Json.dll", "xunit.assert.dll" })
-                File.Copy(Path.Combine(bin, file), Path.Combine(package, file));
-
             var domain = AppDomain.CreateDomain("KeyValidator", null, new AppDomainSetup { ApplicationBase = bin });
             try
             {
+                Directory.CreateDirectory(package);
+                foreach (var file in new[] { "TorroRen.dll", "Newtonsoft.Json.dll", "xunit.assert.dll" })
+                    File.Copy(Path.Combine(bin, file), Path.Combine(package, file));
                 var keyValidator = domain.CreateInstanceAndUnwrap(typeof(PlaylistService).Assembly.GetName().Name, "Player.Core.Services.Deployment.KeyValidator");
                 var type = keyValidator.GetType();
                 type.GetMethod("GenerateKeyList").Invoke(keyValidator, new object[] { Path.Combine(package, "TorroRen.dll"), typeof(Assert).Assembly.GetName().GetPublicKey() });

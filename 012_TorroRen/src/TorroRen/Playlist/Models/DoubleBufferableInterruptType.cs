@@ -8,5 +8,9 @@ namespace TorroRen.Playlist.Models
 	{
 		OverrideTakeOver = 10,
 		OverrideEmergency = 30,
+
+		// The same values as ExecutionPriority.Temporary and Repeating, which the GUI casts to this type.
+		ProgrammaticTrigger = 1,
+		LightbulbAudience = 2,
 	}
 }

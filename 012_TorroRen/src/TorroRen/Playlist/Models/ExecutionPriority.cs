@@ -18,6 +18,15 @@ namespace TorroRen.Playlist.Models
 		/// <summary>
         /// New Interrupt Types supported by Takeover scheduled interrupt and player "Push" (to add to normal takeover)
         /// </summary>
-        InterruptBundle = 40
+        InterruptBundle = 40,
+
+        // The GUI's interrupt kinds.
+        Temporary = 1,
+        Repeating = 2,
+        Interrupt = InterruptBundle,
+        PollItOn = 42,
+        EventAlert = 43,
+        TCPInterrupt = 50,
+        Custom = 60
 	}
 }

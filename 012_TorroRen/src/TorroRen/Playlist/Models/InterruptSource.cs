@@ -11,6 +11,8 @@ namespace TorroRen.Playlist.Models
     {
         Emergency,
         TakeOver,
-        Interrupt
+        Interrupt,
+        Dynamic,
+        Sequential
     }
 }

@@ -193,7 +193,7 @@ namespace Player.Core.Services.EmergencyMessage
             var nowUTC = DateTime.UtcNow;
             // Keeps only override messages that have not ended. The server sends end times as
             // time_t values, which are converted before comparing with now.
-            var updatedOverrideMessages = typedResponse.EmergencyMessages.Where(x => x.OverrideLoop && DateTimeUtil.FromTimeT(x.OverrideLoopEndUTC).ToUniversalTime() > nowUTC).ToList();
+            var updatedOverrideMessages = typedResponse.EmergencyMessages.Where(x => x.OverrideLoop && TorroRen.TimeTExtensions.ToDateTime(x.OverrideLoopEndUTC) > nowUTC).ToList();
             var designs = typedResponse.Designs;
             var scheduledMessages = updatedOverrideMessages.Select(Models.Converter.Emergency).ToList();
             foreach (var overridingEM in scheduledMessages)

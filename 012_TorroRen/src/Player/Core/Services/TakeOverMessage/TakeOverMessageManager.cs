@@ -160,8 +160,8 @@ namespace Player.Core.Services.TakeOverMessage
                               TakeOverMessageID = em.TakeOverID,
                               ZoneID = em.ZoneID,
                               IsOverrideLoop = em.IsOverrideLoop,
-                              StartUTC = DateTimeUtil.FromTimeT(em.StartUTC).ToUniversalTime(),
-                              EndUTC = DateTimeUtil.FromTimeT(em.EndUTC).ToUniversalTime(),
+                              StartUTC = TorroRen.TimeTExtensions.ToDateTime(em.StartUTC),
+                              EndUTC = TorroRen.TimeTExtensions.ToDateTime(em.EndUTC),
                               BundleID = em.BundleID,
                               SpotLength = em.SpotLength,
                               Designs = PlaylistManager.LoadDesignsByBundle(dalc, em.BundleID, zoneSize).ToList()
@@ -178,8 +178,8 @@ namespace Player.Core.Services.TakeOverMessage
                               TakeOverMessageID = em.TakeOverID,
                               ZoneID = em.ZoneID,
                               IsOverrideLoop = em.IsOverrideLoop,
-                              StartUTC = DateTimeUtil.FromTimeT(em.StartUTC).ToUniversalTime(),
-                              EndUTC = DateTimeUtil.FromTimeT(em.EndUTC).ToUniversalTime(),
+                              StartUTC = TorroRen.TimeTExtensions.ToDateTime(em.StartUTC),
+                              EndUTC = TorroRen.TimeTExtensions.ToDateTime(em.EndUTC),
                               BundleID = em.BundleID,
                               SpotLength = em.SpotLength,
                               Designs = PlaylistManager.LoadDesignsByBundle(dalc, em.BundleID, zoneSize).ToList()
@@ -195,8 +195,8 @@ namespace Player.Core.Services.TakeOverMessage
                             {
                                 TakeOverEventMessageID = eventTakeover.TakeOverID,
                                 ZoneID = eventTakeover.ZoneID,
-                                StartUTC = DateTimeUtil.FromTimeT(eventTakeover.StartUTC).ToUniversalTime(),
-                                EndUTC = DateTimeUtil.FromTimeT(eventTakeover.EndUTC).ToUniversalTime(),
+                                StartUTC = TorroRen.TimeTExtensions.ToDateTime(eventTakeover.StartUTC),
+                                EndUTC = TorroRen.TimeTExtensions.ToDateTime(eventTakeover.EndUTC),
                                 BundleID = eventTakeover.BundleID,
                                 SpotLength = eventTakeover.SpotLength,
                                 TriggerCode = eventTakeover.TriggerCode,

@@ -267,8 +267,8 @@ namespace Player.Core.Services.TakeOverMessage
                 // Get all Overriding TakeOvers
                 // Get all designs
                 var takeOverMessagesList = typedResponse.TakeOverMessages
-                    .Where(x => x.IsOverrideLoop && DateTimeUtil.FromTimeT(x.EndUTC).ToUniversalTime() > currentTime &&
-                                DateTimeUtil.FromTimeT(x.StartUTC).ToUniversalTime() < currentTime.AddDays(MaxDaysAheadForSchedule)).ToList();
+                    .Where(x => x.IsOverrideLoop && TorroRen.TimeTExtensions.ToDateTime(x.EndUTC) > currentTime &&
+                                TorroRen.TimeTExtensions.ToDateTime(x.StartUTC) < currentTime.AddDays(MaxDaysAheadForSchedule)).ToList();
                 var designs = typedResponse.Designs;
                 var overridingTakeOversWithFilteredDesigns = takeOverMessagesList.Select(Models.Converter.TakeOverMessage).ToList();
                 foreach (var takeOverMessage in overridingTakeOversWithFilteredDesigns)

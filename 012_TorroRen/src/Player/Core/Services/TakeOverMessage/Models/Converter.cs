@@ -13,8 +13,8 @@ namespace Player.Core.Services.TakeOverMessage.Models
                 ZoneID = message.ZoneID,
                 BundleID = message.BundleID,
                 IsOverrideLoop = message.IsOverrideLoop,
-                StartUTC = DateTimeUtil.FromTimeT(message.StartUTC).ToUniversalTime(),
-                EndUTC = DateTimeUtil.FromTimeT(message.EndUTC).ToUniversalTime(),
+                StartUTC = TorroRen.TimeTExtensions.ToDateTime(message.StartUTC),
+                EndUTC = TorroRen.TimeTExtensions.ToDateTime(message.EndUTC),
                 SpotLength = message.SpotLength,
             };
     }
