@@ -14,8 +14,8 @@ namespace Elnero.Splash.Player.ScreenCommands
 {   
     /// <summary>
     /// Wraps one SerialPort. The port is opened on the first send and closed whenever the serial
-    /// settings or timeouts change. Responses arrive on the SerialPort event thread, so any state
-    /// shared with that thread is guarded by responseLock.
+    /// settings or timeouts change. Responses arrive on the SerialPort event thread (under Mono, on the
+    /// reading thread of PollPort), so any state shared with that thread is guarded by responseLock.
     /// </summary>
     public class DotNetRS232Port : IRS232Port
     {

@@ -18,6 +18,20 @@ namespace Hardcodet.Scheduling
         public DateTimeOffset? EndTime { get; set; }
         public TimeSpan? Interval { get; set; }
         public JobSchedule Run => new JobSchedule(this);
+
+        internal Scheduler Scheduler { get; set; }
+        internal bool Paused { get; private set; }
+
+        /// <summary>Removes the job from its scheduler.</summary>
+        public void Cancel()
+        {
+            if (Scheduler == null || !Scheduler.CancelJob(JobId)) State = JobState.Cancelled;
+        }
+
+        /// <summary>The job's runs are skipped until Resume; a repeating job keeps its schedule.</summary>
+        public void Pause() { Paused = true; }
+
+        public void Resume() { Paused = false; }
     }
 
     /// <summary>Fluent schedule: Run.From(t).Once(), Run.Every.Minutes(n).From(t), ….Until(t).</summary>
@@ -78,6 +92,7 @@ namespace Hardcodet.Scheduling
             {
                 if (disposed) throw new ObjectDisposedException(nameof(Scheduler));
                 job.State = JobState.Active;
+                job.Scheduler = this;
                 jobs.Add(new JobContext(job, callback));
                 Monitor.PulseAll(jobs);
             }
@@ -118,7 +133,7 @@ namespace Hardcodet.Scheduling
                     }
                     Reschedule(due);
                 }
-                ThreadPool.QueueUserWorkItem(_ => Execute(due));
+                if (!due.ManagedJob.Paused) ThreadPool.QueueUserWorkItem(_ => Execute(due));
             }
         }
 

@@ -1,10 +1,12 @@
 // Stand-in for a screen controlled over RS232 (see Screen.cs): the command-line entry.
 // Usage: mono ScreenStandIn.exe <port path, e.g. /tmp/ttyScreen> [COMMAND=REPLY ...]   (hex, e.g. AA0101=AA0100)
 // Point the screen's serial port at <port path> in the CMS configuration; every command and reply is written to the
-// console. Runs until Ctrl-C.
+// console. Runs until Ctrl-C or SIGTERM. With Debian's Mono 6.8 the player opens the pty only with mono-pty.config as its
+// ~/.mono/config (see that file).
 using System;
 using System.Linq;
-using System.Threading;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace ScreenStandIn
 {
@@ -21,9 +23,9 @@ namespace ScreenStandIn
             var screen = new Screen(args[0], replies);
             screen.CommandReceived += (command, reply) =>
                 Console.WriteLine("{0:HH:mm:ss} received {1}, answered {2}", DateTime.Now, command, reply ?? "nothing");
-            Console.CancelKeyPress += (sender, e) => screen.Dispose();
             Console.WriteLine("Screen stand-in: serial port {0}, {1} known command(s)", args[0], replies.Count);
-            Thread.Sleep(Timeout.Infinite);
+            UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
+            screen.Dispose();
             return 0;
         }
     }

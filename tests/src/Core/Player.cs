@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using TorroRen.Management;
 using TorroRen.ServiceStack;
 
@@ -11,13 +12,18 @@ namespace Tests.Core
 {
     /// <summary>
     /// The player's core as it starts (ServiceManager.DefaultInitialise, Run, RunAfterZoneReady), in an
-    /// AppDomain of its own over a fresh temp root holding an empty cache/cache.db, so the static state of
-    /// ServiceManager, the scheduler and the paths is shared with no other test class. Its
+    /// AppDomain of its own over a fresh temp root holding an empty cache/cache.db and the media files OnDisk,
+    /// so the static state of ServiceManager, the scheduler, the paths and the database connection settings
+    /// (DbProviderFactory keeps them in static fields each new SqliteDalc overwrites) is shared with no other
+    /// test class. Its
     /// etc/CustomConfiguration.json points the CMS at a port that refuses at once and the management
     /// server at a free port (not the 9090 a running player may hold).
     /// </summary>
     public sealed class Player : IDisposable
     {
+        /// <summary>Files in the media folder, so the library has them on disk.</summary>
+        public static readonly string[] OnDisk = { "1.png", "2.png", "3.png", "4.png", "5.png", "6.png" };
+
         public readonly int ManagementPort;
         private readonly AppDomain _domain;
         private readonly Remote _remote;
@@ -41,6 +47,17 @@ namespace Tests.Core
         /// </summary>
         public T Run<T>(Func<T> body) => _remote.Run(body);
 
+        /// <summary>
+        /// For a test class made with a Player (by xunit) or with null (in the player's domain): runs the calling
+        /// test there, on a new instance of test's class, and returns true; returns false when player is null.
+        /// </summary>
+        public static bool RunThere(Player player, object test, [CallerMemberName] string method = null)
+        {
+            if (player == null) return false;
+            player._remote.Invoke(test.GetType(), method);
+            return true;
+        }
+
         public void Dispose()
         {
             _remote.Stop();
@@ -59,6 +76,9 @@ namespace Tests.Core
                 typeof(TorroRen.Bootstrapper.Paths).GetField("rootDirectory", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, root);
                 Directory.CreateDirectory(Path.Combine(root, "cache"));
                 Directory.CreateDirectory(Path.Combine(root, "etc"));
+                Directory.CreateDirectory(Path.Combine(root, "local"));
+                foreach (var file in OnDisk)
+                    File.WriteAllText(Path.Combine(root, "local", file), file);
                 File.WriteAllBytes(Path.Combine(root, "cache", "cache.db"), new byte[0]);
                 File.WriteAllText(Path.Combine(root, "etc", "CustomConfiguration.json"),
                     "{ \"TorroRen.Network\": { \"NetworkService.DefaultEndpointUrl\": \"http://127.0.0.1:9\" }, " +
@@ -83,6 +103,19 @@ namespace Tests.Core
                 catch (Exception e)
                 {
                     throw new Exception(e.ToString());
+                }
+            }
+
+            public void Invoke(Type type, string method)
+            {
+                var test = Activator.CreateInstance(type, (object)null);
+                try
+                {
+                    Run(() => type.GetMethod(method).Invoke(test, null));
+                }
+                finally
+                {
+                    (test as IDisposable)?.Dispose();
                 }
             }
 

@@ -30,6 +30,7 @@ namespace Tests.EndToEnd
         private readonly string _work = Path.Combine(Path.GetTempPath(), "torroren-e2e-" + Guid.NewGuid().ToString("N"));
         private readonly StringBuilder _cmsLog = new StringBuilder();
         private readonly int _httpPort = FreePort(), _tcpPort = FreePort(), _managementPort = FreePort();
+        private string _root;
         private Process _cms;
         private AppDomain _domain;
         private Player _player;
@@ -51,12 +52,13 @@ namespace Tests.EndToEnd
 
             _domain = AppDomain.CreateDomain("torroren-e2e", null, AppDomain.CurrentDomain.SetupInformation);
             _player = (Player)_domain.CreateInstanceAndUnwrap(typeof(Player).Assembly.FullName, typeof(Player).FullName);
-            var root = _player.Start(Path.Combine(_work, "player"), $"{{ \"TorroRen.Network\": {{ \"NetworkService.DefaultEndpointUrl\": \"http://127.0.0.1:{_httpPort}\" }}, " +
+            _root = _player.Start(Path.Combine(_work, "player"), $"{{ \"TorroRen.Network\": {{ \"NetworkService.DefaultEndpointUrl\": \"http://127.0.0.1:{_httpPort}\", " +
+                "\"NetworkService.CheckInIntervalSeconds\": \"3600\" }, " +
                 $"\"Elnero.Splash.Player.AzureStorage\": {{ \"DownloadService.StorageUrl\": \"http://127.0.0.1:{_httpPort}/media\" }}, " +
                 $"\"TorroRen.Management\": {{ \"TorroRen.Management.Port\": \"{_managementPort}\" }} }}");
 
             // The first check-in (over HTTP) saves the layout and the playlist, then the design is downloaded.
-            var media = Path.Combine(root, "local", "image.png");
+            var media = Path.Combine(_root, "local", "image.png");
             Until(() => _player.Ids("select DesignID from CoreDesigns").Contains(Design) && File.Exists(media), "the design on disk");
             Assert.Equal(new[] { Face }, _player.Ids("select FaceID from CoreFaceLayout"));
             Assert.Equal(new[] { Zone }, _player.Ids("select ZoneID from CoreZoneLayout"));
@@ -67,14 +69,16 @@ namespace Tests.EndToEnd
             // A design finished playing: its play log goes up with the next check-in, over HTTP and then over TCP (with the
             // HTTP endpoint refusing, so the upload can only have come through the Cloud Extender framing).
             PlayAndCheckIn(DateTime.Now.AddMinutes(-2));
-            _player.Configure($"{{ \"NetworkService.OverrideEndpointIP\": \"127.0.0.1\", \"NetworkService.OverrideEndpointPort\": \"{_tcpPort}\", " +
-                "\"NetworkService.DefaultEndpointUrl\": \"http://127.0.0.1:9\" }");
+            _player.Configure("NetworkService.OverrideEndpointIP", "127.0.0.1");
+            _player.Configure("NetworkService.OverrideEndpointPort", _tcpPort.ToString());
+            _player.Configure("NetworkService.DefaultEndpointUrl", "http://127.0.0.1:9");
             PlayAndCheckIn(DateTime.Now.AddMinutes(-1));
         }
 
         private void PlayAndCheckIn(DateTime played)
         {
             _player.SavePlayLog(Design, Zone, played);
+            _player.AwaitCheckIn();
             using (var client = new TcpClient("127.0.0.1", _managementPort))
             {
                 var command = Encoding.ASCII.GetBytes("checkin;network");
@@ -104,8 +108,9 @@ namespace Tests.EndToEnd
             {
                 if (DateTime.Now > end || _cms.HasExited)
                 {
+                    var log = _root == null ? "" : string.Join("\n", File.ReadLines(Path.Combine(_root, "log", "player.log")).Where(l => !l.Contains(" DEBUG ")));
                     lock (_cmsLog)
-                        throw new TimeoutException($"no {what}; the stand-in logged:\n{_cmsLog}");
+                        throw new TimeoutException($"no {what}; the stand-in logged:\n{_cmsLog}\nthe player logged:\n{log}");
                 }
             }
         }
@@ -139,7 +144,7 @@ namespace Tests.EndToEnd
         {
             try
             {
-                _player?.Stop();
+                if (_player != null) _player.Stop(); // not ?. : its 'call' would run Stop here, not through the proxy
                 if (_domain != null) AppDomain.Unload(_domain);
             }
             finally
@@ -153,7 +158,8 @@ namespace Tests.EndToEnd
 
         /// <summary>
         /// The player in an AppDomain of its own (ServiceManager, the scheduler and the paths are static), started as
-        /// PlayerClient starts it, headless, over a temp root whose etc/CustomConfiguration.json points it at the stand-in.
+        /// PlayerClient starts its services (without the window, whose add-in root the client's start checks for), over a
+        /// temp root whose etc/CustomConfiguration.json points it at the stand-in.
         /// </summary>
         public class Player : MarshalByRefObject
         {
@@ -162,11 +168,12 @@ namespace Tests.EndToEnd
                 typeof(TorroRen.Bootstrapper.Paths).GetField("rootDirectory", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, root);
                 Directory.CreateDirectory(Path.Combine(root, "etc"));
                 File.WriteAllText(Path.Combine(root, "etc", "CustomConfiguration.json"), customConfiguration);
+                Console.SetOut(TextWriter.Null); // the player logs to <root>/log/player.log too
                 var client = new Headless();
                 Application.Initialise(null);
                 Application.PushClient(client);
                 Application.Run();
-                client.Start();
+                ServiceManager.RunAfterZoneReady(); // what the window does once its zones run: starts the management server
                 return root;
             }
 
@@ -176,17 +183,23 @@ namespace Tests.EndToEnd
                     return dalc.Query(sql, r => r.GetGuid(0)).ToArray();
             }
 
-            public void Configure(string networkSection)
-            {
-                foreach (var pair in Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string, string>>(networkSection))
-                    ServiceManager.ConfigurationService.SetValue("TorroRen.Network", pair.Key, pair.Value);
-            }
+            public void Configure(string key, string value) => ServiceManager.ConfigurationService.SetValue("TorroRen.Network", key, value);
 
             // As ZonePresenter.SavePlaylog does when a design has played.
             public void SavePlayLog(Guid design, Guid zone, DateTime played) =>
                 ServiceManager.LibraryService.SavePlayLog(new PlayLog(design, played, null, zone, null));
 
-            public void Stop() => Application.Shutdown();
+            // Waits for the check-in under way: until its last step has scheduled the next one, the management command finds
+            // no check-in to bring forward, and services shut down under it fail that step.
+            public void AwaitCheckIn() =>
+                ((Thread)typeof(TorroRen.Network.NetworkService).GetField("_refreshThread", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .GetValue(ServiceManager.NetworkService))?.Join(60000);
+
+            public void Stop()
+            {
+                AwaitCheckIn();
+                Application.Shutdown();
+            }
 
             public override object InitializeLifetimeService() => null;
         }
@@ -194,8 +207,6 @@ namespace Tests.EndToEnd
         private class Headless : Client
         {
             public override string ClientID => "Tests.EndToEnd";
-
-            public void Start() => OnStarted();
         }
     }
 }

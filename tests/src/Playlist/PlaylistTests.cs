@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using Elnero.Playback.Client.Shared.Enumerations;
 using Elnero.Playback.LoopGenerator.Enumerations;
-using Tests.Services;
 using TorroRen.Playlist;
 using TorroRen.Playlist.Interfaces;
 using TorroRen.ServiceStack;
@@ -20,9 +19,11 @@ namespace Tests.Playlist
     {
         private static readonly DateTime Now = DateTime.Now;
 
-        public PlaylistTests()
+        private readonly Core.Player _player;
+
+        public PlaylistTests(Core.Player player)
         {
-            PlayerServices.Start();
+            _player = player;
         }
 
         private static PlaylistService Service => ServiceManager.PlaylistService;
@@ -55,12 +56,12 @@ namespace Tests.Playlist
                 for (var d = 0; d < spots[i].designs; d++)
                     response.Designs.Add(new Msg.Design
                     {
-                        DesignID = Guid.NewGuid(), BundleID = bundle, BundleOrder = d, URN = PlayerServices.OnDisk[d], Checksum = "md5", DurationMs = 5000, ContentTypeID = ContentType.Advertising
+                        DesignID = Guid.NewGuid(), BundleID = bundle, BundleOrder = d, URN = Core.Player.OnDisk[d], Checksum = "md5", DurationMs = 5000, ContentTypeID = ContentType.Advertising
                     });
             }
             for (var f = 0; f < fillers; f++)
             {
-                var filler = new Msg.Design { DesignID = Guid.NewGuid(), BundleID = Guid.NewGuid(), URN = PlayerServices.OnDisk[f], Checksum = "md5", DurationMs = 5000, ContentTypeID = ContentType.Filler };
+                var filler = new Msg.Design { DesignID = Guid.NewGuid(), BundleID = Guid.NewGuid(), URN = Core.Player.OnDisk[f], Checksum = "md5", DurationMs = 5000, ContentTypeID = ContentType.Filler };
                 response.Designs.Add(filler);
                 response.DesignContentCategories.Add(new Msg.DesignContentCategory { DesignContentCategoryID = Guid.NewGuid(), DesignID = filler.DesignID, ContentCategoryID = Guid.NewGuid() });
             }
@@ -72,6 +73,7 @@ namespace Tests.Playlist
         [Fact]
         public void SavedPlaylistLoadsBack()
         {
+            if (Core.Player.RunThere(_player, this)) return;
             var zone = Guid.NewGuid();
             var response = Playlist(zone, 0, (2f, 2));
             var spot = response.ZoneLoopSpots[0];
@@ -111,6 +113,7 @@ namespace Tests.Playlist
         [Fact]
         public void GeneratedLoopsHonourSaturation()
         {
+            if (Core.Player.RunThere(_player, this)) return;
             var zone = Guid.NewGuid();
             var response = Playlist(zone, 0, (2f, 1), (1f, 1), (0.5f, 1));
             Save(response);
@@ -122,6 +125,7 @@ namespace Tests.Playlist
         [Fact]
         public void ClockSyncedLoopIsTheSameTwice()
         {
+            if (Core.Player.RunThere(_player, this)) return;
             var zone = Guid.NewGuid();
             Save(Playlist(zone, 4, (1f, 3), (0.5f, 2), (0.5f, 1), (1f, 1)));
 
@@ -134,6 +138,7 @@ namespace Tests.Playlist
         [Fact]
         public void SelectorSkipsInvalidMissingAndOutOfScheduleDesigns()
         {
+            if (Core.Player.RunThere(_player, this)) return;
             var bundle = Guid.NewGuid();
             var order = 0;
             Design D(string urn = "1.png") => new Design { DesignID = Guid.NewGuid(), BundleID = bundle, BundleOrder = order++, URN = urn, DurationMs = 5000 };

@@ -19,12 +19,14 @@ namespace Tests.Services
         private readonly Guid _bundle = Guid.NewGuid();
         private int _order;
 
-        public DesignSelectionTests()
+        private readonly Core.Player _player;
+
+        public DesignSelectionTests(Core.Player player)
         {
-            PlayerServices.Start();
+            _player = player;
         }
 
-        private Design D() => new Design { DesignID = Guid.NewGuid(), BundleID = _bundle, BundleOrder = _order++, URN = PlayerServices.OnDisk[0], DurationMs = 5000 };
+        private Design D() => new Design { DesignID = Guid.NewGuid(), BundleID = _bundle, BundleOrder = _order++, URN = Core.Player.OnDisk[0], DurationMs = 5000 };
 
         /// <summary>
         /// A condition "fetched value equals expected" whose fetched value (cached by the dynamic
@@ -45,6 +47,7 @@ namespace Tests.Services
         [Fact]
         public void DesignConditionDecidesSelection()
         {
+            if (Core.Player.RunThere(_player, this)) return;
             var closed = D();
             var open = D();
             Condition(closed, "closed");
@@ -56,6 +59,7 @@ namespace Tests.Services
         [Fact]
         public void ScheduleItemFromSaturdayIntoSundayDecidesSelection()
         {
+            if (Core.Player.RunThere(_player, this)) return;
             // The last Saturday 22:00: unless it is Saturday night now, a window from then to an hour
             // from now runs from Saturday into Sunday (and on).
             var now = DateTime.Now;

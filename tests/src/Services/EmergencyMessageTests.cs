@@ -19,10 +19,11 @@ namespace Tests.Services
         private readonly EmergencyMessageService _service;
         private readonly BlockingCollection<string> _events = new BlockingCollection<string>();
         private readonly Guid _zone = Guid.NewGuid();
+        private readonly Core.Player _player;
 
-        public EmergencyMessageTests()
+        public EmergencyMessageTests(Core.Player player)
         {
-            PlayerServices.Start();
+            _player = player;
             _service = new EmergencyMessageService(_scheduler);
             _service.OnPrepareEmergency += zone => _events.Add("Prepare " + (zone == _zone));
             _service.OnRunEmergency += (state, model) => _events.Add(state + " " + (model.ZoneID == _zone));
@@ -34,7 +35,7 @@ namespace Tests.Services
         {
             EmergencyMessageID = Guid.NewGuid(), ZoneID = _zone, BundleID = Guid.NewGuid(), OverrideLoop = true, SpotLength = 10,
             OverrideLoopStartUTC = startUtc, OverrideLoopEndUTC = endUtc,
-            Designs = new List<IDesign> { new Design { DesignID = Guid.NewGuid(), URN = PlayerServices.OnDisk[0], DurationMs = 10000 } }
+            Designs = new List<IDesign> { new Design { DesignID = Guid.NewGuid(), URN = Core.Player.OnDisk[0], DurationMs = 10000 } }
         };
 
         private List<Hardcodet.Scheduling.Job> Jobs() => _scheduler.GetAllJobsByName(EmergencyMessageService.EmergencyMessagePrepareOverrideName,
@@ -57,6 +58,7 @@ namespace Tests.Services
         [Fact]
         public void MessageOverridesTheZoneAndResumesAtItsEnd()
         {
+            if (Core.Player.RunThere(_player, this)) return;
             var message = Message(DateTime.UtcNow.AddSeconds(1), DateTime.UtcNow.AddSeconds(3));
             _service.SynchronizeSchedulerJobs(new List<EmergencyMessage> { message });
 
@@ -76,6 +78,7 @@ namespace Tests.Services
         [Fact]
         public void WithdrawnRunningMessageResumesTheZoneAtOnce()
         {
+            if (Core.Player.RunThere(_player, this)) return;
             var message = Message(DateTime.UtcNow.AddSeconds(-1), DateTime.UtcNow.AddHours(1));
             _service.SynchronizeSchedulerJobs(new List<EmergencyMessage> { message });
             Assert.Equal(new[] { "Override True", "Prepare True" }, new[] { Next(), Next() }.OrderBy(x => x));

@@ -10,14 +10,17 @@ namespace Tests.Services
     [Collection("TorroRen player")]
     public class OperatingHoursTests
     {
-        public OperatingHoursTests()
+        private readonly Core.Player _player;
+
+        public OperatingHoursTests(Core.Player player)
         {
-            PlayerServices.Start();
+            _player = player;
         }
 
         [Fact]
         public void OperatingHoursDecideIsOperational()
         {
+            if (Core.Player.RunThere(_player, this)) return;
             var service = ServiceManager.Get<OperatingTimesService>();
             var face = Guid.NewGuid();
             // DaysOfTheWeek flags: Monday = 1 ... Saturday = 32, Sunday = 64.

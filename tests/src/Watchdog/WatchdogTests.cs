@@ -12,6 +12,7 @@ using Xunit;
 
 namespace Tests.Watchdog
 {
+    [Collection("player-process")]
     public class WatchdogTests
     {
         private const string OperatingTimesLine = "INFO Player.Core.Services.OperatingHours.OperatingTimesService - Operating Times: ";
