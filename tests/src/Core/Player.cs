@@ -15,9 +15,10 @@ namespace Tests.Core
     /// AppDomain of its own over a fresh temp root holding an empty cache/cache.db and the media files OnDisk,
     /// so the static state of ServiceManager, the scheduler, the paths and the database connection settings
     /// (DbProviderFactory keeps them in static fields each new SqliteDalc overwrites) is shared with no other
-    /// test class. Its
-    /// etc/CustomConfiguration.json points the CMS at a port that refuses at once and the management
-    /// server at a free port (not the 9090 a running player may hold).
+    /// test class. Its etc/CustomConfiguration.json points the CMS at a port that refuses at once and the
+    /// management server at a free port (not the 9090 a running player may hold). Dispose unloads the domain
+    /// with the services still up: after ServiceManager.Shutdown a check-in in flight fails unhandled (its
+    /// finally block reads the configuration service), which ends the run.
     /// </summary>
     public sealed class Player : IDisposable
     {
@@ -60,7 +61,6 @@ namespace Tests.Core
 
         public void Dispose()
         {
-            _remote.Stop();
             AppDomain.Unload(_domain);
             Directory.Delete(_root, true);
         }
@@ -117,12 +117,6 @@ namespace Tests.Core
                 {
                     (test as IDisposable)?.Dispose();
                 }
-            }
-
-            public void Stop()
-            {
-                ServiceManager.Shutdown();
-                Elnero.Playback.Client.Shared.Kernel.Scheduling.Scheduler.Dispose();
             }
 
             public override object InitializeLifetimeService() => null;
