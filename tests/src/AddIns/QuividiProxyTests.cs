@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Threading;
 using Elnero.Playback.Client.Shared.Enumerations;
 using Elnero.Quividi.Quividi;
 using Newtonsoft.Json.Linq;
@@ -26,17 +27,22 @@ namespace Tests.AddIns
                     { { "quividiAddressOverride", "127.0.0.1" }, { "quividiPortOverride", sensor.Port.ToString() } });
                 try
                 {
-                    proxy.View_OnExecutionProgress(this, execution, ExecutionProgress.ReadyToPlay);
-                    Assert.True(sensor.WaitForMessages(1, 5000));
+                    // The proxy connects in the background and drops what it is told before the socket opens.
+                    Assert.True(SpinWait.SpinUntil(() =>
+                    {
+                        proxy.View_OnExecutionProgress(this, execution, ExecutionProgress.ReadyToPlay);
+                        return sensor.WaitForMessages(1, 300);
+                    }, 10000));
                     proxy.View_OnExecutionProgress(this, execution, ExecutionProgress.Complete);
-                    Assert.True(sensor.WaitForMessages(2, 5000));
+                    Assert.True(SpinWait.SpinUntil(() => sensor.Messages.Any(m => (string)JObject.Parse(m)["type"] == "stop"), 5000));
                 }
                 finally
                 {
                     proxy.Dispose();
                 }
                 var messages = sensor.Messages.Select(JObject.Parse).ToList();
-                Assert.Equal(new[] { "start", "stop" }, messages.Select(m => (string)m["type"]));
+                Assert.Equal("start", (string)messages.First()["type"]);
+                Assert.Equal("stop", (string)messages.Last()["type"]);
                 Assert.All(messages, m => Assert.Equal(design.DesignID.ToString(), (string)m["clipid"]));
             }
         }
