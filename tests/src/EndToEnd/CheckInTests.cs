@@ -94,7 +94,7 @@ namespace Tests.EndToEnd
             var exe = FindExe("CmsStandIn.exe");
             _cms = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{scenario}\" --url http://127.0.0.1:{_httpPort} --tcp-port {_tcpPort} " +
                 $"--storage-url http://127.0.0.1:{_httpPort}/media") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            DataReceivedEventHandler log = (s, e) => { lock (_cmsLog) { _cmsLog.AppendLine(e.Data); File.AppendAllText("/tmp/t-e2e/dbg/" + Path.GetFileName(_work) + ".cms", e.Data + "\n"); } };
+            DataReceivedEventHandler log = (s, e) => { lock (_cmsLog) _cmsLog.AppendLine(e.Data); };
             _cms.OutputDataReceived += log;
             _cms.ErrorDataReceived += log;
             _cms.BeginOutputReadLine();
@@ -108,7 +108,6 @@ namespace Tests.EndToEnd
             {
                 if (DateTime.Now > end || _cms.HasExited)
                 {
-                    File.AppendAllText("/tmp/t-e2e/dbg/" + Path.GetFileName(_work) + ".cms", "UNTIL FAILED " + what + " exited=" + _cms.HasExited + "\n");
                     var log = _root == null ? "" : string.Join("\n", File.ReadLines(Path.Combine(_root, "log", "player.log")).Where(l => !l.Contains(" DEBUG ")));
                     lock (_cmsLog)
                         throw new TimeoutException($"no {what}; the stand-in logged:\n{_cmsLog}\nthe player logged:\n{log}");
