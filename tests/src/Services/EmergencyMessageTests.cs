@@ -59,7 +59,8 @@ namespace Tests.Services
         public void MessageOverridesTheZoneAndResumesAtItsEnd()
         {
             if (Core.Player.RunThere(_player, this)) return;
-            var message = Message(DateTime.UtcNow.AddSeconds(1), DateTime.UtcNow.AddSeconds(3));
+            // Long enough for one more of RunEmergency's 3 s polls should the design not be indexed yet.
+            var message = Message(DateTime.UtcNow.AddSeconds(1), DateTime.UtcNow.AddSeconds(7));
             _service.SynchronizeSchedulerJobs(new List<EmergencyMessage> { message });
 
             var jobs = Jobs().OrderBy(j => j.StartTime).ThenBy(j => j.Name).ToList();
