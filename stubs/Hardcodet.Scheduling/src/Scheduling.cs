@@ -133,7 +133,8 @@ namespace Hardcodet.Scheduling
                     }
                     Reschedule(due);
                 }
-                if (!due.ManagedJob.Paused) ThreadPool.QueueUserWorkItem(_ => Execute(due));
+                // A thread of its own: a job may hold it for long (waiting for media, say).
+                if (!due.ManagedJob.Paused) new Thread(() => Execute(due)) { IsBackground = true, Name = "Job " + due.ManagedJob.Name }.Start();
             }
         }
 

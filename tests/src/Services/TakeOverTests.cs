@@ -43,7 +43,7 @@ namespace Tests.Services
             ServiceManager.TakeOverService.OnResponse(new TakeOverResponse
             {
                 TakeOverMessages = scheduled, TakeOverEventMessages = events,
-                Designs = new List<Design> { new Design { DesignID = Guid.NewGuid(), BundleID = _bundle, URN = Core.Player.OnDisk[0], Checksum = "-", DurationMs = 10000 } },
+                Designs = new List<Design> { new Design { DesignID = Guid.NewGuid(), BundleID = _bundle, URN = Core.Player.OnDisk[0], Checksum = Core.Player.Checksum(Core.Player.OnDisk[0]), DurationMs = 10000 } },
                 DynamicContent = new List<DynamicContent>(), DesignConditions = new List<DesignCondition>(), DesignScheduleItems = new List<DesignScheduleItem>()
             });
 
