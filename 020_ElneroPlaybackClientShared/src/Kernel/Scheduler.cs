@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using Elnero.Playback.Client.Shared.Collections;
 using Elnero.Playback.Client.Shared.Kernel.Interfaces;
@@ -16,21 +15,11 @@ namespace Elnero.Playback.Client.Shared.Kernel {
             return new ThreadSafeList<JobContext>(this.Jobs.Where(x => names.Contains(x.ManagedJob.Name)));
         }
 
-        private readonly Dictionary<string, Action<Job>> callbacks = new Dictionary<string, Action<Job>>();
-
         public Scheduler() {
             base.JobExceptionHandler = (job, e) => JobExceptionHandler?.Invoke(job as IJob, e);
         }
 
         public new Action<IJob, Exception> JobExceptionHandler { get; set; }
-
-        public new void SubmitJob(Job job, Action<Job> callback) {
-            lock (callbacks) {
-                callbacks[job.JobId] = callback;
-            }
-
-            base.SubmitJob(job, callback);
-        }
 
         public void SubmitJob(KernelJob job, Action<KernelJob> callback) {
             SubmitJob((Job) job, j => callback((KernelJob) j));
@@ -53,16 +42,13 @@ namespace Elnero.Playback.Client.Shared.Kernel {
         /// schedules its successor when it runs still leaves one chain.
         /// </summary>
         public bool TryExecuteJobByName(string name) {
-            var job = TryGetJobByName(name);
-            Action<Job> callback;
-            lock (callbacks) {
-                if (job == null || !callbacks.TryGetValue(job.JobId, out callback) || !CancelJob(job.JobId)) {
-                    return false;
-                }
+            var context = GetAllJobsByName(name).FirstOrDefault();
+            if (context == null || !CancelJob(context.ManagedJob.JobId)) {
+                return false;
             }
 
-            job.StartTime = DateTimeOffset.Now;
-            SubmitJob(job, callback);
+            context.ManagedJob.StartTime = DateTimeOffset.Now;
+            SubmitJob(context.ManagedJob, context.Callback);
             return true;
         }
     }

@@ -64,7 +64,7 @@ namespace Hardcodet.Scheduling
         internal JobContext(Job job, Action<Job> callback) { ManagedJob = job; Callback = callback; NextExecution = job.StartTime; }
         public Job ManagedJob { get; }
         public DateTimeOffset? NextExecution { get; internal set; }
-        internal Action<Job> Callback { get; }
+        public Action<Job> Callback { get; }
     }
 
     public class Scheduler : IDisposable
