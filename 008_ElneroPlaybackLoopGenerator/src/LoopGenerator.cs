@@ -141,7 +141,7 @@ namespace Elnero.Playback.LoopGenerator
 
         private static void AddTakeOverMessages(DateTime time, IList<TakeOverMessage> allTakeOverMessages, ISpotFactory spotFactory, List<Spot> result)
         {
-            var applicableTakeOverMessages = FilterAvailableTakeOverMessages(allTakeOverMessages.Where(x => x.StartUTC.ToLocalTime() <= time && x.EndUTC.ToLocalTime() > time).ToList(), spotFactory);
+            var applicableTakeOverMessages = FilterAvailableTakeOverMessages(allTakeOverMessages.Where(x => !x.IsOverrideLoop && x.StartUTC.ToLocalTime() <= time && x.EndUTC.ToLocalTime() > time).ToList(), spotFactory);
             result.AddRange(applicableTakeOverMessages);
         }
 

@@ -37,8 +37,9 @@ namespace Elnero.Splash.Player.Watchdog
                     continue;
                 }
 
-                if (commandLine.Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries)
-                    .Any(arg => Path.GetFileName(arg) == ExeName))
+                // The player's own mono process, not a wrapper (such as xvfb-run) that names it among its arguments.
+                var args = commandLine.Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+                if (args.Length > 1 && Path.GetFileName(args[0]).StartsWith("mono") && args.Skip(1).Any(arg => Path.GetFileName(arg) == ExeName))
                 {
                     found = true;
                     Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss,fff} Killing player process [{1}]", DateTime.Now, pid);

@@ -57,7 +57,7 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
                     currentChunkIndex = (int)(currentSize / Configuration.ChunkSize);
                     Logger.Info(string.Format("Resuming download for file '{0}' that had been partially downloaded. Downloaded so far: {1} bytes. Resuming from Chunk Index {2}.",
                         tempPath.LocalPath, currentSize, currentChunkIndex));
-                    File.BytesDownloaded = currentSize;
+                    File.BytesDownloaded = (long)currentChunkIndex * Configuration.ChunkSize;
                 }
 
                 File.Started = DateTime.Now;

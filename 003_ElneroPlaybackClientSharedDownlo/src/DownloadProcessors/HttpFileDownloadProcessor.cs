@@ -48,7 +48,7 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
                     currentChunkIndex = (int)(size / blockSize);
 
                     Logger.Info(string.Format("Resuming download for file '{0}' that had been partially downloaded. Downloaded so far: {1} bytes. Resuming from Chunk Index {2}.", outputFile.LocalPath, size, currentChunkIndex));
-                    File.BytesDownloaded = size;
+                    File.BytesDownloaded = (long)currentChunkIndex * blockSize;
                 }
 
                 File.Started = DateTime.Now;

@@ -4,6 +4,7 @@ using Player.Core.Services;
 using TorroRen.Bootstrapper;
 using TorroRen.GUI;
 using TorroRen.GUI.SimpleWinForms;
+using TorroRen.Network;
 using TorroRen.ServiceStack;
 using Xilium.CefGlue;
 
@@ -21,6 +22,10 @@ namespace TorroRen.Client
         public static int Main(string[] arguments)
         {
             args = arguments;
+            // Mono reads each child's output (every LinuxBrowser's and mpv's) on a thread-pool thread that blocks
+            // for the child's life, and the pool grows slowly past its minimum (the core count): with more
+            // children than that, their start lines waited seconds and the player killed them as hung.
+            ThreadPool.SetMinThreads(64, 64);
 
             using (var processLock = new LinuxProcessLock(logger))
             {
@@ -31,6 +36,17 @@ namespace TorroRen.Client
                 }
 
                 CefRuntime.Initialize();
+
+                // The shell lays out the layout it finds when it starts and listens for changes only after that,
+                // so a check-in waits until it listens: a layout stored meanwhile would never be shown.
+                var shellListens = new ManualResetEvent(false);
+                ServiceManager.OnServiceInitialized += a =>
+                {
+                    if (a.Service is NetworkService network)
+                    {
+                        network.OnCheckingIn += (s, e) => shellListens.WaitOne();
+                    }
+                };
 
                 var client = new PlayerClient();
                 Application.Initialise(null);
@@ -69,6 +85,7 @@ namespace TorroRen.Client
                 Application.ShutdownRequested += () =>
                 {
                     shutdownRequested = true;
+                    shellListens.Set();
                     if (shell.IsHandleCreated)
                     {
                         if (shell.InvokeRequired)
@@ -93,6 +110,7 @@ namespace TorroRen.Client
                     }
 
                     shell.Start();
+                    shellListens.Set();
                     ServiceManager.RunAfterZoneReady();
                 };
 

@@ -38,7 +38,7 @@ namespace Elnero.Splash.Player.PerformanceCounters
 
         // this initialises the counter and makes the first readout
         // (which always seems to be 0 in Mono) which we don't need or use
-        NextValue();
+        counter.NextValue();
 
         available = true;
       }

@@ -41,6 +41,15 @@ namespace Elnero.Playback.Client.Shared.Logging {
             }
         }
 
+        // A format that can't be applied to its arguments is written as it is.
+        private static string Format(string format, object[] args) {
+            try {
+                return string.Format(format, args);
+            } catch (FormatException) {
+                return format;
+            }
+        }
+
         private class Logger : ILogger {
             private readonly string name;
 
@@ -50,16 +59,16 @@ namespace Elnero.Playback.Client.Shared.Logging {
 
             public void Debug(object message) { Write("DEBUG", name, message, null); }
             public void Debug(object message, Exception exception) { Write("DEBUG", name, message, exception); }
-            public void DebugFormat(string format, params object[] args) { Write("DEBUG", name, string.Format(format, args), null); }
+            public void DebugFormat(string format, params object[] args) { Write("DEBUG", name, Format(format, args), null); }
             public void Info(object message) { Write("INFO", name, message, null); }
             public void Info(object message, Exception exception) { Write("INFO", name, message, exception); }
-            public void InfoFormat(string format, params object[] args) { Write("INFO", name, string.Format(format, args), null); }
+            public void InfoFormat(string format, params object[] args) { Write("INFO", name, Format(format, args), null); }
             public void Warn(object message) { Write("WARN", name, message, null); }
             public void Warn(object message, Exception exception) { Write("WARN", name, message, exception); }
-            public void WarnFormat(string format, params object[] args) { Write("WARN", name, string.Format(format, args), null); }
+            public void WarnFormat(string format, params object[] args) { Write("WARN", name, Format(format, args), null); }
             public void Error(object message) { Write("ERROR", name, message, null); }
             public void Error(object message, Exception exception) { Write("ERROR", name, message, exception); }
-            public void ErrorFormat(string format, params object[] args) { Write("ERROR", name, string.Format(format, args), null); }
+            public void ErrorFormat(string format, params object[] args) { Write("ERROR", name, Format(format, args), null); }
         }
     }
 }

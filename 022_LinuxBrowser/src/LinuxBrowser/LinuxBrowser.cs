@@ -64,6 +64,7 @@ namespace LinuxBrowser
                 fixedWindow.Remove(scrollingWindow);
                 win.Add(scrollingWindow);
 
+                win.Realize(); // GTK 3 applies the opacity only to a window that exists on the display
                 win.Opacity=0; // Begin fully invisible
                 
                 win.Hide(); // Entire window hidden - but not child items - as that would prevent 'ShowAll' from showing children.

@@ -109,7 +109,8 @@ namespace TorroRen.Client.ManagementCommandHandles
                         isOverridingEmergency = ServiceManager.EmergencyMessageService.IsPlayingOverridingEmergencyMessage(z.ZoneID),
                         lastPlayTimeUtc = ServiceManager.LibraryService.GetLastPlayTimes().ContainsKey(z.ZoneID) ? ServiceManager.LibraryService.GetLastPlayTimes().First(p => p.Key == z.ZoneID).Value.ToUniversalTime().ToString("o") : null,
                         isSynchronized = z.EnableSynchronization,
-                        isMaster = z.MasterSlaveState == Elnero.Playback.Client.Shared.Enumerations.MasterSlaveState.Master && z.EnableSynchronization,
+                        // The state is set on the zones of the running layout, not on these copies read from the database.
+                        isMaster = z.EnableSynchronization && ServiceManager.Get<LayoutService>().GetLayout().Faces.Values.SelectMany(f => f.Zones).Any(l => l.ZoneID == z.ZoneID && l.MasterSlaveState == Elnero.Playback.Client.Shared.Enumerations.MasterSlaveState.Master),
                         synchronizationGroupName = z.SynchronizationGroupName,
                         execution = !executions.TryGetValue(z.ZoneID, out var execution) || execution == null ? null : new
                         {

@@ -87,7 +87,14 @@ namespace TorroRen.GUI.Controls
 				if (!_isStartedSignal.WaitOne(2000))
 				{
 					Logger.DebugFormat("Didn't received the starting signal from the linux browser. Killing the process.");
-					_process.Kill();
+					try
+					{
+						_process.Kill();
+					}
+					catch (InvalidOperationException)
+					{
+						// It has exited meanwhile; linuxBrowser_Exited starts another.
+					}
 				}
 				else
 				{

@@ -239,13 +239,14 @@ namespace TorroRen.GUI.SimpleWinForms
                 {
                     Logger.Info("Starting emergency popup");
 
+                    var isTransitionInProgress = IsTransitionInProgress;
                     foreach (var zone in _zones)
                     {
                         var zoneLayout = zoneLayouts.First(z => z.ZoneID == zone.Key);
 
                         if (zoneLayout.AlternateBounds.HasValue &&
                             !zoneLayout.IsHiddenZone &&
-                            !IsTransitionInProgress &&
+                            !isTransitionInProgress &&
                             DoesZoneNeedToResize(zone, zoneLayout.AlternateBounds))
                         {
                             if (eventArg.EnableTransitionForAlternateDimensions == 1)
@@ -267,13 +268,14 @@ namespace TorroRen.GUI.SimpleWinForms
                 {
                     Logger.Info("Stopping emergency popup");
 
+                    var isTransitionInProgress = IsTransitionInProgress;
                     foreach (var zone in _zones)
                     {
                         var zoneLayout = zoneLayouts.First(z => z.ZoneID == zone.Key);
 
                         if (zoneLayout.AlternateBounds.HasValue &&
                             !zoneLayout.IsHiddenZone &&
-                            !IsTransitionInProgress &&
+                            !isTransitionInProgress &&
                             DoesZoneNeedToResize(zone, zoneLayout.Bounds))
                         {
                             if (eventArg.EnableTransitionForAlternateDimensions == 1)

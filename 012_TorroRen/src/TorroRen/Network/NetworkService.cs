@@ -725,6 +725,12 @@ namespace TorroRen.Network
         {
             TryDispatchCoreResponse(ServiceManager.Get<PlayerService>(), () => requestDispatcher.Get<PlayerResponse>());
 
+            // The server asked the player to skip processing this check-in: only the PlayerResponse is handed on.
+            if (requestDispatcher.Get<PlayerResponse>()?.SkipProcessingOfCheckIn == true)
+            {
+                return ConfigurationService.WasThereAManualUpdatePerformed();
+            }
+
             if (type == CheckInType.Core || type == CheckInType.Full)
             {
                 TryDispatchCoreResponse(ServiceManager.Get<LayoutService>(), () => requestDispatcher.Get<LayoutResponse>());

@@ -363,6 +363,13 @@ namespace Player.Core.Services.TakeOverMessage
                         // otherwise it gets scheduled to run now minus 30 seconds, which is not what we want when there is a power outage and we try to resume something that is already in the past 
                         DateTime overrideJobTime = utcNow > message.StartUTC ? utcNow.ToLocalTime() : message.StartUTC.ToLocalTime(); 
 
+                        // A message whose override or resume job is still scheduled is left alone, so a
+                        // check-in inside its time frame does not start it a second time.
+                        if (jobIdsToKeep.Contains(overrideJobId) || jobIdsToKeep.Contains(resumeJobId))
+                        {
+                            return;
+                        }
+
                         if (!jobIdsToKeep.Contains(prepareOverrideJobId))
                         {
                             // The prepare job always runs 30 seconds before the override time
