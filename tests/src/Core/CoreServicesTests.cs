@@ -9,10 +9,15 @@ using System.Text;
 using System.Threading;
 using Agatha.Common;
 using Elnero.Playback.Client.Shared.EventLog.Enumerations;
+using Elnero.Playback.Client.Shared.Enumerations;
 using Elnero.Playback.Client.Shared.Extensions;
+using Newtonsoft.Json;
 using TorroRen.Common;
+using TorroRen.Client.ManagementCommandHandles;
 using TorroRen.Configuration;
 using TorroRen.Database;
+using TorroRen.GUI;
+using LayoutService = TorroRen.Layout.LayoutService;
 using TorroRen.Management;
 using TorroRen.Network;
 using TorroRen.ServiceStack;
@@ -308,6 +313,48 @@ namespace Tests.Core
             }
 
             Assert.Equal(interrupt, _player.Run(() => Player.Remote.LastInterrupt));
+        }
+
+        [Fact]
+        public void CheckInTheServerAsksToSkipLeavesTheLayoutUntilTheNextOne()
+        {
+            var (skipped, applied) = _player.Run(() =>
+            {
+                var face = Guid.NewGuid();
+                Response[] CheckIn(bool skip) => new Response[]
+                {
+                    new PlayerResponse { SkipProcessingOfCheckIn = skip, PlayerVariables = new List<PlayerVariable>() },
+                    new LayoutResponse { Faces = new List<Face> { new Face { FaceID = face, Width = 640, Height = 360, Zones = new List<Zone>() } } }
+                };
+                bool Stored() => ServiceManager.Get<LayoutService>().GetLayoutIncludingFacesOutsideOperatingHours().Faces.ContainsKey(face);
+                Dispatch(CheckInType.Core, CheckIn(true));
+                var stored = Stored();
+                Dispatch(CheckInType.Core, CheckIn(false));
+                return (stored, Stored());
+            });
+
+            Assert.Equal((false, true), (skipped, applied));
+        }
+
+        [Fact]
+        public void PlayoutInfoTellsTheMasterOfASyncGroup()
+        {
+            var details = _player.Run(() =>
+            {
+                Guid face = Guid.NewGuid(), zone = Guid.NewGuid();
+                Dispatch(CheckInType.Core, new OperatingHoursResponse { OperatingTimes = new List<OperatingTime>
+                    { new OperatingTime { OperatingTimeID = Guid.NewGuid(), FaceID = face, StartTimeS = 0, DurationS = 86400, DaysOfWeek = 127 } } });
+                Dispatch(CheckInType.Core, new LayoutResponse { Faces = new List<Face> { new Face { FaceID = face, Width = 640, Height = 360, Zones = new List<Zone>
+                    { new Zone { ZoneID = zone, Width = 640, Height = 360, EnableSynchronization = true, SynchronizationGroupName = "group" } } } } });
+                // As the zone's presenter does once it is elected master.
+                ServiceManager.Get<LayoutService>().SetZoneMasterSlaveState(zone, MasterSlaveState.Master);
+                if (ServiceManager.Get<GUIService>() == null)
+                    ServiceManager.RegisterService<GUIService>();
+                new PlayoutInfoManagementCommandHandler().Handle("playoutinfo", new string[0], out var status);
+                return JsonConvert.SerializeObject(status.Details);
+            });
+
+            Assert.Matches("\"isMaster\":true", details);
         }
     }
 

@@ -89,6 +89,20 @@ namespace Tests.Download
         }
 
         [Fact]
+        public void PartialFileOfNoWholeNumberOfBlocksResumesAtItsLastWholeBlock()
+        {
+            var file = new HttpFileDownload(Guid.NewGuid(), "clip.bin", null, FileDownloadPriority.Normal, FileType.Media, Md5.Of(content), false, url);
+            using (var partial = File.Create(Path.Combine(temp, file.FileID.ToString())))
+                partial.Write(content, 0, 300000);
+
+            Processor(file).Start();
+
+            Assert.Equal(FileDownloadStatus.Completed, file.Status);
+            Assert.Equal(new[] { "bytes=262144-524287", "bytes=524288-786431" }, ranges);
+            Assert.Equal(content, File.ReadAllBytes(file.DownloadUri.LocalPath));
+        }
+
+        [Fact]
         public void WrongChecksumIsRefusedAndFileDeleted()
         {
             var file = new HttpFileDownload(Guid.NewGuid(), "clip.bin", null, FileDownloadPriority.Normal, FileType.Media, "0123456789abcdef0123456789abcdef", false, url);

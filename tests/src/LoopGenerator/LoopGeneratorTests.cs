@@ -16,7 +16,8 @@ namespace Tests.LoopGenerator
             public Spot Create(int durationS, IEnumerable<Design> bundle, Guid? bookingID, float saturation, Guid? followedByBookingID, Guid? channelID, int channelOrder, int channelDuration, bool isBumpableByProgrammatic, IList<Guid> separationCategoryIDs)
                 => new Spot { DurationS = durationS, Bundle = bundle, BookingID = bookingID, Saturation = saturation, FollowedByBookingID = followedByBookingID, ChannelID = channelID, ChannelOrder = channelOrder, ChannelDuration = channelDuration, IsBumpableByProgrammatic = isBumpableByProgrammatic, SeparationCategoryIDs = separationCategoryIDs };
             public Spot CreateEmergencySpot(EmergencyMessage emergency, int durationS, IEnumerable<Design> bundle, Guid? channelID, int channelOrder, int channelDuration, bool isBumpableByProgrammatic, IList<Guid> separationCategoryIDs) => throw new NotSupportedException();
-            public Spot CreateTakeOverSpot(TakeOverMessage takeOverMessage, int durationS, IEnumerable<Design> bundle, Guid? channelID, int channelOrder, int channelDuration, bool isBumpableByProgrammatic, IList<Guid> separationCategoryIDs) => throw new NotSupportedException();
+            public Spot CreateTakeOverSpot(TakeOverMessage takeOverMessage, int durationS, IEnumerable<Design> bundle, Guid? channelID, int channelOrder, int channelDuration, bool isBumpableByProgrammatic, IList<Guid> separationCategoryIDs)
+                => new Spot { DurationS = durationS, Bundle = bundle };
         }
 
         class NoLog : ILogger { public void Info(string message) { } }
@@ -49,6 +50,22 @@ namespace Tests.LoopGenerator
             Assert.Equal(4, loops.Count(x => x.BookingID == twice.BookingID));
             Assert.Equal(2, loops.Count(x => x.BookingID == once.BookingID));
             Assert.Equal(1, loops.Count(x => x.BookingID == half.BookingID));
+        }
+
+        [Fact]
+        public void TakeOverThatOverridesTheLoopDoesNotJoinIt()
+        {
+            TakeOverMessage TakeOver(bool overridesLoop) => new TakeOverMessage
+            {
+                TakeOverID = Guid.NewGuid(), IsOverrideLoop = overridesLoop, StartUTC = DateTime.UtcNow.AddMinutes(-1),
+                EndUTC = DateTime.UtcNow.AddMinutes(1), SpotLength = 5, Designs = new List<Design> { D() }
+            };
+            TakeOverMessage joining = TakeOver(false), overriding = TakeOver(true);
+            var designs = new Gen(0, new NoLog()).GenerateLoop(DateTime.Now, false, new Loop { LengthS = 5, Spots = new List<Spot> { S(D()) } },
+                new List<EmergencyMessage>(), new List<TakeOverMessage> { joining, overriding }, new List<Design>(), new List<Design>(), new Factory())
+                .SelectMany(x => x.Bundle).ToList();
+            Assert.Contains(joining.Designs.Single(), designs);
+            Assert.DoesNotContain(overriding.Designs.Single(), designs);
         }
 
         [Fact]

@@ -22,6 +22,7 @@ namespace Tests.Services
         private readonly BlockingCollection<string> _events = new BlockingCollection<string>();
         private readonly Guid _zone = Guid.NewGuid();
         private readonly Guid _bundle = Guid.NewGuid();
+        private readonly Guid _design = Guid.NewGuid();
         private readonly long _now = (long)(DateTime.UtcNow - Epoch).TotalSeconds;
         private readonly Core.Player _player;
 
@@ -43,7 +44,7 @@ namespace Tests.Services
             ServiceManager.TakeOverService.OnResponse(new TakeOverResponse
             {
                 TakeOverMessages = scheduled, TakeOverEventMessages = events,
-                Designs = new List<Design> { new Design { DesignID = Guid.NewGuid(), BundleID = _bundle, URN = Core.Player.OnDisk[0], Checksum = Core.Player.Checksum(Core.Player.OnDisk[0]), DurationMs = 10000 } },
+                Designs = new List<Design> { new Design { DesignID = _design, BundleID = _bundle, URN = Core.Player.OnDisk[0], Checksum = Core.Player.Checksum(Core.Player.OnDisk[0]), DurationMs = 10000 } },
                 DynamicContent = new List<DynamicContent>(), DesignConditions = new List<DesignCondition>(), DesignScheduleItems = new List<DesignScheduleItem>()
             });
 
@@ -107,6 +108,24 @@ namespace Tests.Services
             Receive(new List<TakeOverScheduledMessage>(), new List<TakeOverEventMessage>());
             Assert.Empty(Jobs(names));
             Assert.Empty(_events);
+        }
+
+        [Fact]
+        public void CheckInInsideAnOverridingTakeOverDoesNotStartItAgain()
+        {
+            if (Core.Player.RunThere(_player, this)) return;
+            var takeOver = new List<TakeOverScheduledMessage>
+            {
+                new TakeOverScheduledMessage { TakeOverID = Guid.NewGuid(), ZoneID = _zone, BundleID = _bundle, IsOverrideLoop = true, StartUTC = _now - 10, EndUTC = _now + 600, SpotLength = 10 }
+            };
+            Receive(takeOver, new List<TakeOverEventMessage>());
+            Assert.Equal("Override True", Next());
+
+            Receive(takeOver, new List<TakeOverEventMessage>());
+            Assert.False(_events.TryTake(out var again, TimeSpan.FromSeconds(3)), again);
+
+            Receive(new List<TakeOverScheduledMessage>(), new List<TakeOverEventMessage>());
+            Assert.Equal("Regular True", Next());
         }
     }
 }
