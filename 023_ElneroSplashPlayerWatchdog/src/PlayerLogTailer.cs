@@ -19,7 +19,6 @@ namespace Elnero.Splash.Player.Watchdog
         private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(500);
 
         private readonly string _path;
-        private string _followedPath;
         private long _position;
 
         public PlayerLogTailer(string logDirectory)
@@ -53,17 +52,6 @@ namespace Elnero.Splash.Player.Watchdog
 
             using (var stream = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
-                if (_followedPath != _path)
-                {
-                    EventAggregator.GetEvent<LogFilePathChanged>().Publish(new LogFilePathChanged.Payload
-                    {
-                        Timestamp = DateTime.Now,
-                        OldPath = _followedPath,
-                        NewPath = _path
-                    });
-                    _followedPath = _path;
-                }
-
                 // A file shorter than what was read has rolled over (truncated or written anew).
                 if (stream.Length < _position)
                 {

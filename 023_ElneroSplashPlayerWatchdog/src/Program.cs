@@ -28,8 +28,6 @@ namespace Elnero.Splash.Player.Watchdog
             var monitors = new IMonitor[]
             {
                 new PlayerStartedMonitor(),
-                new ClientStartedMonitor(),
-                new AllServicesStartedMonitor(),
                 new CheckInScheduledMonitor(),
                 new OperatingHoursChangedMonitor(),
                 new DesignPlayedMonitor(),

@@ -19,7 +19,6 @@ namespace Agatha.Common
         void Add(params Request[] requests);
         void Add(string key, Request request);
         TResponse Get<TResponse>() where TResponse : Response;
-        TResponse Get<TResponse>(string key) where TResponse : Response;
         void Send(params OneWayRequest[] oneWayRequests);
     }
 
@@ -73,12 +72,6 @@ namespace Agatha.Common
                 throw new InvalidOperationException(string.Format("There are {0} responses of type {1}; add the requests with a key and get them by key.", matches.Count, typeof(TResponse).FullName));
             }
             return matches.FirstOrDefault();
-        }
-
-        public TResponse Get<TResponse>(string key) where TResponse : Response
-        {
-            int position = keyToPosition[key];
-            return (TResponse)Responses.ElementAt(position);
         }
 
         public void Send(params OneWayRequest[] oneWayRequests)

@@ -11,9 +11,8 @@ namespace Xilium.CefGlue
     {
         private readonly CefFrame _mainFrame;
 
-        private CefBrowser(IntPtr parentHandle)
+        private CefBrowser()
         {
-            ParentHandle = parentHandle;
             _mainFrame = new CefFrame(this);
         }
 
@@ -27,18 +26,14 @@ namespace Xilium.CefGlue
                 throw new InvalidOperationException("CEF runtime is not initialized");
             }
 
-            var browser = new CefBrowser(parentHandle);
+            var browser = new CefBrowser();
             browser._mainFrame.LoadUrl(url);
             return browser;
         }
 
-        public IntPtr ParentHandle { get; }
-
         public bool IsLoading { get; internal set; }
 
         public string Title { get; internal set; }
-
-        public bool IsClosed { get; private set; }
 
         public CefFrame GetMainFrame()
         {
@@ -47,7 +42,6 @@ namespace Xilium.CefGlue
 
         public void Close()
         {
-            IsClosed = true;
         }
     }
 
@@ -62,24 +56,18 @@ namespace Xilium.CefGlue
             _browser = browser;
         }
 
-        public string Url { get; private set; }
-
-        /// <summary>
-        /// The last script given to ExecuteJavaScript (not run).
-        /// </summary>
-        public string LastScript { get; private set; }
-
         public void LoadUrl(string url)
         {
             _browser.IsLoading = true;
-            Url = url;
             _browser.Title = ReadTitle(url);
             _browser.IsLoading = false;
         }
 
+        /// <summary>
+        /// The script is not run.
+        /// </summary>
         public void ExecuteJavaScript(string code, string scriptUrl, int line)
         {
-            LastScript = code;
         }
 
         private static string ReadTitle(string url)

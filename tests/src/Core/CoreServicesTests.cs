@@ -108,7 +108,7 @@ namespace Tests.Core
         [Fact]
         public void MigrateOnEmptyFileReachesLastSchemaVersion()
         {
-            Assert.Equal(84, _player.Run(SchemaVersion));
+            Assert.Equal(83, _player.Run(SchemaVersion));
         }
 
         [Fact]
@@ -121,7 +121,7 @@ namespace Tests.Core
                 return (SchemaVersion(), ServiceManager.ConfigurationService.GetValue("Tests.Core", "Kept"));
             });
 
-            Assert.Equal((84, "yes"), (version, value));
+            Assert.Equal((83, "yes"), (version, value));
         }
 
         [Fact]
@@ -141,7 +141,7 @@ namespace Tests.Core
                 }
                 finally
                 {
-                    Execute("update CoreMetadata set Value = '84' where Property = 'Database.SchemaVersion'");
+                    Execute("update CoreMetadata set Value = '83' where Property = 'Database.SchemaVersion'");
                 }
             });
 
@@ -292,8 +292,7 @@ namespace Tests.Core
 
         [Theory]
         [InlineData("info\n", "^{\"Status\":\"success\",\"Details\":\"HardwareKey : .*, MAC: .*, LastCheckInUtc: .*\"}$", null)]
-        [InlineData("interrupt;", "^{\"Status\":\"success\",\"Details\":\"Executing OnZoneCommand\"}$", InterruptState.None)]
-        [InlineData("interrupt;video", "^{\"Status\":\"success\",\"Details\":\"Executing OnZoneCommand\"}$", InterruptState.Video)]
+        [InlineData("interrupt;Video", "^{\"Status\":\"success\",\"Details\":\"Executing OnZoneCommand\"}$", InterruptState.Video)]
         [InlineData("interrupt;nonsense", "^$", null)]
         [InlineData("nonsense", "^{\"Status\":\"success\",\"Details\":null}$", null)]
         public void ManagementCommandAnswersOnItsPort(string command, string reply, InterruptState? interrupt)

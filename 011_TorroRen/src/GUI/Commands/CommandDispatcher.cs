@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Windows.Forms;
 
 namespace TorroRen.GUI.Commands
@@ -10,32 +8,12 @@ namespace TorroRen.GUI.Commands
     /// </summary>
     public static class CommandDispatcher
     {
-        private static readonly Dictionary<Keys, Action> Commands = new Dictionary<Keys, Action>();
-
-        public static void RegisterCommand(Keys keys, Action command)
-        {
-            lock (Commands)
-            {
-                Commands[keys] = command;
-            }
-        }
-
         /// <summary>
-        /// Runs the command registered for the key with these modifiers; false when there is none.
+        /// No key has a command of its own, so every key press answers false: not handled.
         /// </summary>
         public static bool DispatchCommand(Keys keyCode, Keys modifiers)
         {
-            Action command;
-            lock (Commands)
-            {
-                if (!Commands.TryGetValue(keyCode | modifiers, out command))
-                {
-                    return false;
-                }
-            }
-
-            command();
-            return true;
+            return false;
         }
     }
 }

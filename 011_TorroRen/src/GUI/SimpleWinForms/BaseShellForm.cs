@@ -39,8 +39,6 @@ namespace TorroRen.GUI.SimpleWinForms
 
             HandleCreated += (s, e) => RaiseOnLoaded();
             KeyDown += (s, e) => e.Handled = CommandDispatcher.DispatchCommand(e.KeyCode, e.Modifiers);
-            CommandDispatcher.RegisterCommand(Keys.F11, () => this.InvokeSync(() =>
-                CurrentWindowMode = CurrentWindowMode == WindowMode.Kiosk ? WindowMode.Windowed : WindowMode.Kiosk));
 
             _presenter = new ShellPresenter(this);
         }

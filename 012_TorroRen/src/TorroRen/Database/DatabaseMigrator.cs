@@ -1775,14 +1775,6 @@ namespace TorroRen.Database
             return true;
         }
 
-        [DatabaseMigrationMethod( 84 )]
-        private bool MigrateVersion84()
-        {
-            // Dynamic content keeps the vertical alignment the CMS sends beside HztlAlign.
-            _dalc.Execute( "alter table CoreDynamicContent add column VertAlign varchar(16) null" );
-            return true;
-        }
-
         private void RunCurrentPatchVersions()
         {
         }

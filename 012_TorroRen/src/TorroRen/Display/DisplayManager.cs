@@ -29,7 +29,7 @@ namespace TorroRen.Display
 		DisplayManager()
 		{
 			displayManager = ExtensionLoader.LoadOrderedExtension<IDisplayManager>
-				("/TorroRen/Display/DisplayManager", typeof(WinForms.DisplayManager), new[] { "TorroRen.Display.WinForms.DisplayManager" });
+				("/TorroRen/Display/DisplayManager", "TorroRen.Display.WinForms.DisplayManager");
 
 			if (displayManager == null)
 				throw new Exception("No DisplayManager extension could be loaded");

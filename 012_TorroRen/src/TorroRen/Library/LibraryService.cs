@@ -120,7 +120,7 @@ namespace TorroRen.Library
       LibraryResponse r = response as LibraryResponse;
       // The callback runs only for a response without an error, and only when something has
       // subscribed.
-      if (r != null && !r.HasError && OnPlayLogUploaded != null)
+      if (!r.HasError && OnPlayLogUploaded != null)
       {
         OnPlayLogUploaded(r.Played);
       }

@@ -4,6 +4,5 @@ namespace TorroRen.Library {
     Video = 1,
     Flash = 2,
     Html = 3,
-    Url = 4,
   }
 }

@@ -125,7 +125,7 @@ namespace TorroRen.Management
 						if (split.Length > 2)
 							lastInterrupt = split[2];
 
-						var state = string.IsNullOrEmpty(interruptState) ? InterruptState.None : (InterruptState)Enum.Parse(typeof(InterruptState), interruptState, true);
+						var state = (InterruptState)Enum.Parse(typeof(InterruptState), interruptState);
 						
 						requestStatus.Details = "Executing OnZoneCommand";
 						OnInterruptCommand.Invoke(state, lastInterrupt);

@@ -71,7 +71,6 @@ namespace Player.Core.Services.DynamicContent
                                             Bold = dc.Bold,
                                             Italic = dc.Italic,
                                             HztlAlign = dc.HztlAlign,
-                                            VertAlign = dc.VertAlign,
                                         }), 
                                     DynamicContentDataObject.GenerateParameters,
                                     DynamicContentDataObject.FillParameters);
@@ -107,7 +106,6 @@ namespace Player.Core.Services.DynamicContent
                             FontSize = dc.FontSize,
                             Height = dc.Height,
                             HztlAlign = dc.HztlAlign,
-                            VertAlign = dc.VertAlign,
                             IsDynamicallyResized = dc.IsDynamicallyResized,
                             Italic = dc.Italic,
                             Link = dc.Link,
@@ -145,8 +143,7 @@ namespace Player.Core.Services.DynamicContent
                             FontSize = dc.FontSize,
                             Bold = dc.Bold,
                             Italic = dc.Italic,
-                            HztlAlign = dc.HztlAlign,
-                            VertAlign = dc.VertAlign
+                            HztlAlign = dc.HztlAlign
                         }),
                     DynamicContentDataObject.GenerateParameters,
                     DynamicContentDataObject.FillParameters);
@@ -244,8 +241,6 @@ namespace Player.Core.Services.DynamicContent
 
             internal string HztlAlign { get; set; }
 
-            internal string VertAlign { get; set; }
-
             bool Locked { get; }
 
             Guid LockedBy { get; }
@@ -258,11 +253,11 @@ namespace Player.Core.Services.DynamicContent
                 LockedBy = providerKey;
             }
 
-            internal static readonly string SelectSql = @"select DynamicContentID, DesignID, DynamicContentTypeID, Link, Properties, X, Y, Width, Height, BgColor, FgColor, BgFilled, FontFamily, FontSize, Bold, Italic, HztlAlign, VertAlign, IsDynamicallyResized, Locked, LockedBy from CoreDynamicContent";
+            internal static readonly string SelectSql = @"select DynamicContentID, DesignID, DynamicContentTypeID, Link, Properties, X, Y, Width, Height, BgColor, FgColor, BgFilled, FontFamily, FontSize, Bold, Italic, HztlAlign, IsDynamicallyResized, Locked, LockedBy from CoreDynamicContent";
 
             internal static readonly string UpdateSql = @"insert or replace into CoreDynamicContent (
-                                                           DynamicContentID, DesignID, DynamicContentTypeID, Link, Properties, X, Y, Width, Height, BgColor, FgColor, BgFilled, FontFamily, FontSize, Bold, Italic, HztlAlign, VertAlign, IsDynamicallyResized, Locked, LockedBy ) values (
-                                                           @DynamicContentID, @DesignID, @DynamicContentTypeID, @Link, @Properties, @X, @Y, @Width, @Height, @BgColor, @FgColor, @BgFilled, @FontFamily, @FontSize, @Bold, @Italic, @HztlAlign, @VertAlign, @IsDynamicallyResized, @Locked, @LockedBy )";
+                                                           DynamicContentID, DesignID, DynamicContentTypeID, Link, Properties, X, Y, Width, Height, BgColor, FgColor, BgFilled, FontFamily, FontSize, Bold, Italic, HztlAlign, IsDynamicallyResized, Locked, LockedBy ) values (
+                                                           @DynamicContentID, @DesignID, @DynamicContentTypeID, @Link, @Properties, @X, @Y, @Width, @Height, @BgColor, @FgColor, @BgFilled, @FontFamily, @FontSize, @Bold, @Italic, @HztlAlign, @IsDynamicallyResized, @Locked, @LockedBy )";
 
             internal static readonly Func<IDataRecord, DynamicContentDataObject> Read = record =>
                 new DynamicContentDataObject
@@ -284,7 +279,6 @@ namespace Player.Core.Services.DynamicContent
                     Bold = record.GetValue<bool>("Bold"),
                     Italic = record.GetValue<bool>("Italic"),
                     HztlAlign = record.GetValue<string>("HztlAlign"),
-                    VertAlign = record.GetValue<string>("VertAlign"),
                     IsDynamicallyResized = record.GetValue<bool>("IsDynamicallyResized"),
                 };
 
@@ -308,7 +302,6 @@ namespace Player.Core.Services.DynamicContent
                     dalc.CreateInParameter("@Bold", DbType.Boolean),
                     dalc.CreateInParameter("@Italic", DbType.Boolean),
                     dalc.CreateInParameter("@HztlAlign", DbType.String),
-                    dalc.CreateInParameter("@VertAlign", DbType.String),
                     dalc.CreateInParameter("@IsDynamicallyResized", DbType.Boolean),
                     dalc.CreateInParameter("@Locked", DbType.Boolean),
                     dalc.CreateInParameter("@LockedBy", DbType.Guid),
@@ -334,7 +327,6 @@ namespace Player.Core.Services.DynamicContent
                         parameters.First(p => p.ParameterName == "@Bold").Value = instance.Bold;
                         parameters.First(p => p.ParameterName == "@Italic").Value = instance.Italic;
                         parameters.First(p => p.ParameterName == "@HztlAlign").Value = instance.HztlAlign;
-                        parameters.First(p => p.ParameterName == "@VertAlign").Value = instance.VertAlign;
                         parameters.First(p => p.ParameterName == "@IsDynamicallyResized").Value = instance.IsDynamicallyResized;
                         parameters.First(p => p.ParameterName == "@Locked").Value = instance.Locked;
                         parameters.First(p => p.ParameterName == "@LockedBy").Value = instance.Locked ? (object)instance.LockedBy : DBNull.Value;
