@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using TorroRen.Management;
@@ -11,7 +9,7 @@ using TorroRen.ServiceStack;
 namespace Tests.Core
 {
     /// <summary>
-    /// The player's core as it starts (ServiceManager.DefaultInitialise, Run, RunAfterZoneReady), in an
+    /// The player's core as the player starts it (Application.Initialise, Run, then RunAfterZoneReady), in an
     /// AppDomain of its own over a fresh temp root holding an empty cache/cache.db and the media files OnDisk,
     /// so the static state of ServiceManager, the scheduler, the paths and the database connection settings
     /// (DbProviderFactory keeps them in static fields each new SqliteDalc overwrites) is shared with no other
@@ -36,23 +34,29 @@ namespace Tests.Core
         private readonly Remote _remote;
         private readonly string _root;
 
-        public Player()
+        public Player() : this(null)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            ManagementPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+        }
 
+        /// <summary>With settings for etc/CustomConfiguration.json beside the management port's (sections of JSON, each
+        /// followed by a comma), e.g. the CMS to check in with.</summary>
+        internal Player(string settings)
+        {
+            ManagementPort = Harness.FreePort();
             _domain = AppDomain.CreateDomain("torroren-core", null, AppDomain.CurrentDomain.SetupInformation);
             _remote = (Remote)_domain.CreateInstanceAndUnwrap(typeof(Remote).Assembly.FullName, typeof(Remote).FullName);
-            _root = _remote.Start(ManagementPort);
+            _root = _remote.Start(ManagementPort, settings ?? "\"TorroRen.Network\": { \"NetworkService.DefaultEndpointUrl\": \"http://127.0.0.1:9\" }, ");
         }
+
+        public string Root => _root;
 
         /// <summary>
         /// Runs body in the player's domain. It must capture nothing (its delegate crosses the domain) and
         /// return a serializable value; an exception comes back as one carrying the original's text.
         /// </summary>
         public T Run<T>(Func<T> body) => _remote.Run(body);
+
+        public T Run<TArgument, T>(Func<TArgument, T> body, TArgument argument) => _remote.Run(body, argument);
 
         /// <summary>
         /// For a test class made with a Player (by xunit) or with null (in the player's domain): runs the calling
@@ -76,7 +80,7 @@ namespace Tests.Core
             public static readonly List<string> Initialised = new List<string>();
             public static InterruptState? LastInterrupt;
 
-            public string Start(int managementPort)
+            public string Start(int managementPort, string settings)
             {
                 var root = Path.Combine(Path.GetTempPath(), "torroren-core-" + Guid.NewGuid().ToString("N"));
                 typeof(TorroRen.Bootstrapper.Paths).GetField("rootDirectory", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, root);
@@ -87,14 +91,14 @@ namespace Tests.Core
                     File.WriteAllText(Path.Combine(root, "local", file), file);
                 File.WriteAllBytes(Path.Combine(root, "cache", "cache.db"), new byte[0]);
                 File.WriteAllText(Path.Combine(root, "etc", "CustomConfiguration.json"),
-                    "{ \"TorroRen.Network\": { \"NetworkService.DefaultEndpointUrl\": \"http://127.0.0.1:9\" }, " +
-                    "\"TorroRen.Management\": { \"TorroRen.Management.Port\": \"" + managementPort + "\" } }");
+                    "{ " + settings + "\"TorroRen.Management\": { \"TorroRen.Management.Port\": \"" + managementPort + "\" } }");
                 Elnero.Playback.Client.Shared.Logging.LogManager.LogFileDirectory = Path.Combine(root, "log");
                 Console.SetOut(TextWriter.Null);
 
                 ServiceManager.OnServiceInitialized += a => Initialised.Add(a.Service.GetType().Name);
-                ServiceManager.DefaultInitialise();
-                ServiceManager.Run();
+                Application.Initialise(null);
+                Application.PushClient(new Headless());
+                Application.Run();
                 ServiceManager.ManagementService.OnInterruptCommand += e => LastInterrupt = e.InterruptState;
                 ServiceManager.RunAfterZoneReady();
                 return root;
@@ -112,6 +116,8 @@ namespace Tests.Core
                 }
             }
 
+            public T Run<TArgument, T>(Func<TArgument, T> body, TArgument argument) => Run(() => body(argument));
+
             public void Invoke(Type type, string method)
             {
                 var test = Activator.CreateInstance(type, (object)null);
@@ -126,6 +132,11 @@ namespace Tests.Core
             }
 
             public override object InitializeLifetimeService() => null;
+        }
+
+        private class Headless : Client
+        {
+            public override string ClientID => "Tests";
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Tests.Player
             // 7 s into a 40 s loop: the first spot may start 5 s from now at the earliest, so on the 20 s boundary,
             // inside the 20 s spot (10-30 s), which is cut to its last 10 s.
             var now = BaseStartPoint.AddSeconds(40 * 1000 + 7);
-            var client = Assembly.LoadFrom(PlayerTests.FindInBin("TorroRen.Client.exe"));
+            var client = Assembly.LoadFrom(Harness.Find("bin/TorroRen.Client.exe"));
             var masterStuff = Activator.CreateInstance(client.GetType("TorroRen.Client.Sync.MasterStuff"));
             var zone = Fake.Of(client.GetType("TorroRen.GUI.Views.IZone"), name =>
                 name == "get_TimeCalculationLock" ? new object() : name == "GetNextSpotDisplayTime" ? (object)now : null);

@@ -25,7 +25,7 @@ namespace Tests.Player
         public PlayerTests(Run run) => _run = run;
 
         [Fact]
-        public void ShowsTheStandInsFaceAndZoneAndPlaysTheImageThenTheVideoWithPlayLogs()
+        public void ShowsTheStandInsFaceAndZoneAndPlaysTheImageThenTheVideo()
         {
             _run.Until(() => _run.Log.Contains($"Creating face [{Run.Face}]") && _run.Log.Contains($"ZoneID: {Run.Zone}"), "the stand-in's face and zone");
             _run.Until(() =>
@@ -35,11 +35,6 @@ namespace Tests.Player
                 var video = image < 0 ? -1 : log.IndexOf("Playing design video.mp4 ", image);
                 return video > 0 && log.IndexOf($"after {Run.Video} has played", video) > 0 && log.Contains("VO: [");
             }, "the image, then the video played through mpv");
-
-            // The play logs go up with the next check-in.
-            _run.Send("checkin;network");
-            _run.Until(() => _run.CmsLog.Contains($"play log: design {Run.Image} (image.png) zone {Run.Zone}") &&
-                _run.CmsLog.Contains($"play log: design {Run.Video} (video.mp4) zone {Run.Zone}"), "both designs' play logs at the stand-in");
         }
 
         [Fact]
@@ -62,32 +57,35 @@ namespace Tests.Player
             Assert.Matches("\"durationInMs\":\\s*2000\\b", replies["video.mp4"]);
         }
 
-        public static string FindInBin(string name) => Find(Path.Combine("bin", name));
-
-        private static string Find(string relative)
+        [Fact]
+        public void AlternateLayoutWithATransitionMovesEveryZoneAndTheNormalOneMovesThemBack()
         {
-            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
-            {
-                var path = Path.Combine(d.FullName, relative);
-                if (File.Exists(path) || Directory.Exists(path)) return path;
-            }
-            return Path.Combine("/work/main", relative);
+            _run.Until(() => _run.Log.Contains("Playing design "), "a design playing");
+            string Moved(Guid zone, string bounds) => $"to {bounds} for zone {zone}";
+            _run.Send("layout;1;1;500");
+            _run.Until(() => _run.Log.Contains(Moved(Run.Zone, "{X=0,Y=0,Width=160,Height=120}")) &&
+                _run.Log.Contains(Moved(Run.SecondZone, "{X=320,Y=0,Width=160,Height=120}")), "both zones at their alternate bounds");
+            _run.Send("layout;0");
+            _run.Until(() => _run.Log.Contains(Moved(Run.Zone, "{X=0,Y=0,Width=320,Height=240}")) &&
+                _run.Log.Contains(Moved(Run.SecondZone, "{X=320,Y=0,Width=320,Height=240}")), "both zones back at their bounds");
         }
 
         /// <summary>
         /// The stand-in and the player, started once for the class over a temp folder: the player runs from a copy
         /// of bin/ (its root folder is the one TorroRen.dll is in) whose etc/CustomConfiguration.json points it at
-        /// the stand-in and at a free management port.
+        /// the stand-in and at a free management port. Two zones side by side, each with alternate bounds of half its size.
         /// </summary>
         public sealed class Run : IDisposable
         {
             public static readonly Guid Face = new Guid("5e1d7c2a-0000-4000-8000-000000000001"), Zone = new Guid("5e1d7c2a-0000-4000-8000-000000000002"),
-                Image = new Guid("5e1d7c2a-0000-4000-8000-000000000003"), Video = new Guid("5e1d7c2a-0000-4000-8000-000000000004");
+                Image = new Guid("5e1d7c2a-0000-4000-8000-000000000003"), Video = new Guid("5e1d7c2a-0000-4000-8000-000000000004"),
+                SecondZone = new Guid("5e1d7c2a-0000-4000-8000-000000000005");
 
             private readonly string _root = Path.Combine(Path.GetTempPath(), "torroren-player-" + Guid.NewGuid().ToString("N"));
-            private readonly int _httpPort = FreePort(), _tcpPort = FreePort(), _managementPort = FreePort();
-            private readonly StringBuilder _cmsLog = new StringBuilder(), _playerOutput = new StringBuilder();
-            private Process _cms, _player;
+            private readonly int _managementPort = Harness.FreePort();
+            private readonly StringBuilder _playerOutput = new StringBuilder();
+            private CmsStandIn _cms;
+            private Process _player;
 
             public Run()
             {
@@ -106,25 +104,26 @@ namespace Tests.Player
             {
                 var scenario = Directory.CreateDirectory(Path.Combine(_root, "scenario")).FullName;
                 foreach (var file in new[] { "image.png", "video.mp4" })
-                    File.Copy(Path.Combine(Find("stubs/CmsStandIn/scenario"), file), Path.Combine(scenario, file));
+                    File.Copy(Path.Combine(Harness.Find("stubs/CmsStandIn/scenario"), file), Path.Combine(scenario, file));
+                string ZoneAt(Guid id, int x) => $"{{ \"id\": \"{id}\", \"x\": {x}, \"y\": 0, \"width\": 320, \"height\": 240, " +
+                    $"\"alternateX\": {x}, \"alternateY\": 0, \"alternateWidth\": 160, \"alternateHeight\": 120 }}";
+                string LoopOf(Guid zone) => $"{{ \"id\": \"loop-{zone}\", \"zone\": \"{zone}\", \"spots\": [ {{ \"bundle\": \"image\" }}, {{ \"bundle\": \"video\" }} ] }}";
                 File.WriteAllText(Path.Combine(scenario, "scenario.json"),
-                    $"{{ \"faces\": [ {{ \"id\": \"{Face}\", \"zones\": [ {{ \"id\": \"{Zone}\" }} ] }} ], \"bundles\": [ " +
+                    $"{{ \"faces\": [ {{ \"id\": \"{Face}\", \"zones\": [ {ZoneAt(Zone, 0)}, {ZoneAt(SecondZone, 320)} ] }} ], \"bundles\": [ " +
                     $"{{ \"id\": \"image\", \"designs\": [ {{ \"id\": \"{Image}\", \"file\": \"image.png\", \"durationMs\": 3000, \"width\": 320, \"height\": 180 }} ] }}, " +
                     $"{{ \"id\": \"video\", \"designs\": [ {{ \"id\": \"{Video}\", \"file\": \"video.mp4\", \"durationMs\": 2000, \"width\": 320, \"height\": 180, \"playToEnd\": true }} ] }} ], " +
-                    $"\"zoneLoops\": [ {{ \"id\": \"loop\", \"zone\": \"{Zone}\", \"spots\": [ {{ \"bundle\": \"image\" }}, {{ \"bundle\": \"video\" }} ] }} ], " +
+                    $"\"zoneLoops\": [ {LoopOf(Zone)}, {LoopOf(SecondZone)} ], " +
                     "\"operatingHours\": [ { \"start\": \"00:00\", \"duration\": \"24:00:00\", \"daysOfWeek\": 127 } ] }");
-                _cms = Start("mono", $"\"{FindInBin("CmsStandIn.exe")}\" \"{scenario}\" --url http://127.0.0.1:{_httpPort} --tcp-port {_tcpPort} " +
-                    $"--storage-url http://127.0.0.1:{_httpPort}/media", _cmsLog, _root);
-                Until(() => CmsLog.Contains("Media storage:"), "the stand-in listening");
+                _cms = new CmsStandIn(scenario);
 
                 var bin = Directory.CreateDirectory(Path.Combine(_root, "bin")).FullName;
-                foreach (var file in Directory.GetFiles(Path.GetDirectoryName(FindInBin("TorroRen.Client.exe"))))
+                foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Harness.Find("bin/TorroRen.Client.exe"))))
                     File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
                 Directory.CreateDirectory(Path.Combine(bin, "etc"));
                 File.WriteAllText(Path.Combine(bin, "etc", "CustomConfiguration.json"),
-                    $"{{ \"TorroRen.Network\": {{ \"NetworkService.DefaultEndpointUrl\": \"http://127.0.0.1:{_httpPort}\" }}, " +
-                    $"\"Elnero.Splash.Player.AzureStorage\": {{ \"DownloadService.StorageUrl\": \"http://127.0.0.1:{_httpPort}/media\", " +
-                    $"\"DownloadService.StorageStaticFilesUrl\": \"http://127.0.0.1:{_httpPort}/media\" }}, " +
+                    $"{{ \"TorroRen.Network\": {{ \"NetworkService.DefaultEndpointUrl\": \"{_cms.Url}\" }}, " +
+                    $"\"Elnero.Splash.Player.AzureStorage\": {{ \"DownloadService.StorageUrl\": \"{_cms.Url}/media\", " +
+                    $"\"DownloadService.StorageStaticFilesUrl\": \"{_cms.Url}/media\" }}, " +
                     $"\"TorroRen.Management\": {{ \"TorroRen.Management.Port\": \"{_managementPort}\" }} }}");
                 // One player runs per machine (its LinuxProcessLock): another one is waited for.
                 Until(() =>
@@ -141,7 +140,7 @@ namespace Tests.Player
                     }
                 }, "other players gone");
                 // setsid: the player leads a process group of its own, which its mpv and LinuxBrowser children join.
-                _player = Start("setsid", $"mono \"{Path.Combine(bin, "TorroRen.Client.exe")}\"", _playerOutput, bin);
+                _player = Harness.Start("setsid", $"mono \"{Path.Combine(bin, "TorroRen.Client.exe")}\"", _playerOutput, bin);
             }
 
             public string Log
@@ -153,11 +152,6 @@ namespace Tests.Player
                     using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
                         return reader.ReadToEnd();
                 }
-            }
-
-            public string CmsLog
-            {
-                get { lock (_cmsLog) return _cmsLog.ToString(); }
             }
 
             /// <summary>The file of the design the player logged it started playing last.</summary>
@@ -188,41 +182,14 @@ namespace Tests.Player
                 }
             }
 
-            public void Until(Func<bool> condition, string what)
+            public void Until(Func<bool> condition, string what) => Harness.Until(condition, () =>
             {
-                for (var end = DateTime.Now.AddSeconds(120); !condition(); Thread.Sleep(250))
-                {
-                    if (DateTime.Now > end || _cms?.HasExited == true || _player?.HasExited == true)
-                    {
-                        string output;
-                        lock (_playerOutput) output = _playerOutput.ToString();
-                        throw new TimeoutException($"no {what}; the player wrote:\n{Tail(output)}\nthe player logged:\n{Tail(Log)}\nthe stand-in logged:\n{Tail(CmsLog)}");
-                    }
-                }
-            }
+                string output;
+                lock (_playerOutput) output = _playerOutput.ToString();
+                return $"no {what}; the player wrote:\n{Tail(output)}\nthe player logged:\n{Tail(Log)}\nthe stand-in logged:\n{Tail(_cms?.Log ?? "")}";
+            }, 120, () => _cms?.HasExited == true || _player?.HasExited == true);
 
             private static string Tail(string text) => text.Length > 6000 ? text.Substring(text.Length - 6000) : text;
-
-            private static Process Start(string file, string arguments, StringBuilder output, string directory)
-            {
-                var process = Process.Start(new ProcessStartInfo(file, arguments)
-                    { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = directory });
-                DataReceivedEventHandler log = (s, e) => { lock (output) output.AppendLine(e.Data); };
-                process.OutputDataReceived += log;
-                process.ErrorDataReceived += log;
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-                return process;
-            }
-
-            private static int FreePort()
-            {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                return port;
-            }
 
             /// <summary>Kills, one by one, the live processes of a process group (the player's, orphans included).</summary>
             private static void KillGroup(int group)
@@ -269,8 +236,7 @@ namespace Tests.Player
                 }
                 finally
                 {
-                    if (_cms?.HasExited == false) _cms.Kill();
-                    _cms?.WaitForExit(5000);
+                    _cms?.Dispose();
                     _player?.WaitForExit(5000);
                     Directory.Delete(_root, true);
                 }

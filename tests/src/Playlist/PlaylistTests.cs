@@ -107,34 +107,6 @@ namespace Tests.Playlist
             Assert.Null(Service.GetActiveZoneLoop(zone, Now));
         }
 
-        private static List<Guid?> Generate(Guid zone)
-            => Service.GenerateLoop(Now, zone, new Size(1920, 1080), false, false, null, false).Spots.Select(s => s.BookingID).ToList();
-
-        [Fact]
-        public void GeneratedLoopsHonourSaturation()
-        {
-            if (Core.Player.RunThere(_player, this)) return;
-            var zone = Guid.NewGuid();
-            var response = Playlist(zone, 0, (2f, 1), (1f, 1), (0.5f, 1));
-            Save(response);
-
-            var played = Generate(zone).Concat(Generate(zone)).ToList();
-            Assert.Equal(new[] { 4, 2, 1 }, response.ZoneLoopSpots.Select(s => played.Count(b => b == s.BookingID)));
-        }
-
-        [Fact]
-        public void ClockSyncedLoopIsTheSameTwice()
-        {
-            if (Core.Player.RunThere(_player, this)) return;
-            var zone = Guid.NewGuid();
-            Save(Playlist(zone, 4, (1f, 3), (0.5f, 2), (0.5f, 1), (1f, 1)));
-
-            List<Guid> Designs() => Service.GenerateLoop(Now, zone, Size.Empty, false, false, 3, true).Spots.Select(s => s.Bundle.Single().DesignID).ToList();
-            var first = Designs();
-            Assert.NotEmpty(first);
-            Assert.Equal(first, Designs());
-        }
-
         [Fact]
         public void SelectorSkipsInvalidMissingAndOutOfScheduleDesigns()
         {

@@ -88,12 +88,13 @@ namespace Tests.Watchdog
         private static Process StartDummyPlayer()
         {
             var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "watchdog-tests")).FullName;
-            var exe = Path.Combine(directory, "TorroRen.Client.exe");
+            // A process named as the player's: "mono" (a shell) with TorroRen.Client.exe among its arguments.
+            var exe = Path.Combine(directory, "mono");
             if (!File.Exists(exe))
             {
-                File.Copy("/bin/sleep", exe);
+                File.Copy("/bin/sh", exe);
             }
-            return Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
+            return Process.Start(new ProcessStartInfo(exe, "-c \"sleep 60; true\" TorroRen.Client.exe") { UseShellExecute = false });
         }
 
         [Fact]
@@ -119,33 +120,16 @@ namespace Tests.Watchdog
             Assert.True(scheduled.Wait(5000));
         }
 
-        [Fact]
-        public void NoDesignPlayedInsideOperatingHours_KillsPlayer()
+        [Theory]
+        [InlineData("[(0, 86400, 127)]", true)]
+        [InlineData("[(0, 86400, )]", false)] // the player logs a face without days as "(start, duration, )": no day is within hours
+        public void NoDesignPlayed_KillsPlayerOnlyInsideOperatingHours(string operatingTimes, bool killed)
         {
             var player = StartDummyPlayer();
             try
             {
-                Assert.True(PlayoutFrozenAfter("[(0, 86400, 127)]", player, 5000));
-                Assert.True(player.HasExited);
-            }
-            finally
-            {
-                if (!player.HasExited)
-                {
-                    player.Kill();
-                }
-            }
-        }
-
-        [Fact]
-        public void NoDesignPlayedOutsideOperatingHours_LeavesPlayer()
-        {
-            var player = StartDummyPlayer();
-            try
-            {
-                // The player logs a face without days as "(start, duration, )": no day is within hours.
-                Assert.False(PlayoutFrozenAfter("[(0, 86400, )]", player, 2500));
-                Assert.False(player.HasExited);
+                Assert.Equal(killed, PlayoutFrozenAfter(operatingTimes, player, killed ? 5000 : 2500));
+                Assert.Equal(killed, player.HasExited);
             }
             finally
             {
