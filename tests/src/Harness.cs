@@ -40,8 +40,8 @@ namespace Tests
             }
         }
 
-        /// <summary>Waits until something listens on 127.0.0.1:port.</summary>
-        public static void Listening(int port) => Until(() =>
+        /// <summary>Waits until something listens on 127.0.0.1:port (or gaveUp holds).</summary>
+        public static void Listening(int port, Func<bool> gaveUp = null) => Until(() =>
         {
             try
             {
@@ -52,7 +52,7 @@ namespace Tests
             {
                 return false;
             }
-        }, () => "nothing listens on 127.0.0.1:" + port, 20);
+        }, () => "nothing listens on 127.0.0.1:" + port, 20, gaveUp);
 
         /// <summary>Starts a program whose output (standard and error) is appended to output.</summary>
         public static Process Start(string file, string arguments, StringBuilder output, string directory = null)

@@ -69,7 +69,7 @@ namespace Agatha.Common
             var matches = Responses.OfType<TResponse>().ToList();
             if (matches.Count > 1)
             {
-                throw new InvalidOperationException(string.Format("There are {0} responses of type {1}; add the requests with a key and get them by key.", matches.Count, typeof(TResponse).FullName));
+                throw new InvalidOperationException(string.Format("There are {0} responses of type {1}; only one response of a type can be taken by its type.", matches.Count, typeof(TResponse).FullName));
             }
             return matches.FirstOrDefault();
         }

@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
-using System.Threading;
 
 namespace Tests.Download
 {
@@ -22,15 +20,7 @@ namespace Tests.Download
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             });
-            for (var i = 0; i < 100 && !process.HasExited; i++)
-            {
-                try
-                {
-                    using (var client = new TcpClient()) { client.Connect("127.0.0.1", 21); return; }
-                }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
-            throw new InvalidOperationException("pyftpdlib did not start on 127.0.0.1:21");
+            Harness.Listening(21, () => process.HasExited);
         }
 
         public void Put(string path, byte[] data, DateTime modifiedUtc)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Elnero.Playback.Client.Shared.Download;
 using Elnero.Playback.Client.Shared.Download.Enumerations;
@@ -25,10 +24,7 @@ namespace Tests.Download
         {
             new Random(3).NextBytes(content);
             Directory.CreateDirectory(temp);
-            var socket = new TcpListener(IPAddress.Loopback, 0);
-            socket.Start();
-            var port = ((IPEndPoint)socket.LocalEndpoint).Port;
-            socket.Stop();
+            var port = Harness.FreePort();
             url = new Uri($"http://127.0.0.1:{port}/media/clip.bin");
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();

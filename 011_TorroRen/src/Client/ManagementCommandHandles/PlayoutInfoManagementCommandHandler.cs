@@ -87,6 +87,9 @@ namespace TorroRen.Client.ManagementCommandHandles
             {
                 return null;
             }
+            // The master/slave state is set on the zones of the running layout, not on the copies read from the database.
+            var masters = new HashSet<Guid>(ServiceManager.Get<LayoutService>().GetLayout().Faces.Values.SelectMany(f => f.Zones)
+                .Where(z => z.MasterSlaveState == Elnero.Playback.Client.Shared.Enumerations.MasterSlaveState.Master).Select(z => z.ZoneID));
             var operatingHoursService = ServiceManager.Get<OperatingTimesService>();
             var executions = GetCurrentExecutions();
             return new
@@ -109,8 +112,7 @@ namespace TorroRen.Client.ManagementCommandHandles
                         isOverridingEmergency = ServiceManager.EmergencyMessageService.IsPlayingOverridingEmergencyMessage(z.ZoneID),
                         lastPlayTimeUtc = ServiceManager.LibraryService.GetLastPlayTimes().ContainsKey(z.ZoneID) ? ServiceManager.LibraryService.GetLastPlayTimes().First(p => p.Key == z.ZoneID).Value.ToUniversalTime().ToString("o") : null,
                         isSynchronized = z.EnableSynchronization,
-                        // The state is set on the zones of the running layout, not on these copies read from the database.
-                        isMaster = z.EnableSynchronization && ServiceManager.Get<LayoutService>().GetLayout().Faces.Values.SelectMany(f => f.Zones).Any(l => l.ZoneID == z.ZoneID && l.MasterSlaveState == Elnero.Playback.Client.Shared.Enumerations.MasterSlaveState.Master),
+                        isMaster = masters.Contains(z.ZoneID) && z.EnableSynchronization,
                         synchronizationGroupName = z.SynchronizationGroupName,
                         execution = !executions.TryGetValue(z.ZoneID, out var execution) || execution == null ? null : new
                         {
