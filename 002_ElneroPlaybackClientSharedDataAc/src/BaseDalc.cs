@@ -428,6 +428,7 @@ namespace Elnero.Playback.Client.Shared.DataAccess
             catch
             {
                 RollbackTransaction(txn);
+                throw;
             }
         }
 
@@ -448,7 +449,7 @@ namespace Elnero.Playback.Client.Shared.DataAccess
             if (objects.Any())
             {
                 OpenConnection();
-                using (IDbCommand command = CreateCommand(commandText, CommandType.Text))
+                using (IDbCommand command = CreateCommand(commandText, CommandType.Text, txn))
                 {
                     // One parameter set is built from the first object and reused for every
                     // object, so all objects must need the same parameters in the same order. The
@@ -537,6 +538,7 @@ namespace Elnero.Playback.Client.Shared.DataAccess
             OpenConnection();
             using (IDbCommand command = CreateCommand())
             {
+                command.Transaction = txn;
                 foreach (string commandText in commands)
                 {
                     // Null or empty entries are skipped and add nothing to the result.
@@ -626,7 +628,7 @@ namespace Elnero.Playback.Client.Shared.DataAccess
                 // an enum value without error.
                 return Enum.ToObject(type, value);
             }
-            return Convert.ChangeType(value, type);
+            return Convert.ChangeType(value, Nullable.GetUnderlyingType(type) ?? type);
         }
 
         #region IDisposable Pattern
