@@ -3,8 +3,8 @@ using System.Data.Common;
 
 namespace Elnero.Playback.Client.Shared.DataAccess {
     public sealed class DbProviderFactory {
-        private static System.Data.Common.DbProviderFactory frameworkFactory;
-        private static ConnectionStringSettings connectionStringSettings;
+        private System.Data.Common.DbProviderFactory frameworkFactory;
+        private ConnectionStringSettings connectionStringSettings;
 
         public DbProviderFactory(ConnectionStringSettings settings) {
             if (settings == null) {
