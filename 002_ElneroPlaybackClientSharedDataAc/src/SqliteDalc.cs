@@ -58,7 +58,7 @@ namespace Elnero.Playback.Client.Shared.DataAccess
                 comm.ExecuteNonQuery();
 
                 // Only tables with stored SQL are exported; indexes, views and triggers are not.
-                comm.CommandText = "SELECT name, type, sql FROM sqlite_master WHERE sql NOT NULL AND type=='table'";
+                comm.CommandText = "SELECT name, type, sql FROM sqlite_master WHERE sql NOT NULL AND type=='table' AND substr(name, 1, 7) <> 'sqlite_'";
 
                 using (var adapter = new SqliteDataAdapter(comm))
                 {
