@@ -203,14 +203,17 @@ namespace Elnero.Playback.Client.Shared.Download
 
         private void EnqueueFileDownload(FileDownload file)
         {
-            AddToPendingDownloads(file);
-
-            // The queue thread ends whenever the pending list drains, so enqueuing has to restart
-            // it.
-            if (_threadDownloadQueue == null || !_threadDownloadQueue.IsAlive)
+            lock (_mutex)
             {
-                _threadDownloadQueue = new Thread(ts => Threading.ThreadStart(ProcessDownloadQueue)) { IsBackground = true, Name = "ProcessDownloadQueue" };
-                _threadDownloadQueue.Start();
+                AddToPendingDownloads(file);
+
+                // The queue thread ends whenever the pending list drains, so enqueuing has to restart
+                // it.
+                if (_threadDownloadQueue == null || !_threadDownloadQueue.IsAlive)
+                {
+                    _threadDownloadQueue = new Thread(ts => Threading.ThreadStart(ProcessDownloadQueue)) { IsBackground = true, Name = "ProcessDownloadQueue" };
+                    _threadDownloadQueue.Start();
+                }
             }
         }
 
@@ -276,6 +279,7 @@ namespace Elnero.Playback.Client.Shared.Download
                             // exits; otherwise each idle exit would permanently shrink the pool.
                             // EnqueueFileDownload starts a new thread when more work arrives.
                             _semaphore.Release();
+                            _threadDownloadQueue = null;
                             break;
                         }
 
@@ -520,11 +524,14 @@ namespace Elnero.Playback.Client.Shared.Download
                 // that one shot but the rest are still playbacked even if some errors occurred getting that one.
                 // This kind of package errors can surface also if the downloaded package is corrupted. Then moving the missing file from the package / 
                 // manifest file will fix the situation if data is missing after the erroneous file.
-                download.Group?.Files.Remove(download);
+                lock (_mutex)
+                    download.Group?.Files.Remove(download);
 
                 // For a file with no group, this raises OnFileDownloaded only if its status is
                 // Completed.
                 HandleFinishedFile(download);
+                if (download.Group == null && download.Status != FileDownloadStatus.Completed)
+                    RaiseOnFileDownloadFailed(download);
                 return;
             }
 
