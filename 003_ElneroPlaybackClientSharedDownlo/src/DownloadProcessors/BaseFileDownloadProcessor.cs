@@ -171,6 +171,7 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
 
                 if (File.Checksum != md5Hash)
                 {
+                    stream.Dispose();
                     _fileIOManager.Delete(filePath);
                     throw new Exception("Downloaded file failed hash check [" + File.Urn + "]. File was deleted.");
                 }
