@@ -69,7 +69,7 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
                 {
                     if (!FileDownloadLimiters.TryProcess(1))
                     {
-                        new ManualResetEvent(false).WaitOne(TimeSpan.FromSeconds(1), false);
+                        Thread.Sleep(TimeSpan.FromSeconds(1));
                         continue;
                     }
 
@@ -106,6 +106,8 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
                                     {
                                         source.AppendToFile(File.BytesDownloaded, response.Length, tempPath.LocalPath);
                                     }
+                                    File.BytesDownloaded += response.Length;
+                                    currentChunkIndex++;
                                     endOfFile = response.LastChunk;
                                 }
                                 else
