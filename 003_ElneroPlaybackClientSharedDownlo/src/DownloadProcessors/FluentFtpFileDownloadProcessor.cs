@@ -127,10 +127,6 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
                             Logger.Error("Error downloading file from FTP", ex);
                             throw;
                         }
-                        finally
-                        {
-                            Busy = false;
-                        }
                     }
                 }
 
