@@ -59,7 +59,7 @@ namespace Elnero.Playback.Client.Shared.Download.DownloadProcessors
                 {
                     if (!FileDownloadLimiters.TryProcess(1))
                     {
-                        new ManualResetEvent(false).WaitOne(TimeSpan.FromSeconds(1), false);
+                        Thread.Sleep(TimeSpan.FromSeconds(1));
                         continue;
                     }
 
