@@ -91,7 +91,7 @@ namespace Elnero.Playback.Client.Shared.Programmatic.Helpers
                 .Where(m => m.MimeType == null || m.MimeType.ToLowerInvariant().Contains("webm") == false)
                 .OrderBy(m => ScoreMimeType(m.MimeType, m.ApiFramework))
                 .ThenBy(m => {
-                    if (preferredRatio == null || m.Width == null || m.Height == null) { return decimal.MaxValue; }
+                    if (preferredRatio == null || m.Width == null || m.Height == null || m.Height == 0) { return decimal.MaxValue; }
                     return Math.Abs((decimal)preferredRatio - ((decimal)m.Width / (decimal)m.Height));
                 })
                 .ThenBy(m => {
