@@ -33,7 +33,7 @@ namespace Elnero.Playback.Client.Shared.Programmatic
                 ImpressionUrls = ad.ImpressionUrls,
                 TrackingEvents = ad.TrackingEvents.Select(te => new TrackingEventDTO { Type = ConvertFrom(te.Type), Url = te.Url }).ToList(),
                 ForwardAndStore = ConvertFrom(ad.ForwardAndStore),
-                SelectedMediaFile = ConvertFrom(ad.SelectedMediaFile)
+                SelectedMediaFile = ad.SelectedMediaFile == null ? null : ConvertFrom(ad.SelectedMediaFile)
             };
         }
 
@@ -52,7 +52,7 @@ namespace Elnero.Playback.Client.Shared.Programmatic
                 ImpressionUrls = ad.ImpressionUrls,
                 TrackingEvents = ad.TrackingEvents.Select(te => new EntityTrackingEvent { Type = ConvertFrom(te.Type), Url = te.Url }).ToList(),
                 ForwardAndStore = ConvertFrom(ad.ForwardAndStore),
-                SelectedMediaFile = ConvertFrom(ad.SelectedMediaFile)
+                SelectedMediaFile = ad.SelectedMediaFile == null ? null : ConvertFrom(ad.SelectedMediaFile)
             };
         }
 
