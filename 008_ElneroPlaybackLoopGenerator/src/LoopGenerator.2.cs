@@ -79,7 +79,10 @@ namespace Elnero.Playback.LoopGenerator
             else
             {
                 result.AddRange(channelResult);
-                _previousLoopLastSpot = channelResult.Last();
+                if (channelResult.Any())
+                {
+                    _previousLoopLastSpot = channelResult.Last();
+                }
             }
         }
         
