@@ -121,7 +121,7 @@ namespace Elnero.Playback.LoopGenerator
             {
                 var spot = spots[i];
 
-                if (spot.FollowedByBookingID == null)
+                if (spot.FollowedByBookingID == null || !dictionary.ContainsKey(spot.FollowedByBookingID))
                 {
                     continue;
                 }
@@ -256,7 +256,7 @@ namespace Elnero.Playback.LoopGenerator
 
                     chainedSpots.Remove(possibleChain);
 
-                    indexChain = 0;
+                    indexChain = -1;
                 }
             }
 
