@@ -270,7 +270,8 @@ namespace Elnero.Playback.LoopGenerator
                     designID = spot.Bundle.ElementAt(
                         currentDesignIndex[spot.Bundle.First().BundleID]).DesignID.ToString();
                     bundleID = spot.Bundle.First().BundleID.ToString();
-                    designDurationMs = spot.Bundle.First().DurationMs.ToString("D5");
+                    designDurationMs = spot.Bundle.ElementAt(
+                        currentDesignIndex[spot.Bundle.First().BundleID]).DurationMs.ToString("D5");
                     SetNextDesignIndex(currentDesignIndex, spot, currentDesignIndex[spot.Bundle.First().BundleID] + 1);
                 }
                 var categoriesString = string.Empty;
