@@ -402,7 +402,7 @@ namespace Elnero.Playback.LoopGenerator
                     }
 
                     //everything is used
-                    if (!candidateSpotsQueue.Any(x=> CanPlayBonusBookedContent(candidateSpotsCountByBundle, x.Bundle.First().BundleID, x.DurationS, baseLoop.BookedContentBonusPlaysMaxRepetition, loopTimeForBonusPlays)))
+                    if (!candidateSpotsQueue.Any(x=> CanPlayBonusBookedContent(candidateSpotsCountByBundle, x.Bundle.First().BundleID, x.DurationS + (followedByChains.ContainsKey(x) ? followedByChains[x].Sum(y => y.DurationS) : 0), baseLoop.BookedContentBonusPlaysMaxRepetition, loopTimeForBonusPlays)))
                     {
                         break;
                     }

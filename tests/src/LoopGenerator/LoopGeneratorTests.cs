@@ -79,6 +79,18 @@ namespace Tests.LoopGenerator
         }
 
         [Fact]
+        public void BonusPlaysEndWhenOnlyAChainHeadWouldStillFit()
+        {
+            var tail = S(D());
+            var head = S(D()); head.FollowedByBookingID = tail.BookingID;
+            var loop = new Loop { LengthS = 17, Spots = new List<Spot> { head, tail }, BookedContentBonusPlaysMaxPercentage = 100, BookedContentBonusPlaysMaxRepetition = 1 };
+            var generation = System.Threading.Tasks.Task.Run(() => new Gen(0, new NoLog()).GenerateLoop(DateTime.Now, false, loop, new List<EmergencyMessage>(),
+                new List<TakeOverMessage>(), new List<Design> { D(null, ContentType.Filler) }, new List<Design>(), new Factory()));
+            Assert.True(generation.Wait(10000));
+            Assert.Contains(tail, generation.Result);
+        }
+
+        [Fact]
         public void AdsOfTheSameCategoryAreSeparated()
         {
             Guid x = Guid.NewGuid(), y = Guid.NewGuid();
