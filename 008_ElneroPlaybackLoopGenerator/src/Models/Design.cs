@@ -45,7 +45,8 @@ namespace Elnero.Playback.LoopGenerator.Models
                 var startDateTime = day.AddSeconds(designScheduleItem.StartTimeInSeconds);
                 var endDateTime = startDateTime.AddMinutes(designScheduleItem.DurationInMinutes);
 
-                if (DateTime.Now >= startDateTime && DateTime.Now < endDateTime)
+                if ((DateTime.Now >= startDateTime && DateTime.Now < endDateTime) ||
+                    (DateTime.Now.AddDays(7) >= startDateTime && DateTime.Now.AddDays(7) < endDateTime))
                 {
                     return true;
                 }
