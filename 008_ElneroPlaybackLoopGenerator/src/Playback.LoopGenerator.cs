@@ -269,7 +269,6 @@ namespace Elnero.Playback.LoopGenerator
             List<int> changedIndexes = new List<int>();
             List<string> fancyChanges = new List<string>();
 
-            var log = new List<string>();
             var anyFixableConflictFound = HandleWrapping(completeChannelLoop, changedIndexes, fancyChanges);
             var referencedFollowedBy = completeChannelLoop.Where(x => x.FollowedByBookingID != null).Select(x => x.FollowedByBookingID.Value).Distinct().ToList();
 
@@ -277,7 +276,7 @@ namespace Elnero.Playback.LoopGenerator
                 | FixConflicts(completeChannelLoop, ConflictCheckMode.SameAd, "Priority 1 (2 same ads)", changedIndexes, fancyChanges, referencedFollowedBy, ConflictCheckMode.SameAd)
                 | FixConflicts(completeChannelLoop, ConflictCheckMode.AdsWithSameCategory, "Priority 2 (2 Ads with same category)", changedIndexes, fancyChanges, referencedFollowedBy, ConflictCheckMode.SameCategoryOrSameAd)
                 | FixConflicts(completeChannelLoop, ConflictCheckMode.AnyContentTypeWithSameCategory, "Priority 3 (Any Content Type with same Category)", changedIndexes, fancyChanges, referencedFollowedBy, ConflictCheckMode.SameContentTypeOrSameCategoryOrSameAd)
-                | FixConflicts(completeChannelLoop, ConflictCheckMode.AdsWithDifferentCategory, "Priority 4 (2 Ads with different Categories)", changedIndexes, log, referencedFollowedBy, ConflictCheckMode.SameContentTypeOrSameCategoryOrSameAd);
+                | FixConflicts(completeChannelLoop, ConflictCheckMode.AdsWithDifferentCategory, "Priority 4 (2 Ads with different Categories)", changedIndexes, fancyChanges, referencedFollowedBy, ConflictCheckMode.SameContentTypeOrSameCategoryOrSameAd);
 
             if (anyFixableConflictFound)
             {
