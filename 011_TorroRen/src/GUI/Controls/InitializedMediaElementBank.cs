@@ -26,13 +26,14 @@ namespace TorroRen.GUI.Controls
         public IMediaElement GetInitializedMediaElementByType(MediaType type)
         {
             IMediaElement returnMe;
+            IMediaElement replacement = null;
+
+            _zone.Control.InvokeSync(() => replacement = InitializeMediaElement(type));
 
             lock (_mediaElementStoreLock)
             {
                 returnMe = _initializedMediaElementStore[type];
-                _initializedMediaElementStore.Remove(type);
-
-                _zone.Control.InvokeSync(() => ReplenishMediaElementStore(type));
+                _initializedMediaElementStore[type] = replacement;
             }
             return returnMe;
         }
