@@ -113,6 +113,8 @@ namespace TorroRen.GUI.Controls
 				return;
 			Logger.DebugFormat("Linux browser has exited, restarting...");
 			_stdIn?.Close();
+			_process.Exited -= linuxBrowser_Exited;
+			_process.Dispose();
 			Initialise(_initialX, _initialY, _initialWidth, _initialHeight);
 		}
 
@@ -205,9 +207,9 @@ namespace TorroRen.GUI.Controls
 			try
 			{
 				Logger.DebugFormat("Asking a LinuxWebBrowser for the Ready state of the page");
+				_isReadyValue = "none";
 				_isReadySignal.Reset();
 				SendCommand("isReady");
-				_isReadyValue = "none";
 				if (!_isReadySignal.WaitOne(1000))
 				{
 					Logger.DebugFormat("Haven't received the Ready state in time.");
@@ -347,7 +349,13 @@ namespace TorroRen.GUI.Controls
 
 					if (HasBrowserInstance)
 						_process.Kill();
+					_process.Dispose();
+					_process = null;
 				}
+
+				_processErrorTimer.Dispose();
+				_isReadySignal.Dispose();
+				_isStartedSignal.Dispose();
 			}
 			catch (Exception ex)
 			{
@@ -375,6 +383,7 @@ namespace TorroRen.GUI.Controls
 			infoProcess.Start();
 			var output = infoProcess.StandardOutput.ReadToEnd();
 			infoProcess.WaitForExit();
+			infoProcess.Dispose();
 			var killedProcesses = 0;
 			var processParentList = new System.Collections.Generic.Dictionary<string, string>();
 			var lines = output.Split(new[] {System.Environment.NewLine}, StringSplitOptions.RemoveEmptyEntries);
@@ -456,6 +465,7 @@ namespace TorroRen.GUI.Controls
 				infoProcess.Start();
 				var output = infoProcess.StandardOutput.ReadToEnd();
 				infoProcess.WaitForExit();
+				infoProcess.Dispose();
 				Logger.InfoFormat("Successfully killed Process [{1}]. Output of kill: {0}", output, processID);
 			}
 			catch (Exception ex)
