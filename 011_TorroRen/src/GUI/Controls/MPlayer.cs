@@ -22,7 +22,7 @@ namespace TorroRen.GUI.Controls
 		{
 			get
 			{
-				if (_mplayer == null || _mplayer.Handle == IntPtr.Zero)
+				if (_mplayer == null)
 				{
 					return false;
 				}
@@ -32,7 +32,7 @@ namespace TorroRen.GUI.Controls
 				// HasExited throwing InvalidOperationException is counted as exited.
 				try
 				{
-					hasMPlayerExited = _mplayer.HasExited;
+					hasMPlayerExited = _mplayer.Handle == IntPtr.Zero || _mplayer.HasExited;
 				}
 				catch (InvalidOperationException)
 				{
@@ -100,6 +100,14 @@ namespace TorroRen.GUI.Controls
 				if (HasMPlayerInstance)
 				{
 					Quit();
+				}
+				if (_stdIn != null)
+				{
+					_stdIn.Dispose();
+					_stdIn = null;
+				}
+				if (_mplayer != null)
+				{
 					_mplayer.Dispose();
 					_mplayer = null;
 				}
@@ -360,6 +368,7 @@ namespace TorroRen.GUI.Controls
 				p.Start();
 				var readLine = p.StandardOutput.ReadToEnd();
 				p.WaitForExit();
+				p.Dispose();
 
 				// net-tools prints "inet 10.0.0.5  netmask 255.255.255.0  broadcast 10.0.0.255" (the flags line has BROADCAST)
 				var bcastIndex = readLine.IndexOf("broadcast ", StringComparison.Ordinal);
@@ -418,6 +427,11 @@ namespace TorroRen.GUI.Controls
 					if (_stdIn != null)
 					{
 						_stdIn.Dispose();
+					}
+
+					if (_mplayer != null)
+					{
+						_mplayer.Dispose();
 					}
 				}
 
