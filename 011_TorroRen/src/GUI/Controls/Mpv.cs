@@ -136,6 +136,9 @@ namespace TorroRen.GUI.Controls
                     _mpv = null;
                 }
 
+                _stdIn?.Dispose();
+                _mpv?.Dispose();
+
                 _mpv = new Process
                 {
                     StartInfo =
@@ -212,7 +215,7 @@ namespace TorroRen.GUI.Controls
 
             // "append" adds the file to mpv's playlist without replacing what is playing; Step
             // then moves on to it.
-            SendCommand("loadfile " + mediaFilePath + " append");
+            SendCommand("loadfile \"" + mediaFilePath.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" append");
         }
 
         public void Seek(int pos)
@@ -224,7 +227,7 @@ namespace TorroRen.GUI.Controls
 
         public void Pause()
         {
-            SendCommand("cycle pause up");
+            SendCommand("set pause yes");
         }
 
         public void Step()
@@ -343,11 +346,12 @@ namespace TorroRen.GUI.Controls
             if (!socketConnection)
             {
                 Logger.Error($"Cannot establish a socket connection to {fileName} after {10} tries. Unable to send command: {command}");
+                socket.Close();
                 return;
             }
 
             // mpv's IPC reads one command per newline-terminated line.
-            byte[] cmdBytes = Encoding.ASCII.GetBytes(command + "\n");   // '\n' is necessary in this context;
+            byte[] cmdBytes = Encoding.UTF8.GetBytes(command + "\n");   // '\n' is necessary in this context;
 
             try
             {
@@ -387,6 +391,7 @@ namespace TorroRen.GUI.Controls
                         _mpv.Kill();
                     }
                     _stdIn?.Dispose();
+                    _mpv?.Dispose();
                 }
 
                 _mpv = null;
