@@ -190,7 +190,8 @@ namespace TorroRen.GUI.Controls
                     break;
             
                 case Stretch.DownscaleOnly:
-                    _container.Size = new Size(width, height);
+                    double dc = Math.Min(1.0, Math.Min((double)_container.Parent.Width / width, (double)_container.Parent.Height / height));
+                    _container.Size = new Size((int)(width * dc), (int)(height * dc));
                     _container.Left = (_container.Parent.Width - _container.Width) / 2;
                     _container.Top = (_container.Parent.Height - _container.Height) / 2;
                     break;
