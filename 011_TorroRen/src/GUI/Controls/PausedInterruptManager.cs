@@ -34,7 +34,10 @@ namespace TorroRen.GUI.Controls
         /// </summary>
         public bool IsMediaElementPaused(IMediaElement mediaElement)
         {
-            return this.pausedMediaElements.Any(x => x.Value == mediaElement);
+            lock (pausedElementLocker)
+            {
+                return this.pausedMediaElements.Any(x => x.Value == mediaElement);
+            }
         }
 
         public IMediaElement ReturnHighestPriorityPausedInterruptElement()
