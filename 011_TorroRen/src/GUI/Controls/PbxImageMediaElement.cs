@@ -20,6 +20,8 @@ namespace TorroRen.GUI.Controls
 
 		private Stream _imageStream;
 		protected PictureBox _pictureBox = new PictureBox();
+		private int _designWidth;
+		private int _designHeight;
 
 		#endregion
 
@@ -52,6 +54,8 @@ namespace TorroRen.GUI.Controls
 
 			try
 			{
+				_designWidth = execution.Design.Width;
+				_designHeight = execution.Design.Height;
 				ResizePictureBox(execution.Design.Stretch, execution.Design.Width, execution.Design.Height);
 
                 Logger.Debug($"PbxImageMediaElement - Enqueue - Resized {execution.Design.DesignID}");
@@ -68,6 +72,8 @@ namespace TorroRen.GUI.Controls
 			    }
 			    finally
 			    {
+			        if (this._pictureBox.Image == previousImage) this._pictureBox.Image = null;
+			        if (_imageStream == previousImageStream) _imageStream = null;
 			        try { previousImage?.Dispose(); } catch { }
 			        try { previousImageStream?.Dispose(); } catch { }
 			    }
@@ -202,7 +208,7 @@ namespace TorroRen.GUI.Controls
 			Stretch? stretch = GetCurrentStretchMode();
 			if (stretch.HasValue)
 			{
-				ResizePictureBox(stretch.Value, size.Width, size.Height);
+				ResizePictureBox(stretch.Value, _designWidth, _designHeight);
 			}
 			this.Refresh();
 		}
