@@ -228,7 +228,14 @@ namespace TorroRen.GUI.Controls
 					}
 
 					// Signal that we have completed our ready check
-					isReadySignal.Set();
+					try
+					{
+						isReadySignal.Set();
+					}
+					catch (ObjectDisposedException)
+					{
+						// The caller stopped waiting and released the handle already.
+					}
 
 				});
 
@@ -242,6 +249,8 @@ namespace TorroRen.GUI.Controls
 				{
 					Logger.DebugFormat("Received the Ready state. It is " + isReadyValue);
 				}
+
+				isReadySignal.Dispose();
 
 				string[] splitValue = isReadyValue.Split(':'); //Split the returned value into 2: status:message
 				switch (splitValue[0].ToLower().Trim())
