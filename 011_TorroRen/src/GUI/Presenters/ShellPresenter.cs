@@ -31,6 +31,9 @@ namespace TorroRen.GUI.Presenters
 
 		private void PresenterView_OnStopped(object sender, EventArgs e)
 		{
+			LayoutService.OnLayoutChanged -= this.LayoutService_OnLayoutChanged;
+			LayoutService.OnDisplaySettingsChanged -= this.LayoutService_OnDisplaySettingsChanged;
+			LayoutService.OnFaceTriggerTriggered -= this.LayoutService_OnFaceTrigger;
 			foreach (Views.IFace face in View.Faces.Values.ToList())
 			{
 				View.DestroyFace(face);
