@@ -158,7 +158,7 @@ namespace TorroRen.GUI.Presenters
                             }
 
                             LetPlayBeginIfNotPlaying();
-                            currentFallbackSpot = GetFallbackOrDefaultSpot(fallbackLengthInMs, null, fallbackLengthSeconds);
+                            currentFallbackSpot = GetFallbackOrDefaultSpot(fallbackLengthInMs, currentFallbackSpot, fallbackLengthSeconds);
                         }
                         else
                         {
@@ -288,7 +288,7 @@ namespace TorroRen.GUI.Presenters
                             {
                                 SetupClockSyncTimer(_masterStuff.lastQueuedSpotLengthMs);
 
-                                if (_masterStuff.lastQueuedExecution != null)
+                                if (_masterStuff.lastQueuedExecution != null && !_masterStuff.lastQueuedExecution.SkipSavingPlaylog)
                                 {
                                     var executionForPlaylog = _masterStuff.lastQueuedExecution;
                                     //Do not save for truncated items (any item that has reached 80% of its original value.) For video it is important because the main thread will probably sent a completed message.
@@ -872,8 +872,7 @@ namespace TorroRen.GUI.Presenters
                             {
                                 Slave_QueueUnsynchronizedBundleSetDuration(forceFullScreen, executionInfo.DurationS);
                             }
-
-                            if (validationPath)
+                            else if (validationPath)
                             {
                                 lock(View.TimeCalculationLock)
                                 {
