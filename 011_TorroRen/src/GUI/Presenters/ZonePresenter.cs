@@ -1052,6 +1052,7 @@ namespace TorroRen.GUI.Presenters
         private void ManagementService_OnInterruptCommand(ManagementService.InterruptEvent @event)
         {
             if (_mediaInterrupter.CurrentInterruptState == @event.InterruptState &&
+                CurrentExecution != null &&
                 CurrentExecution.ExecutionPriority == ExecutionPriority.TCPInterrupt)
             {
                 Logger.InfoFormat("Info interrupt received. Already in " + @event.InterruptState + " state!!");
@@ -1604,7 +1605,7 @@ namespace TorroRen.GUI.Presenters
                         Properties = e.Execution.Properties
                     };
 
-                    if (!PerformQueuedInterrupt(interrupt, execution))
+                    if (execution == null || !PerformQueuedInterrupt(interrupt, execution))
                         PerformInterrupt(interrupt, execution);
 
                 }
@@ -1778,6 +1779,9 @@ namespace TorroRen.GUI.Presenters
                 _mediaInterrupter.Dispose();
                 ServiceManager.ManagementService.OnInterruptCommand -= ManagementService_OnInterruptCommand;
                 ServiceManager.TakeOverService.OnRunTakeOver -= TakeOverService_OnRunTakeOver;
+                ServiceManager.TakeOverService.OnPrepareTakeOver -= TakeOverService_OnPrepareTakeOver;
+                ServiceManager.EmergencyMessageService.OnRunEmergency -= EmergencyService_OnRunEmergency;
+                ServiceManager.EmergencyMessageService.OnPrepareEmergency -= EmergencyService_OnPrepareEmergency;
 
                 if ((_threadPlaylist != null)
                     && _threadPlaylist.IsAlive
