@@ -62,8 +62,9 @@ namespace TorroRen.GUI.SimpleWinForms
                     //and back. Since we are in kiosk right now, we know where to put it back if this app did puke and lost its windowed position
                     CurrentWindowMode = CurrentWindowMode == WindowMode.Windowed ? WindowMode.Kiosk : WindowMode.Windowed;
                 }
-                catch
+                catch (Exception e)
                 {
+                    logger.Error("Failed to toggle window mode after start", e);
                 }
                 finally
                 {
@@ -82,6 +83,7 @@ namespace TorroRen.GUI.SimpleWinForms
                 {
                 var procs = Process.GetProcessesByName("mpv");
                 foreach (var p in procs)
+                using (p)
                 {
                     p.Kill();
 
