@@ -937,6 +937,9 @@ namespace TorroRen.GUI.SimpleWinForms
 
             lock (TimeQueryLock)
             {
+                if (PlayingNow == null)
+                    return;
+
                 PlayingNow.Hide();
 
                 OldPlayingNow = PlayingNow;
