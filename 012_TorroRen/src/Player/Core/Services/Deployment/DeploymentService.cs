@@ -363,12 +363,12 @@ namespace Player.Core.Services.Deployment
 						request.NetworkName = PE.UserDomainName;
 						request.OS = OSInfo.Name;
 						request.OSVersion = OSInfo.Version + " - " + OSInfo.Architecture;
-						request.CPUType = Registry.LocalMachine
-							.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", false)
-							.GetValue("ProcessorNameString").ToString();
-						request.CPUSpeed = int.Parse(Registry.LocalMachine
-							.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", false)
-							.GetValue("~MHz").ToString());
+						using (RegistryKey cpuKey = Registry.LocalMachine
+							.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", false))
+						{
+							request.CPUType = cpuKey.GetValue("ProcessorNameString").ToString();
+							request.CPUSpeed = int.Parse(cpuKey.GetValue("~MHz").ToString());
+						}
 						request.HostName = PE.MachineName;
 						request.IsEmpty = false;
 						request.MACAddress = NetworkInfoManager.Instance.GetPrimaryMacAddress();
@@ -512,14 +512,15 @@ namespace Player.Core.Services.Deployment
 
 			try
 			{
-				ManagementObjectSearcher moSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMemory");
-
-				foreach (ManagementObject ram in moSearcher.Get())
+				using (ManagementObjectSearcher moSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMemory"))
+				using (ManagementObjectCollection moCollection = moSearcher.Get())
+				foreach (ManagementObject ram in moCollection)
+				using (ram)
 				{
 					UInt64 bytes = Convert.ToUInt64(ram["Capacity"]);
 					UInt64 megaBytes = bytes / 1024;
 
-					result.Capacity = megaBytes;
+					result.Capacity += megaBytes;
 
 					switch (Convert.ToUInt16(ram["MemoryType"]))
 					{
