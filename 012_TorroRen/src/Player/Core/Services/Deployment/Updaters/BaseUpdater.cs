@@ -106,6 +106,7 @@ namespace Player.Core.Services.Deployment.Updaters
         private void UpdateInternal(string parentFolder, Version requestedVersion, string fileName, Uri updateFileUri)
         {
             var tempBinaryPath = Path.Combine(parentFolder, Guid.NewGuid().ToString());
+            Uri tempDownloadPathUri = null;
             try
             {
                 if (_progress == UpdateProgress.NotStarted)
@@ -115,7 +116,7 @@ namespace Player.Core.Services.Deployment.Updaters
                 }
 
                 var tempDownloadPathGuid = Guid.NewGuid();
-                var tempDownloadPathUri = new Uri(Path.Combine(Paths.TempDirectory, tempDownloadPathGuid.ToString()));
+                tempDownloadPathUri = new Uri(Path.Combine(Paths.TempDirectory, tempDownloadPathGuid.ToString()));
                 if (_progress == UpdateProgress.Downloading)
                 {
                     Logger.Debug("Downloading update");
@@ -177,6 +178,18 @@ namespace Player.Core.Services.Deployment.Updaters
                         Logger.Warn("Failed to delete temporary binary directory [" + tempBinaryPath + "]", e);
                     }
                 }
+
+                if (tempDownloadPathUri != null && System.IO.File.Exists(tempDownloadPathUri.LocalPath))
+                {
+                    try
+                    {
+                        System.IO.File.Delete(tempDownloadPathUri.LocalPath);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Warn("Failed to delete temporary download file [" + tempDownloadPathUri.LocalPath + "]", e);
+                    }
+                }
             }
         }
 
@@ -200,7 +213,7 @@ namespace Player.Core.Services.Deployment.Updaters
 
             for (var count = 0; !_stopping && !_downloadFinished && !_downloadFailed && count < 60 * 60; ++count)
             {
-                (new ManualResetEvent(false)).WaitOne(TimeSpan.FromSeconds(1), false);
+                _downloadReset.WaitOne(TimeSpan.FromSeconds(1), false);
             }
             if (_downloadFailed)
                 throw new Exception("The update download failed.");
@@ -246,7 +259,7 @@ namespace Player.Core.Services.Deployment.Updaters
                             using (var fileStream = File.OpenWrite(destUri, false))
                             {
                                 long bytesProcessed = zipEntry.Size;
-                                var bytes = new byte[bytesProcessed];
+                                var bytes = new byte[bytesProcessed < 0 ? 4096 : bytesProcessed];
                                 while (true)
                                 {
                                     bytesProcessed = zipStream.Read(bytes, 0, bytes.Length);
