@@ -74,7 +74,10 @@ namespace Player.Core.Services.LocationAwareness
             {
                 // The cache is updated before the unchanged-file check, so Info returns the newest
                 // data even when the files are left alone.
-                _lastCheckinAwarenessInfo = locationAwarenessInfo;
+                lock (_mutex)
+                {
+                    _lastCheckinAwarenessInfo = locationAwarenessInfo;
+                }
 
                 // The attributes file does not depend on the timestamp check. It is rewritten on
                 // every response where the flag is set, even when location.xml is kept.
@@ -355,6 +358,8 @@ namespace Player.Core.Services.LocationAwareness
 
                 lock (_mutex)
                 {
+                    if (_lastCheckinAwarenessInfo != null) return _lastCheckinAwarenessInfo;
+
                     string filePath = Paths.GetMediaFilePath("formal_location.xml").LocalPath;
 
                     if (File.Exists(filePath))
