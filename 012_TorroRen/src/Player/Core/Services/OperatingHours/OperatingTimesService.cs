@@ -65,6 +65,10 @@ namespace Player.Core.Services.OperatingHours
         {
             // With no subscribers nothing happens. The event carries no data, so handlers re-check
             // through IsOperational.
+            if (_disposed)
+            {
+                return;
+            }
             RefreshEveryMinute?.Invoke(this, EventArgs.Empty);
         }
         #endregion
@@ -155,6 +159,7 @@ namespace Player.Core.Services.OperatingHours
             // objects alone.
             if (disposing)
             {
+                RefreshEveryMinute = null;
                 _operatingTimesManager?.Dispose();
             }            
 
