@@ -16,11 +16,11 @@ namespace Player.Core.Services.TakeOverMessage
                 .Where(x => x.BundleID == overridingTO.BundleID
                      && (
                          !x.ValidUntilUtc.HasValue ||
-                         x.ValidUntilUtc.Value > overridingTO.StartUTC.ToLocalTime()
+                         x.ValidUntilUtc.Value > overridingTO.StartUTC
                      )
                      && (
                          !x.ValidFromUtc.HasValue ||
-                         x.ValidFromUtc.Value < overridingTO.EndUTC.ToLocalTime()
+                         x.ValidFromUtc.Value < overridingTO.EndUTC
                      )
                 )
                 .Select(x => (IDesign)TorroRen.Playlist.Models.Converter.Design(x))
