@@ -111,6 +111,23 @@ namespace Tests.Services
         }
 
         [Fact]
+        public void ZoneStartKeepsTheOtherZonesTakeOvers()
+        {
+            if (Core.Player.RunThere(_player, this)) return;
+            var otherZone = Guid.NewGuid();
+            Receive(new[] { _zone, otherZone }.Select(zone => new TakeOverScheduledMessage
+            {
+                TakeOverID = Guid.NewGuid(), ZoneID = zone, BundleID = _bundle, IsOverrideLoop = true, StartUTC = _now + 60, EndUTC = _now + 120, SpotLength = 10
+            }).ToList(), new List<TakeOverEventMessage>());
+
+            ServiceManager.TakeOverService.RescheduleTakeOverOnZoneStart(_zone, 1920, 1080);
+
+            var names = new[] { TakeOverService.TakeOverPrepareOverrideName, TakeOverService.TakeOverOverrideName, TakeOverService.TakeOverResumeName };
+            Assert.Equal(3, Jobs(names).Count(j => new TakeOverMessageJobIdWrapper(j.JobId).ZoneId == otherZone));
+            Receive(new List<TakeOverScheduledMessage>(), new List<TakeOverEventMessage>());
+        }
+
+        [Fact]
         public void CheckInInsideAnOverridingTakeOverDoesNotStartItAgain()
         {
             if (Core.Player.RunThere(_player, this)) return;

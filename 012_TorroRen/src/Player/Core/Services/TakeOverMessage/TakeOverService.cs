@@ -205,9 +205,10 @@ namespace Player.Core.Services.TakeOverMessage
                 {
                     using (var dalc = ServiceManager.DatabaseService.CreateDalc())
                     {
-                        // clear all TakeOver jobs
-                        var existingJobs = Scheduling.Scheduler.GetAllJobsByName(TakeOverOverrideName, TakeOverResumeName, TakeOverPrepareOverrideName);
-                        // All takeover jobs are cancelled first, so the zone's messages are
+                        // clear this zone's TakeOver jobs
+                        var allJobs = Scheduling.Scheduler.GetAllJobsByName(TakeOverOverrideName, TakeOverResumeName, TakeOverPrepareOverrideName).ToList();
+                        var existingJobs = allJobs.Where(x => new TakeOverMessageJobIdWrapper(x.ManagedJob.JobId).ZoneId == zoneId).ToList();
+                        // This zone's takeover jobs are cancelled first, so the zone's messages are
                         // rescheduled entirely from the database.
                         CancelJobs(existingJobs);
 
@@ -215,6 +216,9 @@ namespace Player.Core.Services.TakeOverMessage
                         Size size = new Size(width, height);
                         List<TakeOverMessage> scheduledMessages = TakeOverMessageManager.Load(dalc, zoneId, size)
                             .Where(x => x.IsOverrideLoop && x.EndUTC >= DateTime.UtcNow).ToList();
+                        // Other zones keep their pending takeovers.
+                        scheduledMessages.AddRange(allJobs.Select(x => (x.ManagedJob as KernelJob<TakeOverMessage>)?.Data)
+                            .Where(m => m != null && m.ZoneID != zoneId).Distinct());
                         SynchronizeSchedulerJobs(scheduledMessages);
                     }
                 }
