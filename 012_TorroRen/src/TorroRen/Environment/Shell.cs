@@ -36,10 +36,11 @@ namespace TorroRen.Environment
                 process = Process.Start(startInfo);
                 processOutput = process.StandardOutput;
                 processError = process.StandardError;
-                process.WaitForExit();
+                var errorsTask = processError.ReadToEndAsync();
 
                 output = processOutput.ReadToEnd();
-                errors = processError.ReadToEnd();
+                errors = errorsTask.Result;
+                process.WaitForExit();
             }
             finally
             {
