@@ -298,7 +298,22 @@ namespace TorroRen.ForwardAndStore
             // Abort raises ThreadAbortException inside the refresh thread. Its catch only logs,
             // and its finally still schedules the next job, so the chain carries on after a
             // stalled refresh is killed.
-            _refreshThread.Abort(); // refresh may stuck so it needs to be killed directly.
+            var refreshThread = _refreshThread;
+            if (refreshThread == null || !refreshThread.IsAlive)
+            {
+                ScheduleRefreshJob(DateTime.Now);
+                return;
+            }
+
+            try
+            {
+                refreshThread.Abort(); // refresh may stuck so it needs to be killed directly.
+            }
+            catch (PlatformNotSupportedException ex)
+            {
+                Logger.Error("The refresh thread cannot be aborted on this platform.", ex);
+                ScheduleRefreshJob(DateTime.Now);
+            }
         }
 
         private void PurgeOrphanedRecords()
@@ -421,6 +436,12 @@ namespace TorroRen.ForwardAndStore
         {
             if (this._disposed)
                 return;
+
+            if (disposing && _checkingRefreshTimer != null)
+            {
+                _checkingRefreshTimer.Stop();
+                _checkingRefreshTimer.Dispose();
+            }
 
             this._disposed = true;
         }
