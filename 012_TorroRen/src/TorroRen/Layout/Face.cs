@@ -95,7 +95,7 @@ namespace TorroRen.Layout
 		{
 			unchecked
 			{
-				return FaceID.GetHashCode() ^ Bounds.GetHashCode() ^ Zones.GetHashCode();
+				return FaceID.GetHashCode() ^ Bounds.GetHashCode() ^ Zones.Aggregate(17, (h, z) => h * 31 + z.GetHashCode());
 			}
 		}
 
