@@ -72,7 +72,7 @@ namespace TorroRen.Layout
 		{
 			unchecked
 			{
-				return Bounds.GetHashCode() ^ Faces.GetHashCode();
+				return Bounds.GetHashCode() ^ Faces.Count;
 			}
 		}
 
