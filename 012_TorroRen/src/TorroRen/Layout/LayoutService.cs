@@ -169,6 +169,10 @@ namespace TorroRen.Layout
 		{
 			// Generate layout again but this time filter out 'zones'
 			// that shouldn't be active for the start and stop times
+			if (_disposed)
+			{
+				return;
+			}
 			_layoutManager.GenerateLayout();
 		}
 
