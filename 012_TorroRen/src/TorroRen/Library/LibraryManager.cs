@@ -334,9 +334,10 @@ namespace TorroRen.Library
 
 		public Dictionary<Guid, DateTime> GetLastPlayTimes()
 		{
-			// This returns the same instance that LogLastPlaytime changes under
-			// _lastPlayTimeMutex.
-			return _lastPlayTimes;
+			// This returns a copy taken under _lastPlayTimeMutex, which LogLastPlaytime also
+			// holds while changing the dictionary.
+			lock (_lastPlayTimeMutex)
+				return new Dictionary<Guid, DateTime>(_lastPlayTimes);
 		}
 
 		#endregion
@@ -803,6 +804,8 @@ namespace TorroRen.Library
 				if (zipFile.AreZipContentsMissingFromDisk())
 				{
 					PurgeZipFileContents(zipFile.URN);
+					lock (_manifestMutex)
+						_manifestZipFiles.Remove(zipFile.ZipID);
 					ProcessUnzipping(zipFile);
 				}
 			}
