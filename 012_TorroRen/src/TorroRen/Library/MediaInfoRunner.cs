@@ -45,10 +45,12 @@ namespace TorroRen.Library
                 {
                     process.Start();
                     process.ErrorDataReceived += logErrors;
+                    process.BeginErrorReadLine();
                     output = process.StandardOutput.ReadLine();
                     if (!process.WaitForExit(_timeout))
                     {
                         _logger.Warn(string.Format("Timed out getting duration of {0} for F&P. Defaulting to original design duration.", filePath));
+                        process.Kill();
                         return result;
                     }
                 }
@@ -86,10 +88,12 @@ namespace TorroRen.Library
                     {
                         process.Start();
                         process.ErrorDataReceived += logErrors;
+                        process.BeginErrorReadLine();
                         output = process.StandardOutput.ReadLine();
                         if (!process.WaitForExit(_timeout))
                         {
                             _logger.Warn(string.Format("Timed out trying to get the duration of {0} for F&P. Will default to original design duration.", filePath));
+                            process.Kill();
                             return result;
                         }
                     }
