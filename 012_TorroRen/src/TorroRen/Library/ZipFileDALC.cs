@@ -53,10 +53,10 @@ namespace TorroRen.Library
                     dalc.CommitTransaction(transaction);
                     _logger.Debug("Saved Zip file contents to cache.db");
                 }
-                catch
+                catch (Exception ex)
                 {
                     dalc.RollbackTransaction(transaction);
-                    _logger.Error("Error saving Zip file contents to cache.db");
+                    _logger.Error("Error saving Zip file contents to cache.db: " + ex);
                 }
             }
         }
