@@ -128,7 +128,7 @@ namespace TorroRen.Management
         private void ServerOnLayoutChange(int layout, int enableTransitions, int transitionDuration)
         {
             ServiceManager.EventLogService.WriteEntry(
-                InterruptEventSourceID,
+                LayoutChangeEventSourceID,
                 Elnero.Playback.Client.Shared.EventLog.Enumerations.LogType.SplashPlayer,
                 Elnero.Playback.Client.Shared.EventLog.Enumerations.Level.Information,
                 layout.ToString());
