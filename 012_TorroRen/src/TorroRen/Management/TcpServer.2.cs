@@ -36,9 +36,10 @@ namespace TorroRen.Management
                 _listener.Start();
                 _listener.BeginAcceptTcpClient(HandleAsyncConnection, _listener);
             }
-            catch 
+            catch (Exception ex)
             {
-                Logger.Debug(String.Format("Socket was in use (port {0})", port));
+                Logger.Error(String.Format("Socket was in use (port {0})", port), ex);
+                Stop();
             }
         }
 
