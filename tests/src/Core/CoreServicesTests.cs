@@ -298,7 +298,7 @@ namespace Tests.Core
         [Theory]
         [InlineData("info\n", "^{\"Status\":\"success\",\"Details\":\"HardwareKey : .*, MAC: .*, LastCheckInUtc: .*\"}$", null)]
         [InlineData("interrupt;Video", "^{\"Status\":\"success\",\"Details\":\"Executing OnZoneCommand\"}$", InterruptState.Video)]
-        [InlineData("interrupt;nonsense", "^$", null)]
+        [InlineData("interrupt;nonsense", "^{\"Status\":\"error\",\"Details\":\"Unknown interrupt state\"}$", null)]
         [InlineData("nonsense", "^{\"Status\":\"success\",\"Details\":null}$", null)]
         public void ManagementCommandAnswersOnItsPort(string command, string reply, InterruptState? interrupt)
         {

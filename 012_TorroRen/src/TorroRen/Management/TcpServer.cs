@@ -125,7 +125,13 @@ namespace TorroRen.Management
 						if (split.Length > 2)
 							lastInterrupt = split[2];
 
-						var state = (InterruptState)Enum.Parse(typeof(InterruptState), interruptState);
+						InterruptState state;
+						if (!Enum.TryParse(interruptState, true, out state))
+						{
+							requestStatus.Status = ManagementRequestStatus.RequestStatus.Error;
+							requestStatus.Details = "Unknown interrupt state";
+							break;
+						}
 						
 						requestStatus.Details = "Executing OnZoneCommand";
 						OnInterruptCommand.Invoke(state, lastInterrupt);
