@@ -408,6 +408,10 @@ namespace TorroRen.Network
         private const double _checkInRecoveryInterval = 3;
         private void InitCheckInRecoveryMechanism()
         {
+            if (_disposed)
+            {
+                return;
+            }
             // The old timer is disposed first, so only one recovery timer can abort the check-in
             // thread at a time.
             if (_checkInTimer != null)
@@ -747,13 +751,13 @@ namespace TorroRen.Network
 
             if (type == CheckInType.Full)
             {
-                DispatchExtensionResponses(requestDispatcher, new Stopwatch());
+                DispatchExtensionResponses(requestDispatcher);
             }
 
             return ConfigurationService.WasThereAManualUpdatePerformed();
         }
 
-        private static void DispatchExtensionResponses(IRequestDispatcher requestDispatcher, Stopwatch stopwatch)
+        private static void DispatchExtensionResponses(IRequestDispatcher requestDispatcher)
         {
             List<IRequestResponseService> requestResponseServices = ServiceManager.GetMany<IRequestResponseService>().ToList();
             foreach (ExtensionResponse extensionResponse in requestDispatcher.Responses.OfType<ExtensionResponse>())
@@ -779,13 +783,12 @@ namespace TorroRen.Network
                     {
                         try
                         {
-                            stopwatch.Start();
+                            Stopwatch handlerStopwatch = Stopwatch.StartNew();
                             service.OnResponse(response);
 
-                            stopwatch.Stop();
+                            handlerStopwatch.Stop();
 
-                            Logger.InfoFormat("Dispatched ExtensionResponse in [{0}]ms", stopwatch.ElapsedMilliseconds);
-                            stopwatch.Reset();
+                            Logger.InfoFormat("Dispatched ExtensionResponse in [{0}]ms", handlerStopwatch.ElapsedMilliseconds);
                         }
                         catch (Exception e)
                         {
@@ -1134,6 +1137,10 @@ namespace TorroRen.Network
                 return;
             }
             _disposed = true;
+            if (disposing && _checkInTimer != null)
+            {
+                _checkInTimer.Dispose();
+            }
         }
 
         #endregion
