@@ -33,6 +33,11 @@ namespace TorroRen.NetworkInfo
             
             connectedInterfaces.Sort(delegate(NetworkInterface x, NetworkInterface y)
             {
+                bool xUp = x.OperationalStatus == OperationalStatus.Up;
+                bool yUp = y.OperationalStatus == OperationalStatus.Up;
+                if (xUp != yUp)
+                    return yUp.CompareTo(xUp);
+
                 if (y.Speed.CompareTo(x.Speed) == 0)
                     return y.Id.CompareTo(x.Id);
 
