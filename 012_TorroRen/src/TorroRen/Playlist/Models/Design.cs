@@ -317,7 +317,7 @@ namespace TorroRen.Playlist.Models
                 Checksum = Checksum,
                 DesignID = DesignID,
                 DisableTransitions = DisableTransitions,
-                DurationMs = DurationMs,
+                DurationMs = _durationMs,
                 EnableExternalAdditionalFiles = EnableExternalAdditionalFiles,
                 ExternalAdditionalFilesFolderName = ExternalAdditionalFilesFolderName,
                 ExternalAdditionalFilesFTPServer = ExternalAdditionalFilesFTPServer,
@@ -335,7 +335,7 @@ namespace TorroRen.Playlist.Models
                 Saturation = Saturation,
                 Stretch = Stretch,
                 TriggeredByBundleID = TriggeredByBundleID,
-                URN = URN,
+                URN = _URN,
                 ValidFromUtc = ValidFromUtc,
                 ValidUntilUtc = ValidUntilUtc,
                 DoNotPlay = DoNotPlay,
@@ -348,6 +348,8 @@ namespace TorroRen.Playlist.Models
                 ProgrammaticModeID = ProgrammaticModeID,
                 ProgrammaticUrl = ProgrammaticUrl,
                 SkipSpotIfEmptyVast = SkipSpotIfEmptyVast,
+                IsFallback = IsFallback,
+                MinimumDurationMs = MinimumDurationMs,
                 DesignContentCategories = DesignContentCategories.ToList(),
                 DesignEvents = DesignEvents.ToList(),
                 ForceFullScreen = ForceFullScreen,
@@ -358,7 +360,7 @@ namespace TorroRen.Playlist.Models
                 _forwardAndPlayDurationInMS = _forwardAndPlayDurationInMS,
                 _forwardAndPlayHeight = _forwardAndPlayHeight,
                 _forwardAndPlayWidth = _forwardAndPlayWidth,
-                Attributes=Attributes,
+                Attributes=new Dictionary<string, string>(Attributes),
                 MustRespectAspectRatio=MustRespectAspectRatio
             };
         }
