@@ -254,9 +254,16 @@ namespace TorroRen.Playlist.Models
                     return DurationS;
                 }
  
-                if (ProgrammaticAds != null && ProgrammaticAds.Any() && ProgrammaticAds.First().SelectedMediaFile != null)
+                Ad firstAd;
+                lock (_programmaticAdsMutex)
                 {
-                    return ProgrammaticAds.First().SelectedMediaFile.DurationMs;
+                    firstAd = _programmaticAds?.FirstOrDefault();
+                }
+
+                var selectedMediaFile = firstAd?.SelectedMediaFile;
+                if (selectedMediaFile != null)
+                {
+                    return selectedMediaFile.DurationMs;
                 }
 
                 var playBackDurationMs = DurationS * 1000;
