@@ -344,7 +344,7 @@ namespace TorroRen.Playlist
             {
                 if (ShowAdServingRequestPayload)
                 {
-                    _logger.InfoFormat($"Fail to fetch Ads from: " + adServerUrl);
+                    _logger.Info("Fail to fetch Ads from: " + adServerUrl);
                 }
                 _adProviderExponentialDelayManager.AddFailedAttempts(adServerUrl);
             }
