@@ -248,7 +248,7 @@ namespace TorroRen.ServiceStack
                     ? type.ToString()
                     : service.ServiceName;
 
-                if (service is IRequiredService)
+                if (typeof(IRequiredService).IsAssignableFrom(type))
                 {
                     Logger.Error("Error initialising required service [" + serviceName + "]", ex);
                     throw;
