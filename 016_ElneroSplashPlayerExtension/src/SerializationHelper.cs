@@ -25,7 +25,7 @@ namespace Elnero.Splash.Player.Extension {
       }
 
       using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(targetString))) {
-        using (var reader = XmlDictionaryReader.CreateTextReader(stream, new XmlDictionaryReaderQuotas())) {
+        using (var reader = XmlDictionaryReader.CreateTextReader(stream, XmlDictionaryReaderQuotas.Max)) {
           return new DataContractSerializer(type).ReadObject(reader);
         }
       }
