@@ -107,10 +107,7 @@ namespace Elnero.Splash.Player.ScreenCommands
             }
             try
             {
-                if (port == null)
-                {
-                    OpenPort(command.WriteTimeOut, command.ReadTimeOut);
-                }
+                OpenPort(command.WriteTimeOut, command.ReadTimeOut);
                 byte[] toSend = StringToByteArray(command.HexCommand);
                 logger.InfoFormat("Writing command {0} to port {1}", command.HexCommand, port.PortName);
                 port.Write(toSend, 0, toSend.Length);
@@ -163,7 +160,10 @@ namespace Elnero.Splash.Player.ScreenCommands
                             // This runs the same corrective path as a wrong answer. It writes
                             // CommandIfNotExpectedResponse and resets secondCommandDone, so the
                             // processing wait below lasts its full length.
-                            SendCommandForWrongResponse();
+                            if (currentCommand.CommandIfNotExpectedResponse != null)
+                            {
+                                SendCommandForWrongResponse();
+                            }
                         }
                     }
                 }
