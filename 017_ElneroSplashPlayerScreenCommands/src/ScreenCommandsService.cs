@@ -87,8 +87,22 @@ namespace Elnero.Splash.Player.ScreenCommands
 
             if (disposing)
             {
-                this.rs232CommandQueue.Dispose();
-                this.screenCommandsManager.Dispose();
+                lock (instanceLock)
+                {
+                    foreach (var jobsByCommandID in this.scheduledJobsByFaceIDAndCommandID.Values)
+                    {
+                        foreach (var job in jobsByCommandID.Values)
+                        {
+                            job.Cancel();
+                        }
+                    }
+                    this.scheduledJobsByFaceIDAndCommandID.Clear();
+                    this.commandsByJobID.Clear();
+                    disposed = true;
+
+                    this.rs232CommandQueue.Dispose();
+                    this.screenCommandsManager.Dispose();
+                }
             }
 
             disposed = true;
@@ -141,6 +155,11 @@ namespace Elnero.Splash.Player.ScreenCommands
         {
             lock (instanceLock)
             {
+                if (this.disposed)
+                {
+                    return;
+                }
+
                 var snapshot = this.GetFaceOperatingTimeStatus(configs, true);
                 if (snapshot.Any(f => f.hasOperatingStatusChanged))
                 {
@@ -282,7 +301,16 @@ namespace Elnero.Splash.Player.ScreenCommands
                     }
                 }
 
-                jobsToCancel.Add(faceID, unusedRS232CommandIDs);
+                List<Guid> previouslyUnusedIDs;
+                if (jobsToCancel.TryGetValue(faceID, out previouslyUnusedIDs))
+                {
+                    // A command is cancelled only if no configuration for this face still uses it.
+                    jobsToCancel[faceID] = previouslyUnusedIDs.Intersect(unusedRS232CommandIDs).ToList();
+                }
+                else
+                {
+                    jobsToCancel.Add(faceID, unusedRS232CommandIDs);
+                }
             }
 
             foreach (var faceID in unusedFaces)
