@@ -142,7 +142,7 @@ namespace Elnero.Splash.Player.DownloadHours
         try
         {
           transaction = dalc.StartTransaction();
-          dalc.Execute( "delete from " + downloadTimesTableName );
+          dalc.Execute( transaction, "delete from " + downloadTimesTableName );
 
           if ( downloadTimes.Any() )
           {
