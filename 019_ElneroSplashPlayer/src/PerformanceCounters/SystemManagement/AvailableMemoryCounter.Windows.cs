@@ -28,12 +28,13 @@ namespace Elnero.Splash.Player.PerformanceCounters.SystemManagement
         {
           foreach (ManagementObject mo in mos.Get())
           {
+            if (ret < 0) ret = 0;
             ret += Convert.ToDouble(mo.GetPropertyValue("Capacity"));
           }
         }
 
         // convert memory value from bytes to Kb
-        ret /= 1024;
+        if (ret >= 0) ret /= 1024;
       }
       catch (Exception ex)
       {
