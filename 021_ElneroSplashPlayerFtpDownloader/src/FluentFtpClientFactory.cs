@@ -34,10 +34,12 @@ namespace Elnero.Splash.Player.FtpDownloader
         {
             try
             {
-                var client = CreateSecureWithGnuTls(host, username, password, proxyHost, proxyPort, proxyUsername, proxyPassword);
-                client.Connect();
-                client.Disconnect();
-                return true;
+                using (var client = CreateSecureWithGnuTls(host, username, password, proxyHost, proxyPort, proxyUsername, proxyPassword))
+                {
+                    client.Connect();
+                    client.Disconnect();
+                    return true;
+                }
             }
             catch (Exception)
             {
@@ -59,8 +61,8 @@ namespace Elnero.Splash.Player.FtpDownloader
         {
             var client = Create(host, username, password, proxyHost, proxyPort, proxyUsername, proxyPassword);
             client.Config.EncryptionMode = FtpEncryptionMode.Explicit;
-            client.Config.SslProtocols = SslProtocols.Ssl2 | SslProtocols.Ssl3 | SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
-            client.Config.ValidateAnyCertificate = true;
+            client.Config.SslProtocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
+            client.Config.ValidateAnyCertificate = false;
             return client;
         }
 
