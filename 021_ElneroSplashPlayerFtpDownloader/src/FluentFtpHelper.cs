@@ -152,7 +152,10 @@ namespace Elnero.Splash.Player.FtpDownloader
                     Logger.Instance.Info($"Check existance of directory {directory}");
                 }
 
-                _client.DirectoryExists(directory);
+                if (!_client.DirectoryExists(directory))
+                {
+                    throw new FluentTargetNotFoundException($"Directory {directory} not found");
+                }
                 if (_config.WithExtraLogs)
                 {
                     Logger.Instance.Info($"Read content of directory {directory} with option {option}");
