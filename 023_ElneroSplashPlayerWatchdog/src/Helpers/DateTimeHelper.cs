@@ -32,6 +32,12 @@ namespace Elnero.Splash.Player.Watchdog.Helpers
                 }
             }
 
+            var previousStartTime = time.Date.AddDays(-1).AddSeconds(startTimeS);
+            if (IsDayOfWeekChecked(dow, previousStartTime.DayOfWeek) && time <= previousStartTime.AddSeconds(durationS))
+            {
+                return true;
+            }
+
             return false;
         }
 

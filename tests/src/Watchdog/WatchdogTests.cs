@@ -141,6 +141,14 @@ namespace Tests.Watchdog
         }
 
         [Fact]
+        public void NoDesignPlayed_KillsPlayerInsideHoursThatBeganYesterdayEvening()
+        {
+            // Hours starting an hour after this time of day and lasting till half an hour from now: they began yesterday.
+            var start = ((int)DateTime.Now.TimeOfDay.TotalSeconds + 3600) % 86400;
+            NoDesignPlayed_KillsPlayerOnlyInsideOperatingHours($"[({start}, {86400 - 1800}, 127)]", true);
+        }
+
+        [Fact]
         public void Days_SingleDayIsNotAll()
         {
             Assert.Equal(new[] { DaysOfTheWeek.Monday }, 1.Days().ToArray());
