@@ -15,6 +15,7 @@ namespace Elnero.Splash.Player.Watchdog.Monitors
 
         private Timer _timer;
         private bool _isOperational = true;
+        private readonly object _sync = new object();
 
         private IList<OperatingTime> _operatingTimes = new List<OperatingTime>();
 
@@ -29,19 +30,28 @@ namespace Elnero.Splash.Player.Watchdog.Monitors
 
         protected void OnEvent(OperatingHoursChanged.Payload payload)
         {
-            _operatingTimes = payload.OperatingTimes;
-            RescheduleTimer();
+            lock (_sync)
+            {
+                _operatingTimes = payload.OperatingTimes;
+                RescheduleTimer();
+            }
         }
 
         protected void OnEvent(DesignPlayed.Payload payload)
         {
-            _lastPlayedTime = payload.PlayedTime;
-            RescheduleTimer();
+            lock (_sync)
+            {
+                _lastPlayedTime = payload.PlayedTime;
+                RescheduleTimer();
+            }
         }
 
         protected void OnEvent(PlayerLogLineLogged.Payload payload)
         {
-            RescheduleTimer();
+            lock (_sync)
+            {
+                RescheduleTimer();
+            }
         }
 
         private void RescheduleTimer()
@@ -74,18 +84,21 @@ namespace Elnero.Splash.Player.Watchdog.Monitors
 
         private void OnTimer(object state)
         {
-            if (DateTime.UtcNow > _lastPlayedTime.Add(_playerTimeout).ToUniversalTime())
+            lock (_sync)
             {
-                if (OperatingHoursHelper.IsOperational(_operatingTimes))
+                if (DateTime.UtcNow > _lastPlayedTime.Add(_playerTimeout).ToUniversalTime())
                 {
-                    EventAggregator.GetEvent<PlayoutFrozen>().Publish(new PlayoutFrozen.Payload
+                    if (OperatingHoursHelper.IsOperational(_operatingTimes))
                     {
-                        Timestamp = DateTime.Now,
-                        LastPlayout = _lastPlayedTime
-                    });
+                        EventAggregator.GetEvent<PlayoutFrozen>().Publish(new PlayoutFrozen.Payload
+                        {
+                            Timestamp = DateTime.Now,
+                            LastPlayout = _lastPlayedTime
+                        });
+                    }
+                    _lastPlayedTime = DateTime.UtcNow;
+                    RescheduleTimer();
                 }
-                _lastPlayedTime = DateTime.UtcNow;
-                RescheduleTimer();
             }
         }
     }
