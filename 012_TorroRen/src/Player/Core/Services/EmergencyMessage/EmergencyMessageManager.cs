@@ -66,7 +66,7 @@ namespace Player.Core.Services.EmergencyMessage {
                     try {
                         transaction = dalc.StartTransaction();
 
-                        dalc.Execute("delete from CoreEmergencyMessage");
+                        dalc.Execute(transaction, "delete from CoreEmergencyMessage");
 
                         //clean designs for messages zone as they could have been updated, correct version will be down later
                         dalc.Execute("delete from CoreDesigns where Locked = @Locked and LockedBy = @LockedBy", new List<IDbDataParameter> {
