@@ -1,6 +1,6 @@
 // Kept out of the build (<Compile Remove> in TorroRen.csproj): the copy of PlaylistManager.DesignDataObject that
 // PlaylistManager.cs held, written for another database (UTC_TIMESTAMP, a CoreDevices join, DataAccessLayer and
-// ClientSideParameters APIs that exist nowhere). The built copy is the one in PlaylistManager.2.cs (SQLite).
+// ClientSideParameters APIs that exist nowhere). The built copy is the one in PlaylistManager.DesignDataObject.cs (SQLite).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
