@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests.FtpDownloader
 {
-    // FluentFTP in 021 always dials port 21, so every test that serves FTP on 127.0.0.1:21 shares this collection.
+    // FluentFTP in the FtpDownloader always dials port 21, so every test that serves FTP on 127.0.0.1:21 shares this collection.
     [Collection("ftp-port-21")]
     public class RemoteFtpDownloaderTests
     {
@@ -26,7 +26,7 @@ namespace Tests.FtpDownloader
                 var downloader = Harness.Start("mono", exe, new StringBuilder(), Path.GetDirectoryName(exe));
                 try
                 {
-                    Harness.Listening(9185); // the ftpdownloaderPort of 021's shipped .config
+                    Harness.Listening(9185); // the ftpdownloaderPort of the FtpDownloader's shipped .config
 
                     var processor = (IRemoteFtpFileDownloadProcessor)Activator.GetObject(
                         typeof(IRemoteFtpFileDownloadProcessor), "tcp://localhost:9185/fluentDownloader");

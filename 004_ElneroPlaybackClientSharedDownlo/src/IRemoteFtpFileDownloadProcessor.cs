@@ -1,8 +1,0 @@
-namespace Elnero.Playback.Client.Shared.Download.RemoteDownloader.Ftp {
-	/// <summary>
-	/// The 021 FtpDownloader's "fluentDownloader" service, reached over .NET Remoting.
-	/// </summary>
-	public interface IRemoteFtpFileDownloadProcessor {
-		void Download(OutOfProcessFtpFileDownload download, FtpProxyInfo proxy);
-	}
-}
