@@ -563,7 +563,7 @@ namespace Elnero.Playback.Client.Shared.Download
                     download.Attempts++;
                     TransferToFailedDownloads(download);
                     _logger.InfoFormat("Download of file '{0}' will be re-queued for attempt # [{1}]", download.Urn, download.Attempts + 1);
-                    ScheduleFailedDownloadJob(ExponentialDelay(download.Attempts, 3600));
+                    ScheduleFailedDownloadJob(RetryDelay(download.Attempts, 3600));
                 }
             }
 
@@ -580,11 +580,11 @@ namespace Elnero.Playback.Client.Shared.Download
         }
 
         /// <summary>
-        /// Despite the name, the delay grows linearly and is capped. Attempts 1 to 10 wait 120 s.
+        /// The delay grows linearly and is capped. Attempts 1 to 10 wait 120 s.
         /// After that it is 180 s per attempt beyond ten: 11 gives 180, 12 gives 360, 20 gives
         /// 1800, and 30 or more hit the 3600 s cap.
         /// </summary>
-        private static long ExponentialDelay(int failedAttempts, int maxDelayInSeconds = 3600)
+        private static long RetryDelay(int failedAttempts, int maxDelayInSeconds = 3600)
         {
             // The exact delay formula is undefined but let's do something simple and predictable.
             int secondsToAddForEveryRetryAfterTen = 60*3;
