@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Elnero.Splash.Player.Watchdog.Actions;
 using Elnero.Splash.Player.Watchdog.Events;
 using Elnero.Splash.Player.Watchdog.Extensions;
+using Elnero.Splash.Player.Watchdog.Helpers;
 using Elnero.Splash.Player.Watchdog.Monitors;
 using Xunit;
 
@@ -144,8 +145,8 @@ namespace Tests.Watchdog
         public void NoDesignPlayed_KillsPlayerInsideHoursThatBeganYesterdayEvening()
         {
             // Hours starting an hour after this time of day and lasting till half an hour from now: they began yesterday.
-            var start = ((int)DateTime.Now.TimeOfDay.TotalSeconds + 3600) % 86400;
-            NoDesignPlayed_KillsPlayerOnlyInsideOperatingHours($"[({start}, {86400 - 1800}, 127)]", true);
+            var start = ((int)DateTime.Now.TimeOfDay.TotalSeconds + 3600) % DateTimeHelper.SecondsAtMidnight;
+            NoDesignPlayed_KillsPlayerOnlyInsideOperatingHours($"[({start}, {DateTimeHelper.SecondsAtMidnight - 1800}, 127)]", true);
         }
 
         [Fact]
