@@ -160,7 +160,9 @@ namespace TorroRen.Library
         
         private void logErrors(object sender, DataReceivedEventArgs e)
         {
-            _logger.Error(e.Data);
+            // The end of the stream arrives as null.
+            if (e.Data != null)
+                _logger.Error(e.Data);
         }
     }
 }
