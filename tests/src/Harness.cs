@@ -11,6 +11,14 @@ namespace Tests
     /// <summary>What the tests that start programs share: free ports, the build's files, waiting, started processes.</summary>
     public static class Harness
     {
+        private static readonly object DomainCreation = new object();
+
+        /// <summary>Mono builds its proxy of the default domain on the first CreateDomain: two at once can break it.</summary>
+        public static AppDomain CreateDomain(string name, AppDomainSetup setup)
+        {
+            lock (DomainCreation) return AppDomain.CreateDomain(name, null, setup);
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

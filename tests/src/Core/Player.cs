@@ -43,7 +43,7 @@ namespace Tests.Core
         internal Player(string settings)
         {
             ManagementPort = Harness.FreePort();
-            _domain = AppDomain.CreateDomain("torroren-core", null, AppDomain.CurrentDomain.SetupInformation);
+            _domain = Harness.CreateDomain("torroren-core", AppDomain.CurrentDomain.SetupInformation);
             _remote = (Remote)_domain.CreateInstanceAndUnwrap(typeof(Remote).Assembly.FullName, typeof(Remote).FullName);
             _root = _remote.Start(ManagementPort, settings ?? "\"TorroRen.Network\": { \"NetworkService.DefaultEndpointUrl\": \"http://127.0.0.1:9\" }, ");
         }

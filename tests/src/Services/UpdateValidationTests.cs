@@ -17,7 +17,7 @@ namespace Tests.Services
         {
             var bin = Path.GetDirectoryName(new Uri(typeof(PlaylistService).Assembly.CodeBase).LocalPath);
             var package = Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N"));
-            var domain = AppDomain.CreateDomain("KeyValidator", null, new AppDomainSetup { ApplicationBase = bin });
+            var domain = Harness.CreateDomain("KeyValidator", new AppDomainSetup { ApplicationBase = bin });
             try
             {
                 Directory.CreateDirectory(package);

@@ -64,7 +64,7 @@ namespace Tests.Watchdog
         {
             var config = Path.GetTempFileName();
             File.WriteAllText(config, "<configuration><appSettings><add key=\"PlayerTimeoutInSeconds\" value=\"1\" /></appSettings></configuration>");
-            var domain = AppDomain.CreateDomain("Watchdog", null, new AppDomainSetup
+            var domain = Harness.CreateDomain("Watchdog", new AppDomainSetup
             {
                 ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
                 ConfigurationFile = config
