@@ -38,15 +38,6 @@ namespace TorroRen.GUI.Controls
             return returnMe;
         }
 
-        private void ReplenishMediaElementStore(object type)
-        {
-            var t = (MediaType) type;
-            lock (_mediaElementStoreLock)
-            {
-                _initializedMediaElementStore.Add(t, InitializeMediaElement(t));
-            }
-        }
-
         private void InitializeInitialMediaElementStore()
         {
             lock (_mediaElementStoreLock)

@@ -254,13 +254,8 @@ namespace TorroRen.Playlist.Models
                     return DurationS;
                 }
  
-                Ad firstAd;
-                lock (_programmaticAdsMutex)
-                {
-                    firstAd = _programmaticAds?.FirstOrDefault();
-                }
-
-                var selectedMediaFile = firstAd?.SelectedMediaFile;
+                // One read of the list: another thread may replace it meanwhile.
+                var selectedMediaFile = ProgrammaticAds?.FirstOrDefault()?.SelectedMediaFile;
                 if (selectedMediaFile != null)
                 {
                     return selectedMediaFile.DurationMs;
