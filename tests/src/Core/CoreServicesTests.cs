@@ -315,6 +315,15 @@ namespace Tests.Core
         }
 
         [Fact]
+        public void ManagementPortIsClosedToOtherHosts()
+        {
+            var address = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+                .First(a => a.AddressFamily == AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(a));
+            Assert.Throws<SocketException>(() => new TcpClient().Connect(address, _player.ManagementPort));
+        }
+
+        [Fact]
         public void CheckInTheServerAsksToSkipLeavesTheLayoutUntilTheNextOne()
         {
             var (skipped, applied) = _player.Run(() =>

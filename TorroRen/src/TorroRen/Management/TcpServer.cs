@@ -32,7 +32,7 @@ namespace TorroRen.Management
 
             try 
             {
-                _listener = new TcpListener(IPAddress.Any, port);
+                _listener = new TcpListener(IPAddress.Loopback, port);
                 _listener.Start();
                 _listener.BeginAcceptTcpClient(HandleAsyncConnection, _listener);
             }
