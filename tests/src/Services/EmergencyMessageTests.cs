@@ -77,6 +77,19 @@ namespace Tests.Services
         }
 
         [Fact]
+        public void ScheduledMessageWhoseEndMovesResumesAtTheNewEnd()
+        {
+            var message = Message(DateTime.UtcNow.AddHours(1), DateTime.UtcNow.AddHours(2));
+            _service.SynchronizeSchedulerJobs(new List<EmergencyMessage> { message });
+            message.OverrideLoopEndUTC = message.OverrideLoopEndUTC.AddHours(1);
+            _service.SynchronizeSchedulerJobs(new List<EmergencyMessage> { message });
+
+            var resume = Jobs().Where(j => j.Name == EmergencyMessageService.EmergencyMessageResumeName).Select(j => j.StartTime.UtcDateTime);
+            Assert.Equal(new[] { message.OverrideLoopEndUTC }, resume);
+            Assert.Equal(3, Jobs().Count);
+        }
+
+        [Fact]
         public void WithdrawnRunningMessageResumesTheZoneAtOnce()
         {
             if (Core.Player.RunThere(_player, this)) return;

@@ -275,9 +275,14 @@ namespace Player.Core.Services.EmergencyMessage
                     var resumeJobId =  CreateJobIdFromMessage(message, PlayType.Resume, message.OverrideLoopEndUTC);
 
                     // A message already represented in the scheduler is skipped, so repeated
-                    // check-ins with unchanged data do not add duplicate jobs.
+                    // check-ins with unchanged data do not add duplicate jobs. Only a changed end
+                    // (its resume job cancelled above) is scheduled again.
                     if (jobIdsToKeep.Contains(overrideJobId) || jobIdsToKeep.Contains(resumeJobId)) 
                     {
+                        if (!jobIdsToKeep.Contains(resumeJobId))
+                        {
+                            ScheduleEmergencyJob(message, EmergencyMessageResumeName, StopEmergency, message.OverrideLoopEndUTC.ToLocalTime(), resumeJobId);
+                        }
                         return;
                     }
 
