@@ -179,7 +179,8 @@ namespace Elnero.Playback.Client.Shared.ForwardAndStore
 			{
 				filesToRemove.AddRange(allAdditionalFiles.Where(x =>
 				{
-					return filesToDownloadByLocalFolder[x.LocalFolder].All(y => x.FileName != y.Filename);
+					List<FtpFileResult> files;
+					return filesToDownloadByLocalFolder.TryGetValue(x.LocalFolder, out files) && files.All(y => x.FileName != y.Filename);
 				}));
 			}
 			else
@@ -466,6 +467,11 @@ namespace Elnero.Playback.Client.Shared.ForwardAndStore
 			lock (this._saveLock)
 			{
 				this._repository.SaveForwardAndStoreFiles(newFiles, mustClearRecords);
+				if (!mustClearRecords)
+				{
+					// Only these files were written: the longest is taken over all stored ones.
+					LongestDesignDurationMs = _repository.GetLongestForwardAndPlayDuration();
+				}
 			}
 		}
 
@@ -660,7 +666,7 @@ namespace Elnero.Playback.Client.Shared.ForwardAndStore
 					{
 						continue;
 					}
-					var processedFileTimestamp = Elnero.Playback.Client.Shared.Communication.Ftp.FtpListParser.AdjustTimestampToWithinLastYear(file.Timestamp.Value);
+					var processedFileTimestamp = Elnero.Playback.Client.Shared.Communication.Ftp.FtpListParser.AdjustTimestampToWithinLastYear(file.Timestamp ?? DateTime.MinValue);
 					if (design.ExpirationDelayInMin != null && file.UsePreciseCheck == false && processedFileTimestamp.AddDays(maximumDaysSinceLastMonitoringIterationAsInt) >= DateTime.UtcNow)
 					{
 						var preciseFileTimeStamp = _ftpHelper.GetFileLastModifiedDateTime(file.Path);

@@ -18,15 +18,7 @@ namespace Tests.Download
         [Fact]
         public void SyncKeepsNewestMatchingFilePerLocalFolder()
         {
-            var database = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
-            using (var dalc = new SqliteDalc(database))
-            {
-                dalc.Execute(@"create table CoreForwardAndStoreFiles (FileID guid not null, FTPServer varchar not null, FTPUsername varchar not null,
-                    FTPPassword varchar not null, FTPDirectory varchar not null, FileName varchar not null, LocalFolder varchar not null,
-                    Checksum varchar not null, LastModifiedOnUtc datetime not null, DurationInMs int not null, Width int not null, Height int not null,
-                    GetFileInfo bit not null, IsDownloaded bit not null, Protocol varchar null, primary key (FileID))");
-                dalc.Execute("create table CoreMetadata (Property varchar not null, Value varchar not null, primary key (Property))");
-            }
+            var database = Database();
             try
             {
                 using (var ftp = new FtpServer())
@@ -52,6 +44,76 @@ namespace Tests.Download
             {
                 File.Delete(database);
             }
+        }
+
+        [Fact]
+        public void WholeFolderSyncKeepsTheLongestDurationOfTheFilesItLeftAlone()
+        {
+            var stored = new DateTime(2026, 1, 5, 10, 0, 0, DateTimeKind.Utc);
+            var longest = WholeFolderSync("all", new[] { Stored("a.jpg", "all", stored, 5000), Stored("b.jpg", "all", stored, 2000) },
+                ftp => { ftp.Put("fs/a.jpg", new byte[1], stored); ftp.Put("fs/b.jpg", new byte[1], stored.AddDays(3)); }, out var kept);
+
+            Assert.Equal(new[] { "all/a.jpg", "all/b.jpg" }, kept);
+            Assert.Equal(5000, longest);
+        }
+
+        [Fact]
+        public void WholeFolderSyncStoresTheFilesOfADesignWhoseLocalFolderChanged()
+        {
+            var stored = new DateTime(2026, 1, 5, 10, 0, 0, DateTimeKind.Utc);
+            WholeFolderSync("new", new[] { Stored("a.jpg", "old", stored, 0) }, ftp => ftp.Put("fs/a.jpg", new byte[1], stored), out var kept);
+
+            Assert.Equal(new[] { "new/a.jpg", "old/a.jpg" }, kept);
+        }
+
+        /// <summary>Syncs one design taking the whole FTP folder into localFolder over the stored records; gives the
+        /// manager's longest duration and the stored records' URNs.</summary>
+        private int WholeFolderSync(string localFolder, ForwardAndStoreFile[] records, Action<FtpServer> put, out string[] kept)
+        {
+            var database = Database();
+            try
+            {
+                using (var ftp = new FtpServer())
+                {
+                    put(ftp);
+                    var logger = LogManager.GetLogger(GetType());
+                    var repository = new ForwardAndStoreRepository(database, logger);
+                    repository.SaveForwardAndStoreFiles(records.ToList(), true);
+                    var manager = new ForwardAndStoreManager(repository, new FtpHelperFactory(logger, new FtpHelperConfiguration()), logger, null);
+                    var design = Design("", localFolder);
+                    design.EnableExternalAdditionalFiles = true;
+
+                    manager.SyncForwardAndStoreFiles(new List<Design> { design }, new List<ProgrammaticDesign>(), TimeSpan.FromMinutes(2));
+
+                    kept = repository.GetForwardAndStoreFiles().Select(x => x.Urn).OrderBy(x => x).ToArray();
+                    return manager.LongestDesignDurationMs;
+                }
+            }
+            finally
+            {
+                File.Delete(database);
+            }
+        }
+
+        private static ForwardAndStoreFile Stored(string name, string localFolder, DateTime modifiedUtc, int durationMs) => new ForwardAndStoreFile
+        {
+            FileID = Guid.NewGuid(), FtpServer = "127.0.0.1", FtpUsername = "player", FtpPassword = "secret", FtpDirectory = "fs",
+            Protocol = Protocol.Ftp, FileName = name, LocalFolder = localFolder, Checksum = "", LastModifiedOnUtc = modifiedUtc,
+            DurationInMs = durationMs, IsDownloaded = true
+        };
+
+        private static string Database()
+        {
+            var database = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            using (var dalc = new SqliteDalc(database))
+            {
+                dalc.Execute(@"create table CoreForwardAndStoreFiles (FileID guid not null, FTPServer varchar not null, FTPUsername varchar not null,
+                    FTPPassword varchar not null, FTPDirectory varchar not null, FileName varchar not null, LocalFolder varchar not null,
+                    Checksum varchar not null, LastModifiedOnUtc datetime not null, DurationInMs int not null, Width int not null, Height int not null,
+                    GetFileInfo bit not null, IsDownloaded bit not null, Protocol varchar null, primary key (FileID))");
+                dalc.Execute("create table CoreMetadata (Property varchar not null, Value varchar not null, primary key (Property))");
+            }
+            return database;
         }
 
         private static Design Design(string pattern, string localFolder)
