@@ -29,17 +29,7 @@ namespace Tests.Player
             // 7 s into a 40 s loop: the first spot may start 5 s from now at the earliest, so on the 20 s boundary,
             // inside the 20 s spot (10-30 s), which is cut to its last 10 s.
             var now = BaseStartPoint.AddSeconds(40 * 1000 + 7);
-            var client = Assembly.LoadFrom(Harness.Find("bin/TorroRen.Client.exe"));
-            var masterStuff = Activator.CreateInstance(client.GetType("TorroRen.Client.Sync.MasterStuff"));
-            var zone = Fake.Of(client.GetType("TorroRen.GUI.Views.IZone"), name =>
-                name == "get_TimeCalculationLock" ? new object() : name == "GetNextSpotDisplayTime" ? (object)now : null);
-            var regenerator = Activator.CreateInstance(client.GetType("TorroRen.Client.Playlists.ClockSyncPlaylistRegenerator"),
-                Fake.Of(typeof(Elnero.Playback.Client.Shared.Logging.ILogger), name => null), new Loops(), zone, new Clock(now), 60, masterStuff, false);
-            var playlist = new ThreadSafeList<ISpot>();
-
-            regenerator.GetType().GetMethod("GenerateLoop").Invoke(regenerator, new object[] { new GeneratePlaylistEventArgs(now), playlist });
-
-            var spots = playlist.ToList();
+            var spots = Regenerate(now, new Loops(10, 20, 10), out _);
             Assert.Equal(new[] { 20, 30, 0, 10, 30 }, spots.Select(s => (int)(s.EstimatedDisplayDateTime - BaseStartPoint).TotalSeconds % 40));
             Assert.Equal(new[] { 10, 10, 10, 20, 10 }, spots.Select(s => s.DurationS));
             Assert.Equal(now.AddSeconds(13), spots[0].EstimatedDisplayDateTime);
@@ -47,11 +37,37 @@ namespace Tests.Player
                 Assert.Equal(spots[i - 1].EstimatedDisplayDateTime.AddSeconds(spots[i - 1].DurationS), spots[i].EstimatedDisplayDateTime);
         }
 
+        [Fact]
+        public void ALoopWithNoSpotsBecomesCurrentAndAddsNothing()
+        {
+            Assert.Empty(Regenerate(BaseStartPoint.AddSeconds(40 * 1000 + 7), new Loops(), out var masterStuff));
+            Assert.Empty(((ILoop)masterStuff.GetType().GetField("currentLoop").GetValue(masterStuff)).Spots);
+        }
+
+        /// <summary>One regeneration at now, as a zone asks for it; gives the playlist's spots.</summary>
+        private static System.Collections.Generic.List<ISpot> Regenerate(DateTime now, Loops loops, out object masterStuff)
+        {
+            var client = Assembly.LoadFrom(Harness.Find("bin/TorroRen.Client.exe"));
+            masterStuff = Activator.CreateInstance(client.GetType("TorroRen.Client.Sync.MasterStuff"));
+            var zone = Fake.Of(client.GetType("TorroRen.GUI.Views.IZone"), name =>
+                name == "get_TimeCalculationLock" ? new object() : name == "GetNextSpotDisplayTime" ? (object)now : null);
+            var regenerator = Activator.CreateInstance(client.GetType("TorroRen.Client.Playlists.ClockSyncPlaylistRegenerator"),
+                Fake.Of(typeof(Elnero.Playback.Client.Shared.Logging.ILogger), name => null), loops, zone, new Clock(now), 60, masterStuff, false);
+            var playlist = new ThreadSafeList<ISpot>();
+
+            regenerator.GetType().GetMethod("GenerateLoop").Invoke(regenerator, new object[] { new GeneratePlaylistEventArgs(now), playlist });
+            return playlist.ToList();
+        }
+
         private class Loops : IPlaylistService
         {
+            private readonly int[] _durationsS;
+
+            public Loops(params int[] durationsS) => _durationsS = durationsS;
+
             public ILoop GenerateLoop(DateTime asOfDateTime, Guid zoneID, Size zoneSize, bool isSlaveZone, bool forceUnrollLoop,
                 int? loopIterationNumber, bool isClockSyncEnabled) =>
-                new Loop { MinSpotLength = 10, LengthS = 40, Spots = new ISpot[] { new Spot(10, 0), new Spot(20, 0), new Spot(10, 0) }.ToList() };
+                new Loop { MinSpotLength = 10, LengthS = 40, Spots = _durationsS.Select(d => (ISpot)new Spot(d, 0)).ToList() };
         }
 
         private class Clock : IClock

@@ -429,8 +429,8 @@ namespace TorroRen.Client.Playlists
     }
 
     /// <summary>
-    /// Places a time within repeating loops counted from ClockSync.BaseStartPoint. The loop's total
-    /// duration must be above zero, or the constructor throws DivideByZeroException. Example:
+    /// Places a time within repeating loops counted from ClockSync.BaseStartPoint. A loop with no spots
+    /// (total duration zero) counts as loop 0 with the time at its start. Example:
     /// base+250 s with a 60 s loop gives LoopsSinceStart 4, SecondsBetweenRefAndLoopStart 240,
     /// SecondsIntoCurrentLoop 10, CurrentLoopNumber 3.
     /// </summary>
@@ -453,11 +453,11 @@ namespace TorroRen.Client.Playlists
         public int SecondsSinceStart { get; }
         public int SecondsBetweenRefAndLoopStart { get; }
 
-        public int LoopsSinceStart => SecondsSinceStart / LoopLengthSeconds;
+        public int LoopsSinceStart => LoopLengthSeconds == 0 ? 0 : SecondsSinceStart / LoopLengthSeconds;
 
         public int CurrentLoopNumber => LoopsSinceStart - 1;
         public int NextLoopNumber => LoopsSinceStart;
-        public int SecondsIntoCurrentLoop => SecondsSinceStart % LoopLengthSeconds;
+        public int SecondsIntoCurrentLoop => LoopLengthSeconds == 0 ? 0 : SecondsSinceStart % LoopLengthSeconds;
 
         private ILoop Loop { get; }
 
