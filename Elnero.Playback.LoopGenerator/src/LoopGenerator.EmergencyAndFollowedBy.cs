@@ -420,7 +420,7 @@ namespace Elnero.Playback.LoopGenerator
 
             foreach (var spot in bookedSpots)
             {
-                if (spot.Saturation < 1f && spot.BookingID.HasValue)
+                if (spot.Saturation < 1f && spot.Saturation > 0 && spot.BookingID.HasValue)
                 {
                     if (_forceAllUndersaturatedSpotsToPlay)
                     {

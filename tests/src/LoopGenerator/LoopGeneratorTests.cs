@@ -53,6 +53,13 @@ namespace Tests.LoopGenerator
         }
 
         [Fact]
+        public void BookedSpotWithoutSaturationPlaysOncePerLoop()
+        {
+            var unset = S(D(), 0);
+            Assert.Equal(1, Run(new Gen(0, new NoLog()), new List<Spot> { S(D()), unset }).Count(x => x.BookingID == unset.BookingID));
+        }
+
+        [Fact]
         public void TakeOverThatOverridesTheLoopDoesNotJoinIt()
         {
             TakeOverMessage TakeOver(bool overridesLoop) => new TakeOverMessage
