@@ -101,6 +101,7 @@ public partial class MainWindow: Gtk.Window
         while(true)
         {
             string command=Console.ReadLine();
+            if(command==null) return; // end of input: no more commands will come
             if(!string.IsNullOrWhiteSpace(command)){
                 commandsQueue.Add(command); // don't directly run commands, so a test may batch them (the stdin buffer doesn't trigger in some situations)
                 LogIfDebug("Received and queued the following command: " + command);

@@ -42,6 +42,40 @@ namespace Tests.LinuxBrowser
             }
         }
 
+        [Fact]
+        public void SlaveIdlesOnceItsInputEnds()
+        {
+            string exe = new Uri(typeof(global::MainWindow).Assembly.CodeBase).LocalPath;
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" --slave") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            var lines = new BlockingCollection<string>();
+            using (var p = Process.Start(psi))
+            {
+                p.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+                p.BeginOutputReadLine();
+                try
+                {
+                    Next(lines, "started in");
+                    p.StandardInput.Close(); // as when the player that drives it has gone
+                    System.Threading.Thread.Sleep(1000);
+                    var before = CpuTicks(p.Id);
+                    System.Threading.Thread.Sleep(3000);
+                    Assert.True(CpuTicks(p.Id) - before < 100, "LinuxBrowser kept a core busy after its input ended"); // 1 s at 100 ticks/s
+                }
+                finally
+                {
+                    if (!p.HasExited) p.Kill();
+                }
+            }
+        }
+
+        /// <summary>The process's user and system CPU time in clock ticks (/proc/pid/stat; Mono's TotalProcessorTime is not fresh).</summary>
+        static long CpuTicks(int pid)
+        {
+            var stat = File.ReadAllText("/proc/" + pid + "/stat");
+            var fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
+            return long.Parse(fields[11]) + long.Parse(fields[12]);
+        }
+
         static string Next(BlockingCollection<string> lines, string marker)
         {
             string line;
