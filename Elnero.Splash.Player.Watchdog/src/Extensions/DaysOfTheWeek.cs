@@ -21,7 +21,7 @@ namespace Elnero.Splash.Player.Watchdog.Extensions
     {
         public static bool Checked(this int dayMask, DayOfWeek day)
         {
-            return (dayMask & (int)Math.Pow(2, (int)day)) == (int)Math.Pow(2, (int)day);
+            return (dayMask & (int)Math.Pow(2, ((int)day + 6) % 7)) == (int)Math.Pow(2, ((int)day + 6) % 7);
         }
 
         public static IEnumerable<DaysOfTheWeek> Days(this int dayMask)

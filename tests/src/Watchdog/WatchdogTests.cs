@@ -154,5 +154,11 @@ namespace Tests.Watchdog
         {
             Assert.Equal(new[] { DaysOfTheWeek.Monday }, 1.Days().ToArray());
         }
+
+        [Fact]
+        public void Checked_MondayMaskHoldsMondayOnly()
+        {
+            Assert.Equal("Monday", string.Join(",", Enum.GetValues(typeof(DayOfWeek)).Cast<DayOfWeek>().Where(d => ((int)DaysOfTheWeek.Monday).Checked(d))));
+        }
     }
 }
