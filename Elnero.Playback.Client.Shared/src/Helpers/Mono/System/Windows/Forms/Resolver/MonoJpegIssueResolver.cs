@@ -127,9 +127,9 @@ namespace Elnero.Playback.Client.Shared.Helpers.Mono.System.Windows.Forms.Resolv
             if (isUbuntu.Count != 1 || versionId.Count != 1)
                 throw new IOException($"The '/etc/os-release' file is not in the expected format. There are either multiple or no 'ID=' and/or 'VERSION_ID=' entries.");
 
-            // Any Linux that is not Ubuntu throws here instead of returning false.
+            // Any Linux that is not Ubuntu needs no fix.
             if (!isUbuntu.First().Contains("ubuntu"))
-                throw new NotSupportedException("Detected OS in /etc/os-release (using ID key) is not supported; Only Ubuntu is supported");
+                return false;
 
             return versionId.First().Contains("20.04");
         }
