@@ -32,7 +32,7 @@ namespace TorroRen.ServiceStack
 					{
 						if (client.IsStarted)
 						{
-							RaiseOnClientStarted(client);
+							value(client);
 						}
 					}
 				}
