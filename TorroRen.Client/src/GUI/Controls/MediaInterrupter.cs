@@ -633,6 +633,7 @@ namespace TorroRen.GUI.Controls
             catch (ArgumentException argmentException)
             {
                 Logger.Error("Unable to Queue Next Override Spot: " + argmentException.Message);
+                return;
             }
             _zone.SetNewTimerAndEnqueue(QueuedInterruptElement, futureExecution);
         }
