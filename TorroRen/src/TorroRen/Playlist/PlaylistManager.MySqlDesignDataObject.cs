@@ -172,11 +172,12 @@ namespace TorroRen.Playlist
       "@", nameof(MustRespectAspectRatio), ")"
       );
     /// <summary>
-    /// Same statement as UpdateSql, but Locked and LockedBy are left out of the column list. Pairs
-    /// only with GeneratePreservingLocksParameters and FillPreservingLocksParameters.
+    /// Same statement as UpdateSql, but Locked and LockedBy are left out of the column list and an
+    /// existing row is updated in place rather than replaced, so it keeps its lock. Pairs only with
+    /// GeneratePreservingLocksParameters and FillPreservingLocksParameters.
     /// </summary>
     public static string UpdatePreservingLocksSql = string.Concat(
-     "REPLACE INTO ", DesignDataObject.TableName, " (",
+     "INSERT INTO ", DesignDataObject.TableName, " (",
      nameof(DesignID), ", ",
      nameof(BundleID), ", ",
      nameof(BundleOrder), ", ",
@@ -251,7 +252,8 @@ namespace TorroRen.Playlist
      "@", nameof(SkipSpotIfEmptyVast), ", ",
      "@", nameof(ForceFullScreen), ", ",
      "@", nameof(Attributes), ", ",
-     "@", nameof(MustRespectAspectRatio), ")"
+     "@", nameof(MustRespectAspectRatio), ") ON DUPLICATE KEY UPDATE ",
+     string.Join(", ", Columns.Skip(1).Except(new[] { "Locked", "LockedBy", "Width", "Height" }).Select(c => c + " = VALUES(" + c + ")"))
      );
     /// <summary>
     /// Maps one SelectSql row. Width and Height are never NULL here because of IFNULL. Nullable
@@ -293,7 +295,7 @@ namespace TorroRen.Playlist
       IsPriority = record.GetBoolean(record.GetOrdinalCached(Columns[31], SelectColumnCache)),
       DesignGroup = record.GetStringOrDefault(record.GetOrdinalCached(Columns[32], SelectColumnCache)),
       DoNotPlay = record.GetBoolean(record.GetOrdinalCached(Columns[33], SelectColumnCache)),
-      ContentTypeID = record.GetGuid(record.GetOrdinalCached(Columns[34], SelectColumnCache)),
+      ContentTypeID = record.GetGuidOrNull(record.GetOrdinalCached(Columns[34], SelectColumnCache)),
       ProgrammaticModeID = record.GetGuidOrNull(record.GetOrdinalCached(Columns[35], SelectColumnCache)),
       ProgrammaticUrl = record.GetStringOrDefault(record.GetOrdinalCached(Columns[36], SelectColumnCache)),
       SkipSpotIfEmptyVast = record.GetBoolean(record.GetOrdinalCached(Columns[37], SelectColumnCache)),
