@@ -76,17 +76,19 @@ namespace Tests.Services
             Assert.Empty(Jobs());
         }
 
-        [Fact]
-        public void ScheduledMessageWhoseEndMovesResumesAtTheNewEnd()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ScheduledMessageWhoseEndOrStartMovesRunsAtItsNewTimes(bool startMoves)
         {
             var message = Message(DateTime.UtcNow.AddHours(1), DateTime.UtcNow.AddHours(2));
             _service.SynchronizeSchedulerJobs(new List<EmergencyMessage> { message });
-            message.OverrideLoopEndUTC = message.OverrideLoopEndUTC.AddHours(1);
+            if (startMoves) message.OverrideLoopStartUTC = message.OverrideLoopStartUTC.AddMinutes(30);
+            else message.OverrideLoopEndUTC = message.OverrideLoopEndUTC.AddHours(1);
             _service.SynchronizeSchedulerJobs(new List<EmergencyMessage> { message });
 
-            var resume = Jobs().Where(j => j.Name == EmergencyMessageService.EmergencyMessageResumeName).Select(j => j.StartTime.UtcDateTime);
-            Assert.Equal(new[] { message.OverrideLoopEndUTC }, resume);
-            Assert.Equal(3, Jobs().Count);
+            Assert.Equal(new[] { message.OverrideLoopStartUTC, message.OverrideLoopStartUTC, message.OverrideLoopEndUTC },
+                Jobs().Select(j => j.StartTime.UtcDateTime).OrderBy(t => t));
         }
 
         [Fact]

@@ -275,13 +275,19 @@ namespace Player.Core.Services.EmergencyMessage
                     var resumeJobId =  CreateJobIdFromMessage(message, PlayType.Resume, message.OverrideLoopEndUTC);
 
                     // A message already represented in the scheduler is skipped, so repeated
-                    // check-ins with unchanged data do not add duplicate jobs. Only a changed end
-                    // (its resume job cancelled above) is scheduled again.
+                    // check-ins with unchanged data do not add duplicate jobs. Only a changed end,
+                    // or a changed start that is still ahead (their jobs cancelled above), is
+                    // scheduled again.
                     if (jobIdsToKeep.Contains(overrideJobId) || jobIdsToKeep.Contains(resumeJobId)) 
                     {
                         if (!jobIdsToKeep.Contains(resumeJobId))
                         {
                             ScheduleEmergencyJob(message, EmergencyMessageResumeName, StopEmergency, message.OverrideLoopEndUTC.ToLocalTime(), resumeJobId);
+                        }
+                        if (!jobIdsToKeep.Contains(overrideJobId) && message.OverrideLoopStartUTC > utcNow)
+                        {
+                            ScheduleEmergencyJob(message, EmergencyMessagePrepareOverrideName, PrepareEmergency, message.OverrideLoopStartUTC.ToLocalTime(), prepareJobId);
+                            ScheduleEmergencyJob(message, EmergencyMessageOverrideName,        RunEmergency,     message.OverrideLoopStartUTC.ToLocalTime(), overrideJobId);
                         }
                         return;
                     }
