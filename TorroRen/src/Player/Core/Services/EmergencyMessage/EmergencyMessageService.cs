@@ -275,20 +275,12 @@ namespace Player.Core.Services.EmergencyMessage
                     var resumeJobId =  CreateJobIdFromMessage(message, PlayType.Resume, message.OverrideLoopEndUTC);
 
                     // A message already represented in the scheduler is skipped, so repeated
-                    // check-ins with unchanged data do not add duplicate jobs. Only a changed end,
-                    // or a changed start that is still ahead (their jobs cancelled above), is
-                    // scheduled again.
-                    if (jobIdsToKeep.Contains(overrideJobId) || jobIdsToKeep.Contains(resumeJobId)) 
+                    // check-ins with unchanged data do not add duplicate jobs: its jobs are all kept,
+                    // or its resume is kept and its start has passed (its override has run).
+                    // Otherwise only the jobs not kept (a changed start or end, cancelled above) are
+                    // scheduled.
+                    if (jobIdsToKeep.Contains(resumeJobId) && (jobIdsToKeep.Contains(overrideJobId) || message.OverrideLoopStartUTC <= utcNow)) 
                     {
-                        if (!jobIdsToKeep.Contains(resumeJobId))
-                        {
-                            ScheduleEmergencyJob(message, EmergencyMessageResumeName, StopEmergency, message.OverrideLoopEndUTC.ToLocalTime(), resumeJobId);
-                        }
-                        if (!jobIdsToKeep.Contains(overrideJobId) && message.OverrideLoopStartUTC > utcNow)
-                        {
-                            ScheduleEmergencyJob(message, EmergencyMessagePrepareOverrideName, PrepareEmergency, message.OverrideLoopStartUTC.ToLocalTime(), prepareJobId);
-                            ScheduleEmergencyJob(message, EmergencyMessageOverrideName,        RunEmergency,     message.OverrideLoopStartUTC.ToLocalTime(), overrideJobId);
-                        }
                         return;
                     }
 
@@ -299,9 +291,15 @@ namespace Player.Core.Services.EmergencyMessage
 
                     // Prepare and override run at the same moment. RunEmergency then waits for a
                     // design to reach disk, so preparing does not need a head start.
-                    ScheduleEmergencyJob(message, EmergencyMessagePrepareOverrideName, PrepareEmergency, timeToStart,                prepareJobId);
-                    ScheduleEmergencyJob(message, EmergencyMessageOverrideName,        RunEmergency,     timeToStart,                overrideJobId);
-                    ScheduleEmergencyJob(message, EmergencyMessageResumeName,          StopEmergency,    message.OverrideLoopEndUTC.ToLocalTime(), resumeJobId);
+                    if (!jobIdsToKeep.Contains(overrideJobId))
+                    {
+                        ScheduleEmergencyJob(message, EmergencyMessagePrepareOverrideName, PrepareEmergency, timeToStart,                prepareJobId);
+                        ScheduleEmergencyJob(message, EmergencyMessageOverrideName,        RunEmergency,     timeToStart,                overrideJobId);
+                    }
+                    if (!jobIdsToKeep.Contains(resumeJobId))
+                    {
+                        ScheduleEmergencyJob(message, EmergencyMessageResumeName,          StopEmergency,    message.OverrideLoopEndUTC.ToLocalTime(), resumeJobId);
+                    }
                 });
         }
 
