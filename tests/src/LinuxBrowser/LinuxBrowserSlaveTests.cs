@@ -15,13 +15,9 @@ namespace Tests.LinuxBrowser
             Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")), "DISPLAY is unset: run the test runner under xvfb-run -a");
             string page = Path.Combine(Path.GetTempPath(), "linuxbrowser-" + Guid.NewGuid().ToString("N") + ".html");
             File.WriteAllText(page, "<html><head><title>loaded</title><script>function play(){ setTimeout(function(){ document.title = 'ready:playing'; }, 100); }</script></head><body>test</body></html>");
-            string exe = new Uri(typeof(global::MainWindow).Assembly.CodeBase).LocalPath;
-            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" --slave") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             var lines = new BlockingCollection<string>();
-            using (var p = Process.Start(psi))
+            using (var p = StartSlave(lines))
             {
-                p.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
-                p.BeginOutputReadLine();
                 try
                 {
                     Assert.Equal("LinuxBrowser started in Slave mode", Next(lines, "started in"));
@@ -45,13 +41,9 @@ namespace Tests.LinuxBrowser
         [Fact]
         public void SlaveIdlesOnceItsInputEnds()
         {
-            string exe = new Uri(typeof(global::MainWindow).Assembly.CodeBase).LocalPath;
-            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" --slave") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             var lines = new BlockingCollection<string>();
-            using (var p = Process.Start(psi))
+            using (var p = StartSlave(lines))
             {
-                p.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
-                p.BeginOutputReadLine();
                 try
                 {
                     Next(lines, "started in");
@@ -66,6 +58,17 @@ namespace Tests.LinuxBrowser
                     if (!p.HasExited) p.Kill();
                 }
             }
+        }
+
+        /// <summary>LinuxBrowser.exe --slave with its standard input to write and its output lines gathered in lines.</summary>
+        static Process StartSlave(BlockingCollection<string> lines)
+        {
+            string exe = new Uri(typeof(global::MainWindow).Assembly.CodeBase).LocalPath;
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" --slave") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            var p = Process.Start(psi);
+            p.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+            p.BeginOutputReadLine();
+            return p;
         }
 
         /// <summary>The process's user and system CPU time in clock ticks (/proc/pid/stat; Mono's TotalProcessorTime is not fresh).</summary>
